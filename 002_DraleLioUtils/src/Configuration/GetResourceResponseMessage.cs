@@ -1,0 +1,18 @@
+namespace DraleLio.Utils.Configuration
+{
+	public class GetResourceResponseMessage : GetCappResponseMessage
+	{
+		public static ConfigBodyType BodyType = ConfigBodyType.GetResourceResponse;
+
+		public override short GetBodyType() => (short)BodyType;
+		public override byte[] GZippedDir { get; set; }
+		public override string GZippedDirBase64 { get; set; }
+		public override string Id { get; set; }
+		public override int ChunkNumber { get; set; }
+		public override int NumberOfChunks { get; set; }
+
+		public GetResourceResponseMessage()
+		{
+		}
+	}
+}

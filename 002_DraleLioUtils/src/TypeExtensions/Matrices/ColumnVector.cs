@@ -1,0 +1,6 @@
+namespace DraleLio.Utils.TypeExtensions.Matrices
+{
+    public partial class ColumnVector<T> : IColumnVector<T>
+    {
+    }
+}

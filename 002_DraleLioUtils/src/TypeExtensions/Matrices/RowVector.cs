@@ -1,0 +1,6 @@
+namespace DraleLio.Utils.TypeExtensions.Matrices
+{
+    public partial class RowVector<T> : IRowVector<T>
+    {
+    }
+}
