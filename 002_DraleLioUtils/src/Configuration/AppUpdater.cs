@@ -95,7 +95,7 @@ namespace DraleLio.Utils.Configuration
 				var response = TryGetUpdate<GetAppResponseMessage, GetAppRequestMessage>(ConfigMessageType.GetAppRequest, cappCentralConfig, _entityEndpoints, body, toLog, false, returnIndicationOnly ? 30000 /* 30 sec for indication only */ : 180000 /* 3 min otherwise */, !Config.CappCentralDiscoveryOn, endpointReturn);
 
 				_ = endpointReturn.GoodEndpoint;
-				result.e = endpointReturn.RequestException;
+				result.FailureException = endpointReturn.RequestException;
 
 				result.UpdateAvailable = response != null && response.Id.IsNotWhite() && response.Id != cappCentralConfig.appId;
 
@@ -154,7 +154,7 @@ namespace DraleLio.Utils.Configuration
 			}
 			catch (Exception e)
 			{
-				result.e = e;
+				result.FailureException = e;
 				toLog.Add($"Problem updating app: {e.Message}");
 
 				//Delete the temp dir

@@ -92,7 +92,7 @@ namespace DraleLio.Utils.Configuration
 				var response = TryGetUpdate<GetConfigResponseMessage, GetConfigRequestMessage>(ConfigMessageType.GetConfigRequest, cappCentralConfig, _entityEndpoints, body, toLog, failFast, timeoutMillis, !Config.CappCentralDiscoveryOn, endpointReturn);
 
 				_ = endpointReturn.GoodEndpoint;
-				result.e = endpointReturn.RequestException;
+				result.FailureException = endpointReturn.RequestException;
 
 				result.UpdateAvailable = response != null && response.Id.IsNotWhite() && response.Id != cappCentralConfig.configId;
 
@@ -131,7 +131,7 @@ namespace DraleLio.Utils.Configuration
 			}
 			catch (Exception e)
 			{
-				result.e = e;
+				result.FailureException = e;
 				toLog.Add($"Problem updating configs: {e.Message}");
 
 				//Delete the temp dir

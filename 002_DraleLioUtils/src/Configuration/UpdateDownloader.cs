@@ -80,7 +80,7 @@ namespace DraleLio.Utils.Configuration {
                         try {
                             using (var client = new UdpMessageClient(broadcastAddresses[idx], CappCentralPort)) {
                                 csResponse = client.GetResponseSync("CAPPCENTRAL_DISCOVERY_REQUEST", 1,
-                                                                     timeout: DiscoverWaitInMillis)
+                                                                     timeoutInMillis: DiscoverWaitInMillis)
                                                     .GetBody<DiscoverServiceResponseBody>(0, false) ?? csResponse;
                             }
                         }
@@ -270,7 +270,7 @@ namespace DraleLio.Utils.Configuration {
 
             var backupPath = Path.Combine(Path.GetDirectoryName(filepath), CappCentralCfgFilename.Replace(".json", "_prior.json"));
             try {
-                FileOperations.MultiTryWriteJsonFile(config, backupPath, throwsException: false);
+                FileOperations.MultiTryWriteJsonFile(config, backupPath);
             }
             catch (Exception ex) {
                 toLog.Add($"Problem writing CappCentral prior config file to {backupPath}: {ex?.Message}");
@@ -583,8 +583,8 @@ namespace DraleLio.Utils.Configuration {
 
  
             try {
-                using (var client = new TcpMessageClient(host, port, probableSecure: secure)) {
-                    var resp = client.GetResponseSync<U>(reqMsgTypeName, (short)messageType, requestBody, timeout: failFast ? 5000 : timeoutMillis);
+                using (var client = new TcpMessageClient(host, port, useTLS: secure)) {
+                    var resp = client.GetResponseSync<U>(reqMsgTypeName, (short)messageType, requestBody, timeoutInMillis: failFast ? 5000 : timeoutMillis);
                     return resp.GetBody<T>(0, false);
                 }
             }
@@ -629,7 +629,7 @@ namespace DraleLio.Utils.Configuration {
 
         protected void WriteUpdatedCappCentralConfig(CappCentralClientConfig config, string path, List<string> toLog) {
             try {
-                FileOperations.MultiTryWriteJsonFile(config, path, throwsException: false);
+                FileOperations.MultiTryWriteJsonFile(config, path);
             }
             catch (Exception ex) {
                 toLog.Add($"Problem writing CappCentral config file to {path}: {ex.Message}");

@@ -88,7 +88,7 @@ namespace DraleLio.Utils.Files
 
 
 
-		public static IEnumerable<string> FindFiles(string filename, string baseDirectory = null, int maxResults = int.MaxValue)
+		public static IEnumerable<string> FindFiles(this string filename, string baseDirectory = null, int maxResults = int.MaxValue)
 		{
 
 			if (CurrDirectory == null)
@@ -294,7 +294,7 @@ namespace DraleLio.Utils.Files
 				return await sr.ReadToEndAsync().ConfigureAwait(false);
 		}
 
-		public static string MultiTrySlurpFile(string filepath, bool exclusive = false, int maxNumTries = 10, int retryPauseMillis = 100)
+		public static string MultiTrySlurpFile(this string filepath, bool exclusive = false, int maxNumTries = 10, int retryPauseMillis = 100)
 		{
 			if (!File.Exists(filepath))
 				filepath = filepath.GetUNCPath();
@@ -501,7 +501,7 @@ namespace DraleLio.Utils.Files
 
 
 		public static T LoadFromJsonFile<T>(string filepath, bool exclusive = false) =>
-			SlurpFile(filepath, exclusive).ToObjectFromJson<T>(handleExceptions: true);
+			SlurpFile(filepath, exclusive).ToObjectFromJson<T>();
 
 
 
@@ -521,7 +521,7 @@ namespace DraleLio.Utils.Files
 		{
 			try
 			{
-				return SlurpFile(filepath).ToObjectFromJson<T>(handleExceptions: true);
+				return SlurpFile(filepath).ToObjectFromJson<T>();
 			}
 			catch
 			{
@@ -567,7 +567,7 @@ namespace DraleLio.Utils.Files
 		/// Unlike the other loaders, this one opens the file exclusively by default.
 		/// </summary>
 		public static T[] LoadArrayFromJsonFile<T>(string filepath, bool exclusive = true) =>
-			SlurpFile(filepath, exclusive).ToObjectFromJson<T[]>(handleExceptions: true);
+			SlurpFile(filepath, exclusive).ToObjectFromJson<T[]>();
 
 
 
@@ -583,7 +583,7 @@ namespace DraleLio.Utils.Files
 		{
 			try
 			{
-				return SlurpFile(filepath).ToObjectFromJson<T[]>(handleExceptions: true);
+				return SlurpFile(filepath).ToObjectFromJson<T[]>();
 			}
 			catch
 			{

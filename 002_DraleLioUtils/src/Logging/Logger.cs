@@ -916,7 +916,7 @@ namespace DraleLio.Utils.Logging
             if (maxNumFiles < 2)
                 return;
 
-            var fileLastWriteTimes = DirectoryOperations.GetFileLastWriteUtcTimes(dir, "*.log", removeDirectoryName: false);
+            var fileLastWriteTimes = DirectoryOperations.GetFileLastWriteUtcTimes(dir, "*.log");
             if (fileLastWriteTimes == null || fileLastWriteTimes.Count == 0)
                 return;
 

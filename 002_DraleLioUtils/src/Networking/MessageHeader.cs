@@ -252,7 +252,7 @@ namespace DraleLio.Utils.Networking
                     byte[] poolBuffer = null;
                     if (Message.ArrayPool == null)
                     {
-                        Message.SetArrayPool(eliminateArrayFromPoolForException: true);
+                        Message.SetArrayPool(fromSerialize: true);
                     }
 
                     try

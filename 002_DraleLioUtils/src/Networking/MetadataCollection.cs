@@ -163,6 +163,8 @@ public class MetadataCollection
         }
     }
 
+    public void SetAdminMetadata( MetadataCollectionEntry adminEntry ) => SetAdminMetadata( new[] { adminEntry } );
+
     public void SetSendTimeUtcToNow()
     {
         var entry = new MetadataCollectionEntry( "DRALELIO::SEND_TIME_UTC", HighResTimestamp.UtcNow() );

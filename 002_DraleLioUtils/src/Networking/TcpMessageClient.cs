@@ -918,7 +918,7 @@ namespace DraleLio.Utils.Networking
                 totalMillis += _syncIncrementCheckInMillis;
             }
 
-            _syncRequestIds.TryRemove(syncRequestId, out _);
+            _syncRequestIds.TryRemove(syncRequestId, out var _);
 
             if (asyncException != null) {
                 response?.RegisterRefRelease();

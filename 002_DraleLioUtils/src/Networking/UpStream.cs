@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
-using JetBrains.Annotations;
 using DraleLio.Utils.TypeExtensions;
 
 namespace DraleLio.Utils.Networking

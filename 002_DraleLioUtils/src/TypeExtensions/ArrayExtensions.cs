@@ -5,8 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using DraleLio.Utils.DatesAndTimes;
-using DraleLio.Excel.Exceptions;
 
 namespace DraleLio.Utils.TypeExtensions
 {

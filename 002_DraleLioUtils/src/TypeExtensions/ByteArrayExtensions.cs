@@ -26,7 +26,7 @@ namespace DraleLio.Utils.TypeExtensions
         /// Pass only arrays that came from Pool. Arrays are cleared when returned, and any error
         /// from Return is ignored.
         /// </summary>
-        public static void ReturnToPool(byte[] bytes)
+        public static void ReturnToPool(this byte[] bytes)
         {
             if (Pool == null) { return; }
 

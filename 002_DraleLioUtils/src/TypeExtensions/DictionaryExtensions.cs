@@ -598,7 +598,7 @@ namespace DraleLio.Utils.TypeExtensions
 
         public static bool IsDiff<T, U>(this IDictionary<T, U> d, IDictionary<T, U> dic, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
         {
-            return d.IsDiff(dic, (o1, o2) => (!o1.IsDiff(o2, maxAbsDiffToIgnore)));
+            return d.IsDiff<T, U>(dic, (o1, o2) => (!o1.IsDiff(o2, maxAbsDiffToIgnore)));
         }
 
         public static bool IsDiff<T, U>(this IDictionary<T, U> d, IDictionary<T, U> dic, Func<U, U, bool> equalityComparer)

@@ -94,7 +94,7 @@ namespace DraleLio.Utils.TypeExtensions
 		}
 
 
-		public static string GetUNCPath(string mappedPath, Dictionary<string, string> specialDirsByKeyLower = null)
+		public static string GetUNCPath(this string mappedPath, Dictionary<string, string> specialDirsByKeyLower = null)
 		{
 			try
 			{

@@ -3,10 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-using DraleLio.Utils.AcadExtensions;
 
-using DraleLioCore;
-using DraleLioCore.Extensions;
 
 using DraleLio.Utils.TypeExtensions;
 

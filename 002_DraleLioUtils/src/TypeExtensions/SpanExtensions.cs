@@ -52,6 +52,9 @@ namespace DraleLio.Utils.TypeExtensions {
 		public static string GetUtf8String(this Span<byte> bytes) { return GetUtf8String(bytes, 0, bytes.Length); }
 		public static string GetUtf8String(this ReadOnlySpan<byte> bytes) { return GetUtf8String(bytes, 0, bytes.Length); }
 
+		public static string GetUtf8String(this byte[] bytes) { return GetUtf8String((ReadOnlySpan<byte>) bytes); }
+		public static string GetUtf8String(this byte[] bytes, int startIndex, int length) { return GetUtf8String((ReadOnlySpan<byte>) bytes, startIndex, length); }
+
 		public static string GetUtf8String(this Span<byte> bytes, int length) { return GetUtf8String(bytes, 0, length); }
 		public static string GetUtf8String(this ReadOnlySpan<byte> bytes, int length) { return GetUtf8String(bytes, 0, length); }
 

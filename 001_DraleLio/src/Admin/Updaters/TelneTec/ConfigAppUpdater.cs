@@ -70,7 +70,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 					updater = new ConfigUpdater(Config.CappCentralEndpoints, cKeyOverride);
 
 					result = updater.DownloadConfigUpdate(false, 15000, AppNameOverride, GetAppVersionOverride(), true);
-					ex = (result == null ? (Exception?)null : result.e);
+					ex = (result == null ? (Exception?)null : result.FailureException);
 					messages = (result == null ? (string[]?)null : result.LogMessages);
 					bUpdateAvailable = (result == null ? false : result.UpdateAvailable);
 				}
@@ -196,7 +196,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 				{
                     var updater = new AppUpdater(Config.CappCentralEndpoints, cKeyOverride);
                     _appCheckResult = updater.DownloadAppUpdate(GetBinaryDir(), AppNameOverride, GetAppVersionOverride(), true);
-					ex = (_appCheckResult == null ? (Exception?)null : _appCheckResult.e);
+					ex = (_appCheckResult == null ? (Exception?)null : _appCheckResult.FailureException);
                     messages = (_appCheckResult == null ? (string[]?)null : _appCheckResult.LogMessages);
                     bUpdateAvailable = (_appCheckResult == null ? false : _appCheckResult.UpdateAvailable);
                     // Only a clean check resets the failure count.
@@ -262,7 +262,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
                 // passes true; its result replaces the check result used by InstallAppUpdate.
                 _appCheckResult = updater.DownloadAppUpdate(GetBinaryDir(), AppNameOverride, GetAppVersionOverride(), false);
                 messages = (_appCheckResult == null ? (string[]?)null : _appCheckResult.LogMessages);
-				ex = (_appCheckResult == null ? (Exception?)null : _appCheckResult.e);
+				ex = (_appCheckResult == null ? (Exception?)null : _appCheckResult.FailureException);
 			}
 			catch (Exception e)
 			{

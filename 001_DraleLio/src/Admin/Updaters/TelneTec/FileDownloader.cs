@@ -9,9 +9,7 @@ using DraleLio;
 using DraleLio.Utils;
 using DraleLio.Utils.TypeExtensions;
 using DraleLio.Utils.Files;
-using DraleLio.Utils.Marshalling;
 using DraleLio.Utils.Logging;
-using DraleLio.Admin.ConfigurationObjects;
 
 namespace DraleLio.Admin.Updaters.TelneTec {
     internal static class FileDownloader {

@@ -6,15 +6,9 @@ using System.IO;
 
 using DraleLio.Utils;
 using DraleLio.Utils.TypeExtensions;
-using DraleLio.Utils.Tasks;
-using DraleLio.Utils.Threading;
-using DraleLio.Utils.Time;
 using DraleLio.Utils.Files;
-using DraleLio.Utils.Marshalling;
 using DraleLio.Utils.Logging;
 using DraleLio.Utils.Configuration;
-using DraleLio.Utils.CMS.Models.CmsObjects;
-using DraleLio.Utils.Notification.Queue.Producers;
 
 namespace DraleLio.Admin.Updaters.TelneTec {
     internal class PythonEnvDownloader {

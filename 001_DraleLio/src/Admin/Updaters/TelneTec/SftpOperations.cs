@@ -11,7 +11,6 @@ using DraleLio.Utils;
 using DraleLio.Utils.TypeExtensions;
 using DraleLio.Utils.Files;
 using DraleLio.Utils.Logging;
-using DraleLio.Admin.ConfigurationObjects;
 
 using Renci.SshNet;
 using Renci.SshNet.Sftp;

@@ -18,6 +18,10 @@ namespace System.Runtime.InteropServices
         public Type StringMarshallingCustomType { get; set; }
         public bool SetLastError { get; set; }
     }
+
+    internal enum StringMarshallingMode
+    {
+    }
 }
 
 namespace System.Runtime.CompilerServices

@@ -1,0 +1,6 @@
+namespace DraleLio.Utils.Configuration
+{
+    public interface IConfigProvider<T>
+    {
+    }
+}

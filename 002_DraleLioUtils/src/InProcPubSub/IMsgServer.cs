@@ -1,0 +1,7 @@
+namespace DraleLio.Utils.InProcPubSub
+{
+    internal interface IMsgServer
+    {
+        void ReleaseQueue(object messageQueue);
+    }
+}

@@ -1,0 +1,6 @@
+namespace DraleLio.Utils.Networking
+{
+    public interface IMessageServer
+    {
+    }
+}
