@@ -372,7 +372,7 @@ namespace DraleLio.Utils.Configuration {
             string host = segments.FirstOrDefault();
             
             if (segments?.Length > 1 && host?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true) {
-                var protocol = host.Trim().ToLower();
+                var protocol = host.Trim().TrimEnd(':').ToLower();
                 if (protocol == "http") {
                     secure = false;
                 }

@@ -120,10 +120,13 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
 				try
 				{
-                    // When forced by the flag no check ran, so result is null here and the updater
-                    // is created now.
+                    // When forced by the flag no check ran, so the updater is created now. The
+                    // check only told that an update exists; the config set is downloaded here.
                     if (updater == null) updater = new ConfigUpdater(Config.CappCentralEndpoints, cKeyOverride);
-					updater.InstallConfigUpdate(result, out messages);
+					result = updater.DownloadConfigUpdate(false, 15000, AppNameOverride, GetAppVersionOverride());
+					messages = result.LogMessages;
+					ex = result.FailureException;
+					if (ex == null) bUpdated = updater.InstallConfigUpdate(result, out messages);
 				}
 				catch (Exception e)
 				{
