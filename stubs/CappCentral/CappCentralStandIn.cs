@@ -46,19 +46,22 @@ namespace DraleLio.Stubs.CappCentral
         public void Start()
         {
             _listener.Start();
-            new Thread(() =>
+            _listener.BeginGetContext(OnContext, null);
+        }
+
+        private void OnContext(IAsyncResult result)
+        {
+            HttpListenerContext context;
+            try
             {
-                while (_listener.IsListening)
-                {
-                    try
-                    {
-                        var context = _listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Answer(context));
-                    }
-                    catch (HttpListenerException) { }
-                    catch (ObjectDisposedException) { }
-                }
-            }) { IsBackground = true }.Start();
+                context = _listener.EndGetContext(result);
+                _listener.BeginGetContext(OnContext, null);
+            }
+            catch (Exception)
+            {
+                return; // stopped
+            }
+            Answer(context);
         }
 
         public void Stop() => _listener.Close();

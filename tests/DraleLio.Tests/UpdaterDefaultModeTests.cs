@@ -1,0 +1,145 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using DraleLio.Stubs.CappCentral;
+using DraleLio.Utils.Configuration;
+using DraleLio.Utils.Files;
+using Xunit;
+
+namespace DraleLio.Tests
+{
+    /// <summary>
+    /// The default mode's jobs against the CappCentral stand-in, which serves the installed config
+    /// set and add-in version (so an untouched install is up to date) until a test changes them.
+    /// </summary>
+    public class UpdaterDefaultModeTests : IDisposable
+    {
+        private static readonly string DenyFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraleLio", "TelneTec", "last_update_deny.txt");
+        private static readonly string[] UpdaterIgnorePatterns = { "/host/", "/cappcentral.json", "/cappcentral_prior.json" };
+
+        private readonly int _port = UpdaterInstall.FreePort();
+        private readonly UpdaterInstall _install;
+        private readonly string _served;
+        private readonly CappCentralStandIn _cappCentral;
+
+        public UpdaterDefaultModeTests()
+        {
+            _install = new UpdaterInstall(_port);
+            _served = Path.Combine(_install.Root, "served");
+            DirectoryOperations.CopyFiles(_install.ConfigDir, Path.Combine(_served, "configs", "TelneTec"), true, false);
+            DirectoryOperations.CopyFiles(Path.Combine(_install.AppDir, "TelneTec-v1.0.0"), Path.Combine(_served, "apps", "TelneTec-v1.0.0"), true, false);
+            _cappCentral = new CappCentralStandIn(_served, _port);
+            _cappCentral.Start();
+        }
+
+        private string ServedConfigSet => Path.Combine(_served, "configs", "TelneTec");
+
+        private void ServeNewerAddIn()
+        {
+            var newer = Path.Combine(_served, "apps", "TelneTec-v1.0.1");
+            DirectoryOperations.CopyFiles(Path.Combine(_served, "apps", "TelneTec-v1.0.0"), newer, true, false);
+            File.WriteAllText(Path.Combine(newer, "release.txt"), "1.0.1");
+        }
+
+        [Fact]
+        public void ConfigUpdate_InstallsServedSet_KeepingLocalFiles_ThenThrottlesAndIsUpToDate()
+        {
+            File.WriteAllText(Path.Combine(_install.ConfigDir, "default", "entity.cfg"), "entity=LOCAL");
+            File.WriteAllText(Path.Combine(ServedConfigSet, "default", "extra.cfg"), "extra=1");
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+
+            Assert.Null(updater.UpdateConfigs(false));
+            Assert.Equal("Updated configs applied", updater.ConfigLabel);
+            Assert.True(File.Exists(Path.Combine(_install.ConfigDir, "default", "extra.cfg")));
+            Assert.Equal("entity=LOCAL", File.ReadAllText(Path.Combine(_install.ConfigDir, "default", "entity.cfg")));
+            var archived = Directory.GetDirectories(Path.Combine(_install.Current, "config-archive"));
+            Assert.True(File.Exists(Path.Combine(Assert.Single(archived), "default", "default_linux.cfg")));
+            Assert.False(File.Exists(Path.Combine(archived[0], "default", "extra.cfg")));
+            var cappCentralConfig = FileOperations.LoadFromJsonFile<CappCentralClientConfig>(Path.Combine(_install.ConfigDir, "host", "cappcentral.json"));
+            Assert.Equal(DirectoryOperations.GetMD5HashAsBase64String(ServedConfigSet, UpdaterIgnorePatterns), cappCentralConfig.configId);
+
+            Assert.Null(updater.UpdateConfigs(false));
+            Assert.Equal("Skipping config update check", updater.ConfigLabel);
+            Assert.Null(updater.UpdateConfigs(true));
+            Assert.Equal("No config updates available", updater.ConfigLabel);
+        }
+
+        [Fact]
+        public void ConfigCheck_WithCappCentralDown_ReportsErrorAndLeavesConfig()
+        {
+            _cappCentral.Stop();
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+
+            Assert.NotNull(updater.UpdateConfigs(false));
+            Assert.StartsWith("Config check error (see ", updater.ConfigLabel);
+            Assert.True(File.Exists(Path.Combine(_install.ConfigDir, "default", "telnetec-addin-config.json")));
+            Assert.False(Directory.Exists(Path.Combine(_install.Current, "config-archive")));
+        }
+
+        [Fact]
+        public void AddInCheck_OffersOnlyANewerVersion_AndIsThrottled()
+        {
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+            Assert.False(updater.CheckForAppUpdate());
+            Assert.Equal("No Add-In update available", updater.AddInLabel);
+            Assert.Equal("Close", updater.ExitText);
+
+            ServeNewerAddIn();
+            Assert.False(updater.CheckForAppUpdate());
+            Assert.Equal("Skipping add-in update check", updater.AddInLabel);
+
+            updater = UpdaterDomain.Create(_install.ConfigDir);
+            Assert.True(updater.CheckForAppUpdate());
+            Assert.Equal("Add-In update available", updater.AddInLabel);
+            Assert.True(updater.UpdateEnabledLime);
+            Assert.Equal("Skip Update", updater.ExitText);
+        }
+
+        [Fact]
+        public void Install_DownloadsInChunks_RepointsCurrent_ThenChecksConfigs()
+        {
+            ServeNewerAddIn();
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+            Assert.True(updater.CheckForAppUpdate());
+
+            updater.Click("Update");
+
+            Assert.True(updater.WaitForAddInLabel("Add-In updated"), updater.AddInLabel);
+            Assert.Contains(updater.AddInLabels, l => Regex.IsMatch(l, @"^Downloading add-in\.\.\. \[[1-9]\d%\]$"));
+            Assert.Equal(Path.Combine(_install.AppDir, "TelneTec-v1.0.1"), JunctionPoints.GetTarget(_install.Current));
+            Assert.True(File.Exists(Path.Combine(_install.Current, "release.txt")));
+            Assert.True(File.Exists(Path.Combine(_install.AppDir, "TelneTec-v1.0.0", "TelneTecUpdater.exe")));
+            Assert.Equal("No config updates available", updater.ConfigLabel);
+        }
+
+        [Fact]
+        public void Skip_WritesUtcTimestamp_CloseEnds_AndUpdateLaterDeletesIt()
+        {
+            ServeNewerAddIn();
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+            Assert.True(updater.CheckForAppUpdate());
+
+            updater.Click("Exit");
+
+            Assert.Equal("Update skipped", updater.AddInLabel);
+            var stamp = DateTime.Parse(File.ReadAllText(DenyFile), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+            Assert.True(Math.Abs((DateTime.UtcNow - stamp).TotalMinutes) < 1);
+            updater.Click("Exit");
+            Assert.True(updater.Closed);
+
+            updater = UpdaterDomain.Create(_install.ConfigDir);
+            Assert.True(updater.CheckForAppUpdate());
+            updater.Click("Update");
+            Assert.False(File.Exists(DenyFile));
+        }
+
+        public void Dispose()
+        {
+            UpdaterDomain.CloseAll();
+            _cappCentral.Stop();
+            FileOperations.Delete(DenyFile);
+            _install.Dispose();
+        }
+    }
+}
