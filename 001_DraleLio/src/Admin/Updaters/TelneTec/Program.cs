@@ -334,7 +334,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
                             try
                             {
-                                DirectoryOperations.Delete(tempFilePath);
+                                FileOperations.Delete(tempFilePath);
                             }
                             catch {}
 
