@@ -96,10 +96,9 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                             if (!fileName.EndsWith("/..") && !fileName.EndsWith("/.")) {
                                 //only include the directory if it's not blank
                                 if (fileName.Replace(".", "").IsNotWhite()) {
-                                    // Directories are prefixed with SftpUrl while files are
-                                    // prefixed with SftpDomain, so the two kinds of result use
-                                    // different bases.
-                                    toReturnDirs.Add(s.SftpUrl + fileName);
+                                    // FullName is the absolute remote path, so directories,
+                                    // like files, are prefixed with SftpDomain.
+                                    toReturnDirs.Add(s.SftpDomain + fileName);
                                 }
 
                                 //see if we need to drill-down
@@ -171,7 +170,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
             string privateKey = null) {
 
             using (UpSftpClient s = new UpSftpClient(sftpUrl, username, pwd, privateKey)) {
-                return s.GetFileTime(sftpUrl, true);
+                return s.GetFileTime(s.SftpUrlPath, true);
             }
         }
 
@@ -210,7 +209,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 foreach (var key in dirsToCheck) {
                     try {
                         //create all of the intermediate directories
-                        s.CreateDirectory(key);
+                        s.CreateDirectory("/" + key);
                         atLeastOneDirCreated = true;
                         // A later success clears the earlier error. So the method throws only when
                         // every level failed, and it throws the first error seen. Levels that
@@ -295,7 +294,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
 
             if (!costForgivenessUpload) {
                 if (requireDir == false) {
-                    CreateDirectories(sftpUrl, username, pwd, privateKey);
+                    CreateDirectories(sftpUrl.Substring(0, sftpUrl.LastIndexOf('/')), username, pwd, privateKey);
                 }
 
                 //don't stomp any exceptions that may be thrown here
@@ -325,7 +324,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
 
             if (!costForgivenessUpload) {
                 if (requireDir == false) {
-                    CreateDirectories(ftpUrl, username, pwd, privateKey);
+                    CreateDirectories(ftpUrl.Substring(0, ftpUrl.LastIndexOf('/')), username, pwd, privateKey);
                 }
 
                 //don't stomp any exceptions that may be thrown here
@@ -385,8 +384,8 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 //  (delete contents of a dir first)
                 foreach (string url in toDelete) {
                     try {
-                        //strip off the base url and just keep the relative file names
-                        string relativeUrl = url.Substring(s.SftpUrl.Length + 1);
+                        //strip off the scheme and domain and just keep the remote path
+                        string relativeUrl = url.Substring(url.IndexOf(s.SftpDomain) + s.SftpDomain.Length);
                         s.DeleteFile(relativeUrl);
                     }
                     catch {
