@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using DraleLio.Admin.Updaters.TelneTec;
+using DraleLio.Utils.Files;
+using Xunit;
+
+namespace DraleLio.Tests
+{
+    /// <summary>FileDownloader, WebFileOperations (FTP) and SftpOperations against real local servers.</summary>
+    [Collection("LocalServers")]
+    public class FileTransferTests
+    {
+        private readonly LocalServers _servers;
+
+        public FileTransferTests(LocalServers servers)
+        {
+            _servers = servers;
+        }
+
+        [Theory]
+        [InlineData("http", false)]
+        [InlineData("ftp", false)]
+        [InlineData("sftp", false)]
+        [InlineData("sftp", true)]
+        public void DownloadFile_ReplacesTargetWithServedBytes(string scheme, bool withKey)
+        {
+            var target = Path.Combine(_servers.Dir, "out", scheme + withKey, "t.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.WriteAllText(target, "old");
+
+            FileDownloader.DownloadFile(target, _servers.Url(scheme, "file.bin"), null, _servers.User(scheme),
+                scheme == "http" || withKey ? null : LocalServers.Pwd, withKey ? _servers.Key : null);
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_servers.Files, "file.bin")), File.ReadAllBytes(target));
+        }
+
+        [Theory]
+        [InlineData("http", "nope.bin", LocalServers.Pwd)]
+        [InlineData("ftp", "file.bin", "wrong")]
+        [InlineData("sftp", "nope.bin", LocalServers.Pwd)]
+        [InlineData("sftp", "file.bin", "wrong")]
+        public void DownloadFile_MissingFileOrBadLogin_ThrowsAndLeavesNoFile(string scheme, string name, string pwd)
+        {
+            var target = Path.Combine(_servers.Dir, "out", scheme + name + pwd, "t.bin");
+
+            Assert.ThrowsAny<Exception>(() => FileDownloader.DownloadFile(target, _servers.Url(scheme, name), null, _servers.User(scheme), pwd));
+
+            Assert.False(File.Exists(target));
+        }
+
+        [Fact]
+        public void Ftp_UploadListAppendDelete_ChangeTheServerFolder()
+        {
+            var url = _servers.Url("ftp", "ftpnew/deep/u.txt");
+            var onServer = Path.Combine(_servers.Files, "ftpnew", "deep", "u.txt");
+            const string user = LocalServers.FtpUser, pwd = LocalServers.Pwd;
+
+            Assert.True(WebFileOperations.UploadFtpFile(_servers.Source, url, user, pwd));
+            Assert.Equal("line\n", File.ReadAllText(onServer));
+
+            Assert.Equal(new[] { url }, WebFileOperations.GetFtpFiles(_servers.Url("ftp", "ftpnew/deep"), user, pwd));
+
+            Assert.True(WebFileOperations.AppendFtpFile(_servers.Source, url, user, pwd));
+            Assert.Equal("line\nline\n", File.ReadAllText(onServer));
+
+            Assert.True(WebFileOperations.DeleteFtpFile(url, user, pwd));
+            Assert.False(File.Exists(onServer));
+        }
+
+        /// <summary>
+        /// The folders for the upload and the second append don't exist yet, and the login folder
+        /// is not "/", so they must be made from the root.
+        /// </summary>
+        [Fact]
+        public void Sftp_UploadListAppendDelete_ChangeTheServerFolder()
+        {
+            var url = _servers.Url("sftp", "sftpnew/deep/u.txt");
+            var onServer = Path.Combine(_servers.Files, "sftpnew", "deep", "u.txt");
+            var listed = $"127.0.0.1:{_servers.SftpPort}{_servers.Files}/sftpnew";
+            string user = _servers.SftpUser, pwd = LocalServers.Pwd;
+
+            Assert.True(SftpOperations.UploadFile(_servers.Source, url, user, pwd));
+            Assert.Equal("line\n", File.ReadAllText(onServer));
+
+            Assert.True(SftpOperations.AppendFile(_servers.Source, url, user, null, _servers.Key));
+            Assert.Equal("line\nline\n", File.ReadAllText(onServer));
+            Assert.True(SftpOperations.AppendFile(_servers.Source, _servers.Url("sftp", "sftpnew/more/a.txt"), user, pwd));
+
+            var root = _servers.Url("sftp", "sftpnew");
+            Assert.Equal(new[] { listed + "/deep/u.txt", listed + "/more/a.txt" }, SftpOperations.GetFiles(root, 10, out _, user, pwd, null, true));
+            Assert.Equal(new[] { listed + "/deep", listed + "/more" }, SftpOperations.GetDirs(root, 10, out _, user, pwd, null, true));
+            Assert.InRange(SftpOperations.GetFileTimeUtc(url, user, pwd).Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+
+            Assert.True(SftpOperations.DeleteFile(root, 10, out _, user, pwd, null, true));
+            Assert.False(Directory.Exists(Path.Combine(_servers.Files, "sftpnew")));
+        }
+    }
+}
