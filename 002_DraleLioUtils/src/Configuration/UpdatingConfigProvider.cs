@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.IO;
 
 namespace DraleLio.Utils.Configuration {
 
@@ -82,11 +83,12 @@ namespace DraleLio.Utils.Configuration {
 
     public void Subscribe(Action<T> OnConfigChange) {
       // Use a config change notification client to subscribe to change events related to this filename
+      // (published under the lower-cased bare name)
       Config.GetChangeNotificationClient( (string val) => {
         var config = GetConfig();
         // A change that leaves the file unparsable does not reach the callback.
         if (config != null) { OnConfigChange(config); }
-      }).SubscribeToTopic(_filename);
+      }).SubscribeToTopic(Path.GetFileName(_filename).ToLower());
     }
 
     public void Subscribe(Action<IEnumerable<T>> OnConfigChange) {
@@ -94,7 +96,7 @@ namespace DraleLio.Utils.Configuration {
       Config.GetChangeNotificationClient((string val) => {
         var configs = GetConfigs();
         if (configs != null) { OnConfigChange(configs); }
-      }).SubscribeToTopic(_filename);
+      }).SubscribeToTopic(Path.GetFileName(_filename).ToLower());
     }
 
   }
