@@ -215,7 +215,7 @@ namespace DraleLio.Utils.Logging
 
             // Channel names are trimmed and lower-cased, so "Orders" and "orders " share one
             // logger. A null channel falls back to the app name, then to "default".
-            channel = channel?.Trim()?.ToLower() ?? Config.AppName;
+            channel = (channel ?? Config.AppName)?.Trim()?.ToLower();
             if (channel.IsNullOrWhitespace())
                 channel = DefaultChannel;
 
