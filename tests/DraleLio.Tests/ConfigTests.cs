@@ -1,0 +1,108 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using DraleLio.Utils.Configuration;
+using DraleLio.Utils.Cryptography;
+using Xunit;
+
+namespace DraleLio.Tests
+{
+    public class ConfigTests
+    {
+        public class Item
+        {
+            public string Name;
+            public string Note;
+            public string Missing = "unset";
+        }
+
+        public ConfigTests() => TestConfig.Init();
+
+        [Theory]
+        [InlineData("layer-0", "default/default_linux.cfg")]
+        [InlineData("layer-1", "default/entity.cfg")]
+        [InlineData("layer-2", "env/test/test.cfg")]
+        [InlineData("layer-3", "env/test.cfg")]
+        [InlineData("layer-4", "host/{0}/localhost.cfg")]
+        [InlineData("layer-5", "host/localhost.cfg")]
+        [InlineData("layer-6", "user/tester/tester.cfg")]
+        [InlineData("layer-7", "user/tester.cfg")]
+        [InlineData("layer-8", "switch")]
+        [InlineData("Multi", "a bc")]
+        [InlineData("empty", null)]
+        [InlineData("quoted", "")]
+        [InlineData("commented", null, false)]
+        public void Settings_TakeTheHighestLayer_AndCfgSyntax(string key, string expected, bool defined = true)
+        {
+            Assert.Equal(defined, Config.IsDefined(key));
+            Assert.Equal(expected, Config.TryGetStringVal(key));
+            if (defined)
+                Assert.Equal(expected, Config.GetStringVal(key));
+            else
+                Assert.Throws<KeyNotFoundException>(() => Config.GetStringVal(key));
+        }
+
+        [Fact]
+        public void Flags_AreTheBareWordsOfTheCommandLine()
+        {
+            Assert.True(Config.FlagIsSet("TFlag"));
+            Assert.False(Config.FlagIsSet("layer-8"));
+        }
+
+        [Theory]
+        [InlineData("json-plain.json", false)]
+        [InlineData("json-enc.json", true)]
+        public void JsonConfig_IsDecryptedStrippedAndFilledFromSettings(string name, bool encrypted)
+        {
+            var json = "{ // a comment\n \"Name\": \"${layer-8}\", /* block */\n \"Note\": \"x-${env}-${nokey}\",\n \"Missing\": \"${nokey}\" }";
+            var enc = new StringEncryptor();
+            if (encrypted)
+                json = string.Format(EncryptorDecryptor<string>.PrefixFmt, enc.Version) + enc.Encrypt(json, name);
+            File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", name), json);
+
+            var item = Config.GetConfigObjFromJsonFile<Item>(name);
+            Assert.Equal(new[] { "switch", "x-test-", null }, new[] { item.Name, item.Note, item.Missing });
+            Assert.Equal("switch", Config.GetConfigArrayFromJsonFile<Item>(name).Single().Name);
+        }
+
+        /// <summary>The file is written to each folder given ({0} is the host name); the first in Config's search order wins.</summary>
+        [Theory]
+        [InlineData("some/deep", "some/deep")]
+        [InlineData("default|.", ".")]
+        [InlineData("default|.|env/test", "env/test")]
+        [InlineData("env/test|env|host/{0}", "host/{0}")]
+        [InlineData("host/{0}|host|user/tester|user", "user")]
+        public void JsonConfig_IsFoundAlongTheSearchPath(string folders, string expected)
+        {
+            var name = "where-" + folders.Replace("/", "_").Replace("|", "-").Replace("{0}", "h") + ".json";
+            foreach (var folder in folders.Split('|').Select(f => string.Format(f, Dns.GetHostName())))
+            {
+                Directory.CreateDirectory(Path.Combine(TestConfig.ConfigDir, folder));
+                File.WriteAllText(Path.Combine(TestConfig.ConfigDir, folder, name), "{\"Name\":\"" + folder + "\"}");
+            }
+
+            Assert.Equal(string.Format(expected, Dns.GetHostName()), Config.GetConfigObjFromJsonFile<Item>(name).Name);
+        }
+
+        [Fact]
+        public void ChangedJsonOrCfg_ReachesSubscribersAndProviders()
+        {
+            var published = new BlockingCollection<string>();
+            var provided = new BlockingCollection<string>();
+            Config.GetChangeNotificationClient(published.Add).SubscribeToTopic("watched.json");
+            new JsonFileConfigProvider<Item>("Watched.json").Subscribe((Item item) => provided.Add(item.Name));
+
+            File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "watched.json"), "{\"Name\":\"${watch}json\"}");
+            Assert.True(published.TryTake(out var topic, 20000));
+            Assert.Equal("watched.json", topic);
+            Assert.True(provided.TryTake(out var name, 5000));
+            Assert.Equal("json", name);
+
+            File.AppendAllText(Path.Combine(TestConfig.ConfigDir, "user", "tester.cfg"), "watch=cfg-\n");
+            Assert.True(provided.TryTake(out name, 20000));
+            Assert.Equal("cfg-json", name);
+        }
+    }
+}

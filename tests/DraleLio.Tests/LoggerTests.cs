@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using DraleLio.Utils.Logging;
+using Xunit;
+
+namespace DraleLio.Tests
+{
+    /// <summary>Channels t-file, t-roll and t-central are set in TestConfig's logging-config.json.</summary>
+    public class LoggerTests
+    {
+        private const string LinePattern = @"^\d\d/\d\d/\d\d\d\d \d\d:\d\d:\d\d\.\d\d\d \| (entity=[^|]+ \| )?machine=[^|]+ \| process=\d+ \| channel={0} \| level={1} \| message={2}$";
+
+        public LoggerTests() => TestConfig.Init();
+
+        [Theory]
+        [InlineData("T-File", "t-file", "t-file.log", LogLevel.Info)]
+        [InlineData(null, "dralelio_tests", "dralelio_tests.log", LogLevel.Debug)]
+        public void Log_WritesFormattedLines_DropsLevelsAboveMaxAndRepeats(string channel, string written, string file, LogLevel dropped)
+        {
+            var marker = Guid.NewGuid().ToString("N");
+            var log = Logger.GetLogger(channel);
+            log.Log(dropped, "dropped " + marker);
+            log.LogWarning("kept " + marker);
+            for (var i = 0; i < 3; i++)
+                log.LogError("repeat " + marker, maxFrequencyInSecs: 60);
+            log.Flush();
+
+            var lines = File.ReadAllLines(Path.Combine(log.Directory, file)).Where(l => l.Contains(marker)).ToArray();
+            Assert.Equal(2, lines.Length);
+            Assert.Matches(string.Format(LinePattern, written, "Warning", "kept " + marker), lines[0]);
+            Assert.Matches(string.Format(LinePattern, written, "Error", "repeat " + marker), lines[1]);
+        }
+
+        [Fact]
+        public void Log_RollsTheFileOnceItReachesMaxSize()
+        {
+            var log = Logger.GetLogger("t-roll");
+            var path = Path.Combine(log.Directory, "t-roll.log");
+            Directory.CreateDirectory(log.Directory);
+            File.WriteAllText(path, new string('x', 1048576));
+            log.LogInfo("after roll");
+            log.Flush();
+
+            Assert.EndsWith("message=after roll", File.ReadAllText(path).Trim());
+            Assert.Contains(Directory.GetFiles(log.Directory, "t-roll.*.log"), f => new FileInfo(f).Length == 1048576);
+        }
+
+        [Fact]
+        public void Log_PostsLinesToCentralLogUrl_ExceptLocalOnly()
+        {
+            var posted = new BlockingCollection<string>();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + TestConfig.CentralLogPort + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        using (var reader = new StreamReader(context.Request.InputStream))
+                            posted.Add(context.Request.Url.AbsolutePath + " " + reader.ReadToEnd());
+                        context.Response.Close();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+
+            try
+            {
+                var marker = Guid.NewGuid().ToString("N");
+                var log = Logger.GetLogger("t-central");
+                log.LogInfo("local " + marker, localOnly: true);
+                log.LogInfo("[local_only] " + marker);
+                log.LogInfo("central " + marker);
+                log.LogError("central error " + marker);
+                log.Flush();
+
+                var received = new[] { posted.Take(new CancellationTokenSource(10000).Token), posted.Take(new CancellationTokenSource(10000).Token) };
+                var fileLines = File.ReadAllLines(Path.Combine(log.Directory, "t-central.log")).Where(l => l.Contains(marker)).ToArray();
+                Assert.Equal(4, fileLines.Length);
+                Assert.Equal(fileLines.Skip(2).Select(l => "/log " + l), received.OrderBy(r => r.Contains("level=Error")));
+                Assert.Empty(posted);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+    }
+}
