@@ -413,9 +413,9 @@ namespace DraleLio.Utils.Networking
             {
                 throw new TelneTecMessageException("Problem getting header size from bytes", e);
             }
-            // Reads start at offset 4, after the version and size fields, and the whole array
-            // length counts as header.
-            return GetFromVersion1RemainingBytes(1, headerSize, bytes, bytes.Length, 4);
+            // Reads start at offset 4, after the version and size fields; the header ends at
+            // headerSize, and any bytes after it are bodies.
+            return GetFromVersion1RemainingBytes(1, headerSize, bytes, headerSize, 4);
         }
 
         internal static async Task<MessageHeader> GetHeaderFromNetworkStreamAsync(int version, UpStream stream)
