@@ -272,6 +272,7 @@ namespace DraleLio.Utils.Networking
             }
             bool encryptBody = msg.Metadata?.EncryptBodyInTransmission() ?? false;
             byte[] buffer = null;
+            int size;
             try
             {
                 // Holds a reference on the message during serialization and send. The finally
@@ -280,12 +281,12 @@ namespace DraleLio.Utils.Networking
                 {
                     return null;
                 }
-                else if (msg.Serialize(encryptBody, ref buffer) == 0)
+                else if ((size = msg.Serialize(encryptBody, ref buffer)) == 0)
                 {
                     return null;
                 }
                 long startTimestamp = reportSendMillis == null ? 0 : Stopwatch.GetTimestamp();
-                await SendBytesAsync(buffer).ConfigureAwait(false);
+                await SendBytesAsync(buffer, size).ConfigureAwait(false);
                 if (reportSendMillis != null)
                 {
                     try
@@ -465,16 +466,16 @@ namespace DraleLio.Utils.Networking
         }
 
 
-        private async Task<int> SendBytesAsync(byte[] bytes)
+        private async Task<int> SendBytesAsync(byte[] bytes, int size)
         {
             if (_remoteEndpoint != null)
             {
-                return await _udpClient.SendAsync(bytes, bytes.Length, _remoteEndpoint).ConfigureAwait(false);
+                return await _udpClient.SendAsync(bytes, size, _remoteEndpoint).ConfigureAwait(false);
             }
             else
             {
                 // Sends by host name when no IP endpoint could be resolved.
-                return await _udpClient.SendAsync(bytes, bytes.Length, _remoteHost, _remotePort).ConfigureAwait(false);
+                return await _udpClient.SendAsync(bytes, size, _remoteHost, _remotePort).ConfigureAwait(false);
             }
         }
 
