@@ -75,6 +75,13 @@ public class MetadataBytes
             {
                 // don't care
             }
+
+            // Metadata that gzip doesn't shrink enough goes out as it is.
+            if ( _bytes == null )
+            {
+                _size = (short) rawSize;
+                _bytes = bytes;
+            }
         }
     }
 
