@@ -229,7 +229,8 @@ namespace DraleLio.Utils.Networking
         }
         /// <summary>
         /// Stops any existing listener before rebinding, so a restart after an accept failure does
-        /// not collide with its own port. Returns false when the plain port is disabled (&lt;= 0).
+        /// not collide with its own port. Returns false when the plain port is disabled (&lt;= 0)
+        /// or the server is closed.
         /// </summary>
         private bool StartTcpListener()
         {
@@ -241,7 +242,7 @@ namespace DraleLio.Utils.Networking
                 }
                 catch { }
             }
-            if (_port <= 0)
+            if (_port <= 0 || _closed)
             {
                 return false;
             }
