@@ -1,0 +1,350 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DraleLio.Utils.InProcPubSub;
+using DraleLio.Utils.Networking;
+using DraleLio.Utils.Networking.MessageBodyTypes;
+using Xunit;
+
+namespace DraleLio.Tests
+{
+    /// <summary>
+    /// In-process publish/subscribe, TCP and UDP request/response and service discovery, each
+    /// with both ends on 127.0.0.1 (or in-process) on free ports.
+    /// </summary>
+    public class MessagingTests
+    {
+        public class Ping : MessageBody
+        {
+            public override short GetBodyType() => 77;
+            public string Text { get; set; }
+        }
+
+        /// <summary>Answers every request on the same topic with "re:" before each text, keeping its metadata.</summary>
+        private class EchoHandler : IMessageHandler
+        {
+            public void OnNewMessage(IMessageClient sender, IMessage request)
+            {
+                var tcp = (TcpMessageClient)sender;
+                var n = request.NumBodyInstances();
+                request.Metadata.AddOrUpdateMetadataEntry("REPLY", "re:" + request.Metadata.GetMetadataEntry("ASK")?.ValueAsString);
+                if (request.BodyType == (short)BodyType.StringUtf8)
+                    tcp.SendMessageAsync(request.Topic, 2, Enumerable.Range(0, n).Select(i => new StringUtf8Body { Value = "re:" + request.GetBody<StringUtf8Body>(i).Value }).ToArray(), request.Metadata);
+                else if (request.BodyType == (short)BodyType.TelneTec)
+                    tcp.SendMessageAsync(request.Topic, 2, request.GetBody<TelneTecBody>(), request.Metadata);
+                else if (request.Topic != "SILENT")
+                    tcp.SendMessageAsync(request.Topic, 2, new Ping { Text = "re:" + request.GetBody<Ping>()?.Text }, request.Metadata);
+            }
+
+            public void OnException(IMessageClient sender, Exception e) { }
+        }
+
+        private static int FreeUdpPort()
+        {
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+        }
+
+        private static SocketServerConfig Loopback(int port) => new SocketServerConfig { SocketPort = port, LocalIpAddress = "127.0.0.1" };
+
+        private static void WaitFor(Func<bool> done, int timeoutMillis = 3000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < timeoutMillis)
+                Thread.Sleep(10);
+            Assert.True(done());
+        }
+
+        private static string Incompressible(int length)
+        {
+            var rnd = new Random(length);
+            const string chars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+            return new string(Enumerable.Range(0, length).Select(_ => chars[rnd.Next(chars.Length)]).ToArray());
+        }
+
+        [Fact]
+        public void InProc_DownloadProgress_ReachesFormOnPrivateChannelOnly()
+        {
+            // Made as UpdateDownloader (publisher) and TelneTecUpdaterForm (subscriber) make them
+            var received = new List<double>();
+            var form = InProcClient<Tuple<string, double>>.CreateClient(t => { lock (received) received.Add(t.Item2); }, "update_downloader");
+            form.SubscribeToAll();
+            var downloader = InProcClient<Tuple<string, double>>.CreatePubOnlyClient("update_downloader");
+            try
+            {
+                InProcClient<Tuple<string, double>>.CreatePubOnlyClient().Publish(Tuple.Create("other", 9.0));
+                foreach (var fraction in new[] { 0, 0.5, 1 })
+                    downloader.Publish(Tuple.Create("api/v1/app", fraction));
+
+                WaitFor(() => received.Count >= 3);
+                Assert.Equal(new[] { 0, 0.5, 1 }, received);
+                Assert.Equal(1, downloader.GetLastMessage().Item2);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void InProc_TopicBatchAndThrottledClients_GetTheirShare()
+        {
+            var all = new List<string>();
+            var topicA = new List<string>();
+            var batches = new List<string[]>();
+            var throttled = new List<string>();
+            var clients = new[]
+            {
+                InProcClient<KeyValuePair<int, string>>.CreateClient(m => { lock (all) all.Add(m.Value); }),
+                InProcClient<KeyValuePair<int, string>>.CreateClient(m => { lock (topicA) topicA.Add(m.Value); }),
+                InProcClient<KeyValuePair<int, string>>.CreateBatchClient(ms => { lock (batches) batches.Add(ms.Select(m => m.Value).ToArray()); }, 200),
+                InProcClient<KeyValuePair<int, string>>.CreateClient(m => { lock (throttled) throttled.Add(m.Value); }, 200)
+            };
+            clients[0].SubscribeToAll();
+            clients[1].SubscribeToTopic("A");
+            clients[2].SubscribeToAll();
+            clients[3].SubscribeToAll();
+            var pub = InProcClient<KeyValuePair<int, string>>.CreatePubOnlyClient();
+            try
+            {
+                foreach (var (topic, text) in new[] { ("A", "a1"), ("B", "b1"), ("A", "a2"), (null, "plain") })
+                    pub.Publish(topic, new KeyValuePair<int, string>(0, text));
+
+                WaitFor(() => all.Count == 4 && batches.Sum(b => b.Length) == 4 && throttled.Contains("plain"));
+                Assert.Equal(new[] { "a1", "b1", "a2", "plain" }, all);
+                Assert.Equal(new[] { "a1", "a2" }, topicA);
+                // Batches and the throttle window may split at any point; the throttled client
+                // gets the newest message, never all of them
+                Assert.Equal(new[] { "a1", "b1", "a2", "plain" }, batches.SelectMany(b => b));
+                Assert.Equal("plain", throttled.Last());
+                Assert.True(throttled.Count < 4);
+                Assert.Equal("plain", pub.GetLastMessage().Value);
+                Assert.Equal("a2", pub.GetLastMessage("A").Value);
+            }
+            finally
+            {
+                foreach (var client in clients)
+                    client.Close();
+            }
+        }
+
+        [Fact]
+        public void Tcp_HandlerAnswersRequest_WithMetadataBothWays()
+        {
+            var port = UpdaterInstall.FreePort();
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                server.Start(new EchoHandler());
+                var metadata = new MetadataCollection();
+                metadata.AddMetadataValue("ask", "hello");
+
+                var reply = client.GetResponseAsync("REQ/A", 1, new Ping { Text = "hi" }, metadata, 5000).Result;
+
+                Assert.Equal("REQ/A", reply.Topic);
+                Assert.Equal(2, reply.MessageType);
+                Assert.Equal("re:hi", reply.GetBody<Ping>().Text);
+                Assert.Equal("re:hello", reply.Metadata.GetMetadataEntry("REPLY").ValueAsString);
+                Assert.Null(reply.Metadata.GetMetadataEntry("DRALELIO::SYNC_REQUEST_ID"));
+            }
+        }
+
+        [Theory]
+        [InlineData("gzip")]
+        [InlineData("encrypted")]
+        [InlineData("large metadata")]
+        [InlineData("strings")]
+        [InlineData("telnetec")]
+        public void Tcp_GetResponseSync_BodiesRoundTrip(string kind)
+        {
+            var port = UpdaterInstall.FreePort();
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                server.Start(new EchoHandler());
+                var metadata = new MetadataCollection();
+                if (kind == "encrypted")
+                    metadata.AddMetadataValue("DRALELIO.ENCRYPT_REPORT", true);
+                if (kind == "large metadata")
+                    for (var i = 0; i < 8; i++)
+                        metadata.AddMetadataValue("K" + i, Incompressible(100 + i));
+
+                if (kind == "strings")
+                {
+                    var reply = client.GetResponseSync("REQ/S", 1, new[] { new StringUtf8Body { Value = "one" }, new StringUtf8Body { Value = "twø" }, new StringUtf8Body { Value = new string('x', 3000) } }, metadata, 5000);
+                    Assert.Equal(new[] { "re:one", "re:twø", "re:" + new string('x', 3000) }, Enumerable.Range(0, reply.NumBodyInstances()).Select(i => reply.GetBody<StringUtf8Body>(i).Value));
+                }
+                else if (kind == "telnetec")
+                {
+                    var body = new TelneTecBody { Data = new[] { new[] { new object[] { "a", 1.5, true }, new object[] { null, "x", 3.0 } } }, DataAsHtml = new[] { "<b>h</b>" } };
+                    var reply = client.GetResponseSync("REQ/T", 1, body, metadata, 5000).GetBody<TelneTecBody>();
+                    Assert.Equal(body.Data, reply.Data);
+                    Assert.Equal(body.DataAsHtml, reply.DataAsHtml);
+                }
+                else
+                {
+                    var text = kind == "gzip" ? Incompressible(5000) : "secret";
+                    var reply = client.GetResponseSync("REQ/P", 1, new Ping { Text = text }, metadata, 5000);
+                    Assert.Equal("re:" + text, reply.GetBody<Ping>().Text);
+                    // The sender drops the key once it encrypted; the receiver marks a body it decrypted with ""
+                    Assert.Equal(kind == "encrypted" ? "" : null, reply.Metadata.GetMetadataEntry("DRALELIO.ENCRYPT_REPORT")?.ValueAsString);
+                }
+            }
+        }
+
+        [Fact]
+        public void Tcp_NobodyAnswers_TimesOut()
+        {
+            var port = UpdaterInstall.FreePort();
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                server.Start(new EchoHandler());
+                var sw = Stopwatch.StartNew();
+                Assert.Throws<TimeoutException>(() => client.GetResponseSync("SILENT", 1, new Ping(), null, 300));
+                Assert.InRange(sw.ElapsedMilliseconds, 250, 3000);
+                Assert.False(client.IsClosed());
+            }
+        }
+
+        [Fact]
+        public void Tcp_UnsolicitedMessage_ReachesClientCallback()
+        {
+            var port = UpdaterInstall.FreePort();
+            IMessageClient serverSide = null;
+            var pushed = new List<string>();
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port, (c, m) => { lock (pushed) pushed.Add(m.Topic + ":" + m.GetBody<Ping>().Text); }))
+            {
+                server.Start((c, m) => serverSide = c, (c, e) => { });
+                client.ConnectAsync().Wait();
+                client.SendMessageAsync("HELLO", 1).Wait();
+                WaitFor(() => serverSide != null);
+
+                serverSide.SendMessageAsync("PUSH", 5, new Ping { Text = "news" }).Wait();
+
+                WaitFor(() => pushed.Count == 1);
+                Assert.Equal("PUSH:news", pushed[0]);
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Tcp_ClosedConnection_ClosesClientAndSendThrows(bool serverClosedBeforeConnect)
+        {
+            var port = UpdaterInstall.FreePort();
+            IMessageClient serverSide = null;
+            Exception reported = null;
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port, null, (c, e) => reported = e))
+            {
+                server.Start((c, m) => serverSide = c, (c, e) => { });
+                if (serverClosedBeforeConnect)
+                {
+                    // A closed server's port refuses the connection
+                    server.Close();
+                    Thread.Sleep(200);
+                    client.ConnectAsync().Wait();
+                }
+                else
+                {
+                    // The server side drops an open connection
+                    client.ConnectAsync().Wait();
+                    client.SendMessageAsync("HELLO", 1).Wait();
+                    WaitFor(() => serverSide != null);
+                    ((TcpMessageClient)serverSide).Close();
+                }
+
+                WaitFor(() => client.IsClosed() && reported != null);
+                var e = Assert.ThrowsAny<Exception>(() => client.SendMessageAsync("AGAIN", 1).Wait());
+                Assert.Contains("already closed", (e.InnerException ?? e).Message);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BadHeaderKey_ReachesServerExceptionCallback(bool udp)
+        {
+            var bytes = new byte[] { 0, 1, 0, 40 }.Concat(System.Text.Encoding.UTF8.GetBytes("#NotDrale!")).Concat(new byte[26]).ToArray();
+            var port = udp ? FreeUdpPort() : UpdaterInstall.FreePort();
+            Exception reported = null;
+            var tcpServer = udp ? null : new TcpMessageServer(Loopback(port));
+            var udpServer = udp ? new UdpMessageServer(Loopback(port)) : null;
+            try
+            {
+                tcpServer?.Start((c, m) => { }, (c, e) => reported = e);
+                udpServer?.Start((c, m) => { }, (c, e) => reported = e);
+                if (udp)
+                    using (var raw = new UdpClient())
+                        raw.Send(bytes, bytes.Length, "127.0.0.1", port);
+                else
+                    using (var raw = new TcpClient("127.0.0.1", port))
+                    {
+                        raw.GetStream().Write(bytes, 0, bytes.Length);
+                        // The server drops the connection
+                        raw.ReceiveTimeout = 3000;
+                        Assert.Equal(0, raw.GetStream().Read(new byte[1], 0, 1));
+                    }
+
+                WaitFor(() => reported != null);
+                Assert.Contains("header key", reported.ToString());
+            }
+            finally
+            {
+                tcpServer?.Close();
+                udpServer?.Close();
+            }
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(75000)]
+        public void Udp_RequestAndAnswerInDatagrams(int textLength)
+        {
+            var port = FreeUdpPort();
+            var server = new UdpMessageServer(Loopback(port));
+            try
+            {
+                server.Start((c, m) => c.SendMessageAsync(m.Topic, 2, new Ping { Text = "re:" + m.GetBody<Ping>().Text.Length }, m.Metadata), (c, e) => { });
+                var metadata = new MetadataCollection();
+                metadata.AddMetadataValue("ask", "u");
+
+                using (var client = new UdpMessageClient("127.0.0.1", port))
+                {
+                    var reply = client.GetResponseSync("UREQ", 1, new Ping { Text = Incompressible(textLength) }, metadata, 3000);
+
+                    Assert.Equal("re:" + textLength, reply.GetBody<Ping>().Text);
+                    Assert.Equal("u", reply.Metadata.GetMetadataEntry("ASK").ValueAsString);
+                }
+            }
+            finally
+            {
+                server.Close();
+            }
+        }
+
+        [Fact]
+        public void Discovery_ListenerAnswersUpdateDownloaderRequest()
+        {
+            var port = FreeUdpPort();
+            using (var listener = new DiscoverableServiceListener(Loopback(port)))
+            {
+                listener.Start();
+                // As UpdateDownloader.DiscoverEndpointOnNetwork asks, but at the listener's loopback address
+                using (var client = new UdpMessageClient(IPAddress.Loopback, port))
+                {
+                    var found = client.GetResponseSync("CAPPCENTRAL_DISCOVERY_REQUEST", 1, timeoutInMillis: 2000).GetBody<DiscoverServiceResponseBody>(0, false);
+
+                    Assert.Equal(Dns.GetHostName(), found.Host);
+                    Assert.Equal(port, found.Port);
+                }
+            }
+        }
+    }
+}
