@@ -66,14 +66,14 @@ namespace DraleLio.Utils.TypeExtensions.Matrices
             cellAddress.ColumnIndex >= 0 && cellAddress.ColumnIndex < NumColumns;
 
         /// <summary>
-        /// Sized from the address only, while the copy starts from this matrix's own first cell.
+        /// The block at the address, copied from the address's top left.
         /// </summary>
         public IMatrix<T> GetMatrix(MatrixAddress matrixAddress)
         {
             var numRows = matrixAddress.NumRows;
             var numColumns = matrixAddress.NumColumns;
             var cells = new ICell<T>[numRows, numColumns];
-            _cells.CopyTo(cells);
+            _cells.CopyTo(cells, matrixAddress.TopLeft.RowIndex, matrixAddress.TopLeft.ColumnIndex, 0, 0);
             return new Matrix<T>(cells);
         }
 
