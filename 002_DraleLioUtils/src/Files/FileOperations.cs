@@ -847,9 +847,9 @@ namespace DraleLio.Utils.Files
 		public static void WriteLatestJsonFile<T>(T toWrite, string path, bool pretty = false)
 		{
 
-			// Keys are lower-cased so differently cased spellings of one path collapse into a
-			// single pending write.
-			var p = path.GetUNCPath().ToLower();
+			// Keys are lower-cased, except on Linux where file names are case-sensitive, so
+			// differently cased spellings of one path collapse into a single pending write.
+			var p = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? path.GetUNCPath() : path.GetUNCPath().ToLower();
 			p.Create(isFile: true);
 
 			var json = (pretty ? toWrite?.ToPrettyJson() : toWrite?.ToJson());
