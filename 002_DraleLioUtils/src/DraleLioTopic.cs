@@ -39,7 +39,7 @@ namespace DraleLio.Utils
         /// if an explicit environment is specified here, this will override the default env below.  Otherwise the topic will override this,
         /// provided in form {env}:{entity}/{report-group}/{report-name}, for example ALPHA:DATACENTER_1/LEGAL_TRANSFER/COMM_ID.
         /// </summary>
-        private string _env = MainEnvironment;
+        private string _env;
 
         /// <summary>
         /// If neither the topic nor this object specifies an environment, then the static default is used if it's set.  Otherwise, uses the MAIN environment.
