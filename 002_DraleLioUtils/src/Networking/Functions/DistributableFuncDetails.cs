@@ -223,8 +223,8 @@ namespace DraleLio.Utils.Networking.Functions
 
             LibsByRef = new Dictionary<string, string>(totalSize);
 
-            libRefsFull?.ForEach(r => LibsByRef[r.Trim()] = alreadyProcessed?.ContainsKey(r.Trim()) ?? false ? null : FileOperations.MultiTryGetFileBytes(pm(r).Replace(">","/"),10,100).ToBase64GZipped());
-            libResourcesFull?.ForEach(r => LibsByRef[r.Trim()] = alreadyProcessed?.ContainsKey(r.Trim()) ?? false ? null : FileOperations.MultiTryGetFileBytes(pm(r).Replace(">", "/"), 10, 100).ToBase64GZipped());
+            libRefsFull?.ForEach(r => LibsByRef[r.Trim()] = alreadyProcessed?.ContainsKey(r.Trim()) ?? false ? null : FileOperations.MultiTryGetFileBytes(pm(r.Replace(@"\", "/")).Replace(">","/"),10,100).ToBase64GZipped());
+            libResourcesFull?.ForEach(r => LibsByRef[r.Trim()] = alreadyProcessed?.ContainsKey(r.Trim()) ?? false ? null : FileOperations.MultiTryGetFileBytes(pm(r.Replace(@"\", "/")).Replace(">", "/"), 10, 100).ToBase64GZipped());
         }
 
         public bool SupportedByCurrentArchitecture()
