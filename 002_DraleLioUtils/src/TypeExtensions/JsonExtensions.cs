@@ -117,7 +117,8 @@ public static class JsonExtensions
         // This throws FormatException on text that is not valid base64, unlike the deserialize
         // step, which swallows its errors and returns default.
         var bytes = Convert.FromBase64String(base64GZippedJson);
-        var ungzipped = bytes.Gunzip();
+        // Not from the pool: a pooled array is longer than the JSON and zero-padded.
+        var ungzipped = bytes.Gunzip(false);
         var backToType = ungzipped.ToObjectFromJson<T>();
         return backToType;
     }
@@ -161,7 +162,7 @@ public static class JsonExtensions
                 // Unescaped lone backslashes are hidden behind a marker, doubled where they fall
                 // inside a string, and then restored. The marker text must not occur in real data,
                 // or it would be rewritten too.
-                if (ex?.Message?.ToLower()?.Contains("escape sequence") ?? false)
+                if (ex?.Message?.ToLower()?.Contains("escape") ?? false)
                 {
                     json = json.ReplaceUnescaped(@"\", "<!#bckSlsH!!>");
                     // In case any \" were inside a json string...
@@ -481,15 +482,15 @@ public static class JsonExtensions
                     AppendTabs(sb, numTabs);
                 }
                 break;
-            case '\\':
-                sb.Append('\\');
-                if (!inQuotes && json.Length > i + 2)
+            case '/':
+                sb.Append('/');
+                if (!inQuotes && json.Length > i + 1)
                 {
-                    if (!inComment && (json[i + 1] == '/' && json[i + 2] == '*'))
+                    if (!inComment && json[i + 1] == '*')
                     {
                         inComment = true;
                     }
-                    else if (inComment && (json[i + 1] == '*' && json[i + 2] == '/'))
+                    else if (inComment && json[i - 1] == '*')
                     {
                         inComment = false;
                     }
