@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -1445,16 +1446,16 @@ namespace DraleLio.Utils.TypeExtensions
                         sb.Append(",");
 
                     var val = row[c];
-                    // Doubles, decimals and longs are written with the current culture's ToString.
-                    // Decimals and longs are first turned into double, so a long beyond 2^53 loses
-                    // precision.
+                    // Doubles, decimals and longs are written in the invariant culture, so a comma
+                    // culture still gives JSON numbers. Decimals and longs are first turned into
+                    // double, so a long beyond 2^53 loses precision.
                     var cellJson = val == null ? "null"
-                        : val is double ? ((double)val).ToString()
+                        : val is double ? ((double)val).ToString(CultureInfo.InvariantCulture)
                         : val is string ? "\"" + ((string)val).JsonEncode() + "\""   
                         : val is bool ? ((bool)val) ? "true" : "false"
-                        : val is decimal ? Convert.ToDouble((decimal)val).ToString()
+                        : val is decimal ? Convert.ToDouble((decimal)val).ToString(CultureInfo.InvariantCulture)
                         : val is DateTime ? "\"" + ((DateTime)val).ToIso8601String(7, true, null, false) + "\""
-                        : val is long ? Convert.ToDouble((long)val).ToString()
+                        : val is long ? Convert.ToDouble((long)val).ToString(CultureInfo.InvariantCulture)
                         : val.ToString();
                     sb.Append(cellJson);
                 }
@@ -1640,13 +1641,12 @@ namespace DraleLio.Utils.TypeExtensions
                     {
                         var colType = columnTypes[lowCaseHeadersList[c]];
                         var colVal = row[c];
-                        // Leaves out null cells in number or boolean columns, and empty strings in
-                        // nullable number, boolean or date columns. Null cells in string and date
-                        // columns still go through the formatting below.
+                        // Leaves out null cells in number, boolean or nullable date columns, and
+                        // empty strings in nullable number, boolean or date columns. Null cells in
+                        // string and date columns still go through the formatting below.
                         if (colVal == null
                             && colType != JsonType.String
                             && colType != JsonType.DateTime
-                            && colType != JsonType.NullableDateTime
                             || colVal is string
                             && ((string)colVal == "")
                             && (colType == JsonType.NullableNumber
@@ -1656,19 +1656,21 @@ namespace DraleLio.Utils.TypeExtensions
                             continue; // these will be the default result of javascript Obj.new() anyway
                         }
 
-						// Spreadsheet dates can arrive as OLE automation serial numbers, so in
-						// date columns a double is turned into a DateTime before it is formatted.
+						// Spreadsheet dates can arrive as OLE automation serial numbers, or as ISO 8601
+						// text when parseDateTimes typed the column, so in date columns a double or a
+						// string is turned into a DateTime before it is formatted.
 						if (colVal is double && colType == JsonType.DateTime)
 							colVal = DateTime.FromOADate((double)colVal);
 						else if (colVal is double && colType == JsonType.NullableDateTime)
 							colVal = DateTime.FromOADate((double)colVal);
-						// A date column here expects a DateTime. Any other non-null value, or a
-						// null in a nullable date column, makes the cast throw.
+						else if (colVal is string && (colType == JsonType.DateTime || colType == JsonType.NullableDateTime))
+							colVal = ((string)colVal).ToDateTimeFromIso8601String();
+						// A date column here expects a DateTime; any other value makes the cast throw.
 						var rowCell = colType == JsonType.NullableDateTime 
 							? ((DateTime?)colVal).Value.ToIso8601String()
 							: (colType == JsonType.DateTime) 
 								? ((DateTime)colVal).ToIso8601String() 
-								: colVal?.ToString();
+								: Convert.ToString(colVal, CultureInfo.InvariantCulture);
 
                         switch (colType)
                         {
@@ -1680,8 +1682,8 @@ namespace DraleLio.Utils.TypeExtensions
                             default:
                                 // Number and boolean text is written without quotes and
                                 // lower-cased, so True becomes the JSON literal true. The text is
-                                // written exactly as ToString gives it, without checking that it
-                                // is valid JSON.
+                                // written as the invariant culture formats it, without checking
+                                // that it is valid JSON.
                                 rowCell = rowCell?.Trim()?.ToLower();
                                 break;
                         }
@@ -2159,9 +2161,7 @@ namespace DraleLio.Utils.TypeExtensions
                 if (page.All(
                     r => (r?.Length ?? 0) <= shrinkToWidth || r.Skip(shrinkToWidth).All(c => c.IsNullOrEmpty())))
                 {
-                    // The crop works on the original page, not on the shrunk result, so when both
-                    // apply the later assignment wins and the row cut is lost.
-                    result = page.Select(
+                    result = result.Select(
                         r => r?.Length > shrinkToWidth ? r.Take(shrinkToWidth).ToArray() : r
                     ).ToArray();
                 }

@@ -736,6 +736,11 @@ namespace DraleLio.Utils.TypeExtensions
                         retKeyElem[i] = keyHeaderValsO2[0, i];
                     }
                 }
+                else
+                {
+                    // A single value beside an array value keeps its own cell.
+                    retKeyElem = new[] { key.ToExcelVal(stringChecker) };
+                }
                 if (retKeyElem == null)
                 {
                     retKeyElem = new object[0];
@@ -763,6 +768,10 @@ namespace DraleLio.Utils.TypeExtensions
                     {
                         retValElem[i] = valHeaderValsO2[0, i];
                     }
+                }
+                else
+                {
+                    retValElem = new[] { val.ToExcelVal(stringChecker) };
                 }
                 if (retValElem == null)
                 {
