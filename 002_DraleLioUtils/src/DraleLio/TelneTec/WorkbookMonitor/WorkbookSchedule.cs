@@ -107,10 +107,18 @@ namespace DraleLio.TelneTec.WorkbookMonitor
 				currLocalDt.Year, currLocalDt.Month, currLocalDt.Day, CloseTime.Hour, CloseTime.Minute, 0, DateTimeKind.Local);
 
 			// A close time at or before the open time means the window runs past midnight, e.g.
-			// open 22:00, close 02:00 ends 02:00 the next day.
+			// open 22:00, close 02:00 ends 02:00 the next day; up to that close time the window is
+			// the one opened the day before.
 			if (closeDt <= openDt)
 			{
-				closeDt = closeDt.AddDays(1);
+				if (currLocalDt <= closeDt)
+				{
+					openDt = openDt.AddDays(-1);
+				}
+				else
+				{
+					closeDt = closeDt.AddDays(1);
+				}
 			}
 
 			return currLocalDt >= openDt && currLocalDt <= closeDt;
