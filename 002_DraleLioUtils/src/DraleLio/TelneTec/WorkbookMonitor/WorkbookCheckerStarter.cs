@@ -447,7 +447,7 @@ namespace DraleLio.TelneTec.WorkbookMonitor
                 // given Excel executable. The /r argument is added only for read-only opens.
                 var startInfo = currentProcess ?
                     new ProcessStartInfo("\"" + path + "\"") { UseShellExecute = true } :
-                    new ProcessStartInfo("\"" + excelPath + "\"", $"{(asReadonly ? $"/r " : "")}/e /x") { UseShellExecute = true };
+                    new ProcessStartInfo(excelPath, $"{(asReadonly ? $"/r " : "")}/e /x") { UseShellExecute = true };
                 int attempt = 0;
                 var lastConfirmedOpenTimeStr = lastConfirmedOpenTimeUtc.ToUtcIso8601String(3);
                 _logger.LogInfo($"About to launch workbook {path.Replace("\\", "/")}; asReadOnly = {asReadonly}; bringToFront = {bringToFront}; currentProcess = {currentProcess}; rebuildCalcTree = {rebuildCalcTree}; lastConfirmedOpenTimeUtc = {lastConfirmedOpenTimeStr}");
