@@ -505,6 +505,7 @@ namespace DraleLio.TelneTec.WorkbookMonitor
                             catch (Exception ex)
                             {
                                 finalException = ex;
+                                throw;
                             }
                         }
 
