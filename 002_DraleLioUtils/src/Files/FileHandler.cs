@@ -14,11 +14,8 @@ namespace DraleLio.Utils.Files
 		private readonly Action<T> _onReload;
 		private readonly FileSystemWatcher _watcher;
 
-		public string Id { get; }
-
 		public FileHandler(string appName, string folder, string fileName, string id, Action<T> onReload)
 		{
-			Id = id;
 			_onReload = onReload;
 			var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraleLio", appName, folder);
 			_filePath = Path.Combine(dir, fileName);
