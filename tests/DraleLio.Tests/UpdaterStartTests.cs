@@ -21,5 +21,18 @@ namespace DraleLio.Tests
                 Assert.True(proc.WaitForExit(15000));
             }
         }
+
+        [Fact]
+        public void DownloadMode_WithoutUrl_WritesErrorFileAndEnds()
+        {
+            using (var install = new UpdaterInstall(UpdaterInstall.FreePort()))
+            {
+                var errorFile = Path.Combine(install.Root, "error.txt");
+                using (var proc = install.Start("download", "-errorfile=" + errorFile))
+                    Assert.True(proc.WaitForExit(30000), "download mode did not end");
+                Assert.Contains("'url'", File.ReadAllText(errorFile));
+                Assert.DoesNotContain("level=Fatal", install.Log());
+            }
+        }
     }
 }

@@ -142,11 +142,6 @@ namespace DraleLio.Admin.Updaters.TelneTec
                     {
                         _jobThread = new Thread(DownloadFile) { IsBackground = true };
                     }
-
-                    if (!_threadStarted)
-                    {
-                        _jobThread.Start();
-                    }
                 }
                 else
                 {
@@ -162,8 +157,6 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
             private static void _mainForm_Shown(object sender, EventArgs e)
             {
-                _threadStarted = true;
-
                 try { _mainForm.Hide(); } catch { }
                 try { _mainForm.WindowState = FormWindowState.Minimized; } catch { }
                 try { _mainForm.Height = 0; } catch { }

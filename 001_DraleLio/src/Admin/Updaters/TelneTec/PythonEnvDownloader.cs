@@ -29,6 +29,9 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 s => logger?.LogInfo(s),
                 TIMEOUT_MS,
                 out var e2);
+            if (e2 != null) {
+                throw e2;
+            }
 
             if (targetFilename.IsNotWhite() && File.Exists(targetFilename)) {
                 // The unzip folder is named after the last segment of the downloaded file's
@@ -36,7 +39,10 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 // its own folder.
                 string unzipFolderPath = DirectoryOperations.RemovePathSeparatorIfPresent(Path.Combine(pythonDir,
                     Path.GetDirectoryName(targetFilename).Replace(@"\", "/").Split('/').Last()).Replace(@"\", "/"));
-                FileOperations.UnZip(targetFilename, unzipFolderPath);
+                // A version already unpacked (nothing newer was served) is used as it is.
+                if (!Directory.Exists(unzipFolderPath)) {
+                    FileOperations.UnZip(targetFilename, unzipFolderPath);
+                }
 
                 string pyEnvPath = DirectoryOperations.RemovePathSeparatorIfPresent(Path.Combine(pythonDir, pyEnv).Replace(@"\", "/"));
                 if (Directory.Exists(unzipFolderPath)) {
