@@ -48,6 +48,7 @@ namespace DraleLio.Tests
         public void Flags_AreTheBareWordsOfTheCommandLine()
         {
             Assert.True(Config.FlagIsSet("TFlag"));
+            Assert.True(Config.FlagIsSet("tflag"));
             Assert.False(Config.FlagIsSet("layer-8"));
         }
 
@@ -76,7 +77,7 @@ namespace DraleLio.Tests
         [InlineData("host/{0}|host|user/tester|user", "user")]
         public void JsonConfig_IsFoundAlongTheSearchPath(string folders, string expected)
         {
-            var name = "where-" + folders.Replace("/", "_").Replace("|", "-").Replace("{0}", "h") + ".json";
+            var name = "Where-" + folders.Replace("/", "_").Replace("|", "-").Replace("{0}", "h") + ".json";
             foreach (var folder in folders.Split('|').Select(f => string.Format(f, Dns.GetHostName())))
             {
                 Directory.CreateDirectory(Path.Combine(TestConfig.ConfigDir, folder));
@@ -94,7 +95,7 @@ namespace DraleLio.Tests
             Config.GetChangeNotificationClient(published.Add).SubscribeToTopic("watched.json");
             new JsonFileConfigProvider<Item>("Watched.json").Subscribe((Item item) => provided.Add(item.Name));
 
-            File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "watched.json"), "{\"Name\":\"${watch}json\"}");
+            File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "Watched.json"), "{\"Name\":\"${watch}json\"}");
             Assert.True(published.TryTake(out var topic, 20000));
             Assert.Equal("watched.json", topic);
             Assert.True(provided.TryTake(out var name, 5000));

@@ -91,6 +91,26 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void InProc_TopicsStayOnTheClientsChannel()
+        {
+            var received = new List<string>();
+            var desk = InProcClient<string>.CreateClient(m => { lock (received) received.Add(m); }, "desk-8");
+            desk.SubscribeToTopic("RED");
+            try
+            {
+                InProcClient<string>.CreatePubOnlyClient().Publish("RED", "default");
+                InProcClient<string>.CreatePubOnlyClient("desk-8").Publish("RED", "desk");
+
+                WaitFor(() => received.Contains("desk"));
+                Assert.Equal(new[] { "desk" }, received);
+            }
+            finally
+            {
+                desk.Close();
+            }
+        }
+
+        [Fact]
         public void InProc_TopicBatchAndThrottledClients_GetTheirShare()
         {
             var all = new List<string>();

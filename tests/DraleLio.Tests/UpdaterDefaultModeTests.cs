@@ -78,6 +78,17 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void ForcedConfigUpdate_WithNoSetServed_LeavesConfig()
+        {
+            Directory.Delete(ServedConfigSet, true);
+            var updater = UpdaterDomain.Create(_install.ConfigDir, "cfg");
+
+            Assert.Null(updater.UpdateConfigs(false));
+            Assert.Equal("Configs not updated", updater.ConfigLabel);
+            Assert.True(File.Exists(Path.Combine(_install.ConfigDir, "default", "telnetec-addin-config.json")));
+        }
+
+        [Fact]
         public void AddInCheck_OffersOnlyANewerVersion_AndIsThrottled()
         {
             var updater = UpdaterDomain.Create(_install.ConfigDir);

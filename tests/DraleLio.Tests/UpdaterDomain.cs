@@ -20,12 +20,12 @@ namespace DraleLio.Tests
         private TelneTecUpdaterForm _form;
         private readonly List<string> _addInLabels = new List<string>();
 
-        public static UpdaterDomain Create(string configDir)
+        public static UpdaterDomain Create(string configDir, params string[] args)
         {
             var domain = AppDomain.CreateDomain("updater" + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
             var updater = (UpdaterDomain)domain.CreateInstanceAndUnwrap(typeof(UpdaterDomain).Assembly.FullName, typeof(UpdaterDomain).FullName);
             Created.Add(updater);
-            updater.Start(configDir);
+            updater.Start(configDir, args);
             return updater;
         }
 
@@ -39,9 +39,9 @@ namespace DraleLio.Tests
             Created.Clear();
         }
 
-        private void Start(string configDir)
+        private void Start(string configDir, string[] args)
         {
-            Config.InitConfig("DraleLio_Updater", "1.0.0.0", "tester", configDir, new string[0], null, true);
+            Config.InitConfig("DraleLio_Updater", "1.0.0.0", "tester", configDir, args, null, true);
             var logger = Logger.GetLogger("updater");
             var shown = new ManualResetEventSlim();
             var uiThread = new Thread(() =>

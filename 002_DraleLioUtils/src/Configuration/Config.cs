@@ -201,7 +201,8 @@ namespace DraleLio.Utils.Configuration
 
         private static string CleanupFilename(string filename)
         {
-            filename = filename.TryTrim().TryToLower();
+            // Linux file names are case-sensitive, so there the name keeps its case.
+            filename = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? filename.TryTrim() : filename.TryTrim().TryToLower();
 
             if (filename.Contains("\\") || filename.Contains("/"))
             {
@@ -440,7 +441,7 @@ namespace DraleLio.Utils.Configuration
                     if (procText != curText)
                     {
                         JsonConfigs[kvp.Key] = procText;
-                        _fileChangePubClient.Publish(kvp.Key, kvp.Key);
+                        _fileChangePubClient.Publish(kvp.Key.ToLower(), kvp.Key.ToLower());
                     }
                 }
             }
@@ -764,7 +765,7 @@ namespace DraleLio.Utils.Configuration
 
                 foreach (var flag in GetCommandLineFlags(commandLineArgs).Distinct())
                 {
-                    CommandLineFlags.Add(flag);
+                    CommandLineFlags.Add(flag.Trim().ToLower());
                 }
             }
         }

@@ -19,6 +19,7 @@ namespace DraleLio.Utils.InProcPubSub
     private Action<IEnumerable<TMsg>> _wrappedBatchCallback;
     private readonly ConcurrentQueue<TMsg> _msgQueue = new ConcurrentQueue<TMsg>();
     private readonly InProcMsgServer<TMsg> _msgServer;
+    private readonly string _privateChannelName;
     private readonly int _throttle;
     private bool _subscribedToAll;
     private bool _open;
@@ -38,6 +39,7 @@ namespace DraleLio.Utils.InProcPubSub
       this._batchMessageCallback = batchMessageCallback;
       // Negative throttle values count as 0, meaning no throttle.
       this._throttle = Math.Max(0, throttle);
+      this._privateChannelName = privateChannelName;
       this._msgServer = privateChannelName == null ? InProcMsgServer<TMsg>.GetInstance() : InProcMsgServer<TMsg>.GetInstance(privateChannelName);
       this._open = true;
       // Publish-only and UI clients use CallbackThreadType.None, so they get no monitor thread and
@@ -270,7 +272,7 @@ namespace DraleLio.Utils.InProcPubSub
     public void Publish<TTopic>(TTopic topic, TMsg message)
     {
       if ((object) topic != null)
-        InProcTopicMsgServer<TTopic, TMsg>.GetInstance().Publish(topic, message, this._msgQueue);
+        InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName).Publish(topic, message, this._msgQueue);
       this._msgServer.Publish(message, this._msgQueue);
     }
 
@@ -281,7 +283,7 @@ namespace DraleLio.Utils.InProcPubSub
       // A null topic cannot be looked up on a topic server, so it is rejected.
       if ((object) topic == null)
         throw new ArgumentException("Topic cannot be null");
-      return InProcTopicMsgServer<TTopic, TMsg>.GetInstance().GetLastMessage(topic);
+      return InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName).GetLastMessage(topic);
     }
 
     public void SubscribeToAll()
@@ -318,7 +320,7 @@ namespace DraleLio.Utils.InProcPubSub
       {
         if (this._subscribedToAll || this._messageCallback == null && this._batchMessageCallback == null)
           return;
-        InProcTopicMsgServer<TTopic, TMsg> instance = InProcTopicMsgServer<TTopic, TMsg>.GetInstance();
+        InProcTopicMsgServer<TTopic, TMsg> instance = InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName);
         // Records every topic server used, so Close and ClearTopicSubscriptions can release the
         // queue from each of them. The bool value is not read.
         this._subscribedTopicServers.AddOrUpdate((IMsgServer) instance, false, (Func<IMsgServer, bool, bool>) ((key, val) => false));
@@ -336,7 +338,7 @@ namespace DraleLio.Utils.InProcPubSub
         // remove.
         if (this._subscribedToAll || this._messageCallback == null && this._batchMessageCallback == null)
           return;
-        InProcTopicMsgServer<TTopic, TMsg>.GetInstance().UnSubscribeFromTopic(topic, this._msgQueue);
+        InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName).UnSubscribeFromTopic(topic, this._msgQueue);
       }
     }
 

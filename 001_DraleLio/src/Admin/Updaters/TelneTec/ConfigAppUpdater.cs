@@ -126,7 +126,8 @@ namespace DraleLio.Admin.Updaters.TelneTec
 					result = updater.DownloadConfigUpdate(false, 15000, AppNameOverride, GetAppVersionOverride());
 					messages = result.LogMessages;
 					ex = result.FailureException;
-					if (ex == null) bUpdated = updater.InstallConfigUpdate(result, out messages);
+					// With no config set served, the download leaves TopTempDir null and nothing is installed.
+					if (ex == null && result.TopTempDir != null) bUpdated = updater.InstallConfigUpdate(result, out messages);
 				}
 				catch (Exception e)
 				{
