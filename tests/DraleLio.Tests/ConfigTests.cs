@@ -104,6 +104,10 @@ namespace DraleLio.Tests
             File.AppendAllText(Path.Combine(TestConfig.ConfigDir, "user", "tester.cfg"), "watch=cfg-\n");
             Assert.True(provided.TryTake(out name, 20000));
             Assert.Equal("cfg-json", name);
+
+            File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "Watched.json"), "{\"Name\":\"json-2\"}");
+            Assert.True(provided.TryTake(out name, 20000));
+            Assert.Equal("json-2", name);
         }
     }
 }

@@ -43,6 +43,8 @@ namespace DraleLio.Tests
         {
             Config.InitConfig("DraleLio_Updater", "1.0.0.0", "tester", configDir, args, null, true);
             var logger = Logger.GetLogger("updater");
+            logger.LogInfo("Starting updater");
+            logger.Flush();
             var shown = new ManualResetEventSlim();
             var uiThread = new Thread(() =>
             {

@@ -12,7 +12,8 @@ namespace DraleLio.Tests
     /// <summary>
     /// The updater installed the way its users have it, in a temporary root:
     /// ROOT/TelneTec/TelneTec-v1.0.0 (the exe, its DLLs and config/) and ROOT/TelneTec/Current
-    /// linked to it.
+    /// linked to it. The logger's default folder is the lower-cased config path, outside the
+    /// version folder.
     /// </summary>
     internal sealed class UpdaterInstall : IDisposable
     {
@@ -20,7 +21,7 @@ namespace DraleLio.Tests
         public string AppDir => Path.Combine(Root, "TelneTec");
         public string Current => Path.Combine(AppDir, "Current");
         public string ConfigDir => Path.Combine(Current, "config");
-        public string LogFile => Path.Combine(ConfigDir, "logs", "dralelio_updater", "updater.log");
+        public string LogFile => Path.Combine(ConfigDir.ToLower(), "logs", "dralelio_updater", "updater.log");
 
         public UpdaterInstall(int cappCentralPort)
         {

@@ -424,7 +424,7 @@ namespace DraleLio.Utils.Configuration
                 JsonConfigs[filename] = procText;
                 // _fileChangePubClient is created only by GetChangeNotificationClient. It must
                 // have been called before any file change arrives, or this line throws.
-                _fileChangePubClient.Publish(filename, filename);
+                _fileChangePubClient.Publish(filename.ToLower(), filename.ToLower());
             }
             else // not a JSON file, refresh all config and check all json for possible change
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using DraleLio.Utils.Files;
 using DraleLio.Utils.Logging;
@@ -133,7 +134,8 @@ namespace DraleLio.Utils.Configuration
 		{
 			try
 			{
-				var filename = Path.GetFileName(fullPath).TryTrim().TryToLower();
+				// Linux file names are case-sensitive, so there the name keeps its case.
+				var filename = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? Path.GetFileName(fullPath).TryTrim() : Path.GetFileName(fullPath).TryTrim().TryToLower();
 				if (string.IsNullOrEmpty(filename))
 					return;
 

@@ -1028,12 +1028,12 @@ namespace DraleLio.Utils.Logging
 
             if (string.IsNullOrEmpty(loggingConfig.GetDirectory()?.Trim()))
             {
-                // The directory is <base>/logs/<env>/<app>, or <base>/logs/<app> when no env is set;
-                // the part below <base> is lower-cased, <base> keeps its case.
+                // The directory is <base>/logs/<env>/<app>, lower-cased, or <base>/logs/<app> when
+                // no env is set.
                 string envDir = _env == EnvNotSetInd ? AppName : Path.Combine(_env, AppName);
                 string baseDir = Config.ConfigDirectory ?? DirectoryOperations.GetCodeDirectory();
                 if (baseDir != null)
-                    loggingConfig.Directory = Path.Combine(baseDir, Path.Combine("logs", envDir).ToLower());
+                    loggingConfig.Directory = Path.Combine(baseDir, "logs", envDir).ToLower();
             }
 
             if (string.IsNullOrEmpty(loggingConfig.FileName.TryTrim()))
