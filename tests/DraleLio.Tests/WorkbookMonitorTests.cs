@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -86,6 +87,35 @@ namespace DraleLio.Tests
 			{
 				run.WaitFor(run.ExcelRecord, "/e /x|" + run.Book);
 				Assert.StartsWith(run.Book + "|", run.HandshakeFile());
+			}
+		}
+
+		[Fact]
+		public void VoiceShortcutOptions_HoldAfterTheEngineReset()
+		{
+			var heard = Path.GetTempFileName();
+			var opened = 0;
+			var schedules = new List<WorkbookSchedule> { new WorkbookSchedule { WorkbookName = "Book1.xlsx", VoiceShortcut = "OPEN BOOK ONE [95%]" } };
+			Environment.SetEnvironmentVariable("SPEECH_INPUT_FILE", heard);
+			try
+			{
+				VoiceEvent.SetShortcuts(schedules, (wbs, viaShortcut) => Interlocked.Increment(ref opened));
+				// What the three-hourly reset does with the list it kept
+				VoiceEvent.ClearEngine();
+				VoiceEvent.SetShortcuts(schedules, (wbs, viaShortcut) => Interlocked.Increment(ref opened));
+				// Heard with a confidence of 13/14: under the 95% threshold, over the default 80%
+				File.AppendAllText(heard, "OPEN BOOK ONES\nOPEN BOOK ONE\n");
+				var sw = Stopwatch.StartNew();
+				while (opened == 0 && sw.ElapsedMilliseconds < 10000)
+					Thread.Sleep(100);
+				Thread.Sleep(1000);
+				Assert.Equal(1, opened);
+			}
+			finally
+			{
+				VoiceEvent.ClearEngine();
+				Environment.SetEnvironmentVariable("SPEECH_INPUT_FILE", null);
+				File.Delete(heard);
 			}
 		}
 

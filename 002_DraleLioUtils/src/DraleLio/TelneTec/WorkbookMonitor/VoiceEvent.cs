@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Speech.Recognition;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,6 +34,8 @@ namespace DraleLio.TelneTec.WorkbookMonitor {
 
 		#region Public Methods and Operators
 
+		// The caller's thread, the reset thread and a start retry share the engine, so these run one at a time.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void SetShortcuts(List<WorkbookSchedule> schedules, Action<List<WorkbookSchedule>, bool> wbCheckerStarter) {
 			try {
 				_logger = _logger ?? Logger.GetLogger(LoggerChannel);
@@ -80,9 +83,11 @@ namespace DraleLio.TelneTec.WorkbookMonitor {
 					continue;
 				}
 
+				// The options stay on the schedule, so the periodic reset reads them again; the
+				// phrase before them is the key.
 				var parts = sched.VoiceShortcut.Split(new char[] { '[' });
-				sched.VoiceShortcut = parts[0].TrimEnd();
-				if (sched.VoiceShortcut.IsNullOrWhitespace()) {
+				var phrase = parts[0].TrimEnd();
+				if (phrase.IsNullOrWhitespace()) {
 					sched.VoiceShortcut = null;
 
 					(toRemove ?? (toRemove = new List<WorkbookSchedule>())).Add(sched);
@@ -113,13 +118,13 @@ namespace DraleLio.TelneTec.WorkbookMonitor {
 							var trimmed = pp.TrimEnd();
 							return (trimmed.EndsWith("]") ? trimmed.Substring(0, trimmed.Length - 1) : trimmed).TrimStart().ToUpper();
 						})
-						.Where(dp => dp != sched.VoiceShortcut.Trim().ToUpper()).Distinct().OrderBy(pp => pp).ToArray();
+						.Where(dp => dp != phrase).Distinct().OrderBy(pp => pp).ToArray();
 					if ((decoys?.Length ?? 0) > 0) {
-						decoysByVs[sched.VoiceShortcut] = decoys;
+						decoysByVs[phrase] = decoys;
 					}
 				}
 
-				speechConfidenceByVs[sched.VoiceShortcut] = parsedConfidence;
+				speechConfidenceByVs[phrase] = parsedConfidence;
 			}
 
 			if (toRemove != null) {
@@ -142,7 +147,7 @@ namespace DraleLio.TelneTec.WorkbookMonitor {
 				changedDecoys.ForEach(cd => _decoysByPhrase.TryRemove(cd, out _));
 			}
 
-			_schedulesByShortcut = schedules.GroupBy(s => s.VoiceShortcut).ToDictionary(grp => grp.Key, grp => grp.ToList());
+			_schedulesByShortcut = schedules.GroupBy(s => s.VoiceShortcut.Split('[')[0].TrimEnd()).ToDictionary(grp => grp.Key, grp => grp.ToList());
 			var newPhrases = _schedulesByShortcut.Keys.ToDictionary(s => s, s => false);
 
 			foreach (var phrase in currPhrases.Keys.Where(cp => !newPhrases.ContainsKey(cp) || changedDecoys.Contains(cp)).ToList()) {
@@ -249,6 +254,7 @@ namespace DraleLio.TelneTec.WorkbookMonitor {
 
 		#region Methods
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private static void SetNewEngine(bool firstTry) {
 			try {
 				_speechRecognitionEngine.RecognizeAsync(RecognizeMode.Multiple);
@@ -356,6 +362,7 @@ namespace DraleLio.TelneTec.WorkbookMonitor {
 			}
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		internal static void ClearEngine() {
 			if (_speechRecognitionEngine != null) {
 				_grammarByPhrase.ForEach(kvp => {

@@ -170,8 +170,8 @@ namespace DraleLio.TelneTec.WorkbookMonitor
                     // never skipped by the delay.
                     var lastOpenCheckTime = lastConfirmedOpenTime.Max(lastLaunchTime);
                     // Startup means the first 180 s of system uptime, going by
-                    // Environment.TickCount in milliseconds.
-                    var startup = Environment.TickCount / 1000 <= 180;
+                    // Environment.TickCount in milliseconds, read unsigned so it holds past 24.9 days.
+                    var startup = (uint)Environment.TickCount / 1000 <= 180;
                     // For example, via shortcut at startup a book opened in the last 15 s is
                     // skipped and launches are spaced 2000 ms apart. On a normal scheduled run the
                     // values are 10 s and 1000 ms.
