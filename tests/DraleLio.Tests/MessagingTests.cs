@@ -217,6 +217,37 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void Message_BodySize_CountsANullBodyAsZero()
+        {
+            Assert.Equal(0, ((Message)Message.CreateMessage("T", 1, new[] { new Ping { Text = "a" }, null })).BodySize);
+        }
+
+        [Fact]
+        public void Tcp_CloneOfPooledMessage_KeepsItsBodyAfterTheOriginalIsReleased()
+        {
+            var port = UpdaterInstall.FreePort();
+            IMessage original = null, clone = null;
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                // Type 170 bodies of at least 1001 bytes are received into pooled arrays
+                server.SetPoolArrayThresh(1001);
+                server.Start((c, m) => { clone = ((Message)m).Clone(); original = m; }, (c, e) => { });
+                var text = Incompressible(1500);
+                client.ConnectAsync().Wait();
+                client.SendMessageAsync("POOL", 170, new Ping { Text = text }).Wait();
+                WaitFor(() => original != null);
+
+                original.RegisterRefRelease();
+                // The next rent (here of the gzipped body's size class) overwrites the array
+                // the original gave back
+                Array.Clear(Message.ArrayPool.Rent(2000), 0, 2000);
+
+                Assert.Equal(text, clone.GetBody<Ping>().Text);
+            }
+        }
+
+        [Fact]
         public void Tcp_NobodyAnswers_TimesOut()
         {
             var port = UpdaterInstall.FreePort();

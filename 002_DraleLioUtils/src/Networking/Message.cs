@@ -226,7 +226,7 @@ namespace DraleLio.Utils.Networking
             {
                 var serializedBodySize = SerializedMessageBodyInstances?.Select(b => b?.Length ?? 0).Sum();
                 return serializedBodySize ??
-                       DeserializedMessageBodyInstances?.Select(b => b.GetDeserSize()).Sum() ?? 0;
+                       DeserializedMessageBodyInstances?.Select(b => b?.GetDeserSize() ?? 0).Sum() ?? 0;
             }
         }
 
@@ -249,15 +249,19 @@ namespace DraleLio.Utils.Networking
                 return null;
 
             // The outer arrays are copied, so Filter on the clone does not touch this message's
-            // array. The byte arrays and body objects inside are shared.
+            // array. The body objects and the byte arrays inside are shared, except arrays from
+            // the pool: the clone gets its own copies of those, so it holds no pooled array and
+            // releasing it returns nothing to the pool.
+            var pooled = _poolArrayThresh >= MinPoolArrayThresh && ArrayPoolForReceivingSet;
             var serializedMessageBodyInstances = _refReleased
                 ? null
-                : SerializedMessageBodyInstances?.Select(m => m).ToArray();
+                : SerializedMessageBodyInstances?.Select(m =>
+                    pooled && (m?.Length ?? 0) >= _poolArrayThresh ? (byte[]) m.Clone() : m).ToArray();
 
             var refCounter = _refReleased ? 0 : _registeredUseCounter;
             IMessage message = new Message
             {
-                _poolArrayThresh = _poolArrayThresh,
+                _poolArrayThresh = pooled ? 0 : _poolArrayThresh,
                 Header = Header.Clone(newMessageType, topicToUpper, newMetadata),
                 DeserializedMessageBodyInstances = DeserializedMessageBodyInstances?.Select(m => m).ToArray(),
                 SerializedMessageBodyInstances = _refReleased ? null : serializedMessageBodyInstances,
@@ -970,7 +974,9 @@ namespace DraleLio.Utils.Networking
             {
                 lock (_serDeserLockObj)
                 {
-                    Serialize(false);
+                    // Checked again under the lock: a send may have serialized the bodies since.
+                    if (DeserializedMessageBodyInstances != null)
+                        Serialize(false);
                 }
             }
 
