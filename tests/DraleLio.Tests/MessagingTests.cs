@@ -223,6 +223,24 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void Tcp_CloneWithUpperCaseTopic_ArrivesWhole()
+        {
+            var port = UpdaterInstall.FreePort();
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                server.Start(new EchoHandler());
+                // "ɐ" takes 2 bytes in UTF-8, its upper case "Ɐ" 3
+                var request = ((Message)Message.CreateMessage("ɐ/q", 1, new Ping { Text = "hi" })).Clone(1, topicToUpper: true);
+
+                var reply = client.GetResponseSync(request, 3000);
+
+                Assert.Equal("Ɐ/Q", reply.Topic);
+                Assert.Equal("re:hi", reply.GetBody<Ping>().Text);
+            }
+        }
+
+        [Fact]
         public void Tcp_CloneOfPooledMessage_KeepsItsBodyAfterTheOriginalIsReleased()
         {
             var port = UpdaterInstall.FreePort();

@@ -213,9 +213,11 @@ namespace DraleLio.Utils.Networking
             clone.HeaderSize = HeaderSize;
             clone.HeaderKey = HeaderKey;
             clone.TopicSize = TopicSize;
-            // TopicSize is copied rather than recomputed, which assumes ToUpper keeps the UTF-8
-            // byte count the same.
             clone.Topic = topicToUpper ? Topic?.ToUpper() : Topic;
+            // Upper-casing can change the UTF-8 byte count ("ɐ" is 2 bytes, "Ɐ" 3), so it is
+            // counted again.
+            if (topicToUpper)
+                clone.TopicSize = (short)clone.Topic.GetUtf8ByteCount();
             clone.MessageType = changedMessageType;
             clone.Metadata = newMetadata?.Clone() ?? Metadata?.Clone() ?? new MetadataCollection();
             clone.BodyType = BodyType;
