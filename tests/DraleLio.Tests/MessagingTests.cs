@@ -223,6 +223,26 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void Metadata_CloneWithSyncId_PutsTheIdOnTheWire()
+        {
+            var metadata = new MetadataCollection { CopyWireDataWhenCloning = true };
+            metadata.AddMetadataValue("ask", "hello");
+            Assert.DoesNotContain("SYNC_REQUEST_ID", metadata.WireFormat.AsString);
+
+            Assert.Contains("\"DRALELIO::SYNC_REQUEST_ID\",\"ID-1\"", metadata.Clone("ID-1").WireFormat.AsString);
+        }
+
+        [Fact]
+        public void Metadata_EntryWithoutType_ReadsItsQuotedValue()
+        {
+            var metadata = new MetadataCollection();
+            metadata.SetEntriesFromArraysString(System.Text.Encoding.UTF8.GetBytes("[[\"K\",\"v\"]]"));
+
+            Assert.Equal("v", metadata.GetMetadataEntry("K").ValueAsString);
+            Assert.Equal(MetadataValueType.Unknown, metadata.GetMetadataEntry("K").ValueType);
+        }
+
+        [Fact]
         public void Tcp_CloneWithUpperCaseTopic_ArrivesWhole()
         {
             var port = UpdaterInstall.FreePort();

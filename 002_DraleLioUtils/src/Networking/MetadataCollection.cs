@@ -292,7 +292,8 @@ public class MetadataCollection
         var mdCol = new MetadataCollection {
             _metadataEntries = entriesDic,
             CopyWireDataWhenCloning = CopyWireDataWhenCloning,
-            _wireFormat = CopyWireDataWhenCloning ? _wireFormat : null
+            // Cached wire bytes lack an added sync id, so they are only kept without one.
+            _wireFormat = CopyWireDataWhenCloning && !hasSyncId ? _wireFormat : null
         };
 
         return mdCol;

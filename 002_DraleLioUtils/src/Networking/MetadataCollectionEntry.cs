@@ -403,10 +403,9 @@ namespace DraleLio.Utils.Networking
                 {
                     k = -1;
 
-                    // A quote before the next comma means a quoted value; this also holds when
-                    // there is no comma (j2 is -1) only if the quote index is also below it, so a
-                    // trailing quoted value without type is not taken here.
-                    if (i < j2)
+                    // A quote before the next comma, or a quote with no comma after it (a
+                    // trailing quoted value without type), means a quoted value.
+                    if (i < j2 || j2 < 0)
                     {
                         data = data.Slice(i + 1);
                         len = data.Length;

@@ -106,7 +106,7 @@ namespace DraleLio.Utils.Networking
             var mdro = metadata.GetMetadataEntry("DRALELIO::SENDER_EXCEL_SOURCE");
             // The workbook name is the part before the first '|'; the whole value is returned when
             // there is none.
-            return mdro?.ValueAsString.Split('|')[0];
+            return mdro?.ValueAsString?.Split('|')[0];
         }
 
         /// <summary>
