@@ -217,6 +217,15 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void TelneTecBody_NullFirstPage_KeepsThePageIndexes()
+        {
+            var body = new TelneTecBody { Data = new[] { null, new[] { new object[] { "a", 1.5 } } } };
+            var properties = ((Message)Message.CreateMessage("T", 1, body)).ToMessageProperties(false);
+
+            Assert.Equal(body.Data, Message.CreateMessage(properties).GetBody<TelneTecBody>().Data);
+        }
+
+        [Fact]
         public void Message_BodySize_CountsANullBodyAsZero()
         {
             Assert.Equal(0, ((Message)Message.CreateMessage("T", 1, new[] { new Ping { Text = "a" }, null })).BodySize);

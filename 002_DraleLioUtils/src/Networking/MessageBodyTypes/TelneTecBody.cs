@@ -375,7 +375,7 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                     }
                     else if (chr == _nUtf8Byte)
                     {
-                        if (bodySpan.Slice(0, 4).IndexOf(_nullUtf8Bytes) == 0)
+                        if (bodySpan.Slice(pos).IndexOf(_nullUtf8Bytes) == 0)
                         {
                             rows.Add(null);
                             pos += 3;
@@ -403,7 +403,7 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                     }
                     else if (chr == _nUtf8Byte)
                     {
-                        if (bodySpan.Slice(0, 4).IndexOf(_nullUtf8Bytes) == 0)
+                        if (bodySpan.Slice(pos).IndexOf(_nullUtf8Bytes) == 0)
                         {
                             pgs ??= new List<object[][]>(4);
                             pgs.Add(null);
@@ -434,7 +434,8 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                         isValue = true;
                         if (rows == null)
                         {
-                            pgs = new List<object[][]>(4);
+                            // Null pages read before the first page are kept.
+                            pgs ??= new List<object[][]>(4);
 
                             var pgObjsLen = 10;
                             var rowDelSpan = new ReadOnlySpan<byte>(_rowDelimiter);
@@ -601,7 +602,7 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                 }
                 else if (chr == _nUtf8Byte)
                 {
-                    if (bodySpan.Slice(0, 4).IndexOf(_nullUtf8Bytes) == 0)
+                    if (bodySpan.Slice(pos).IndexOf(_nullUtf8Bytes) == 0)
                     {
                         rows.Add(null);
                         pos += 3;
