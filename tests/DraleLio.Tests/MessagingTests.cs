@@ -217,6 +217,84 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void TelneTecBody_NullFirstPage_KeepsThePageIndexes()
+        {
+            var body = new TelneTecBody { Data = new[] { null, new[] { new object[] { "a", 1.5 } } } };
+            var properties = ((Message)Message.CreateMessage("T", 1, body)).ToMessageProperties(false);
+
+            Assert.Equal(body.Data, Message.CreateMessage(properties).GetBody<TelneTecBody>().Data);
+        }
+
+        [Fact]
+        public void Message_BodySize_CountsANullBodyAsZero()
+        {
+            Assert.Equal(0, ((Message)Message.CreateMessage("T", 1, new[] { new Ping { Text = "a" }, null })).BodySize);
+        }
+
+        [Fact]
+        public void Metadata_CloneWithSyncId_PutsTheIdOnTheWire()
+        {
+            var metadata = new MetadataCollection { CopyWireDataWhenCloning = true };
+            metadata.AddMetadataValue("ask", "hello");
+            Assert.DoesNotContain("SYNC_REQUEST_ID", metadata.WireFormat.AsString);
+
+            Assert.Contains("\"DRALELIO::SYNC_REQUEST_ID\",\"ID-1\"", metadata.Clone("ID-1").WireFormat.AsString);
+        }
+
+        [Fact]
+        public void Metadata_EntryWithoutType_ReadsItsQuotedValue()
+        {
+            var metadata = new MetadataCollection();
+            metadata.SetEntriesFromArraysString(System.Text.Encoding.UTF8.GetBytes("[[\"K\",\"v\"]]"));
+
+            Assert.Equal("v", metadata.GetMetadataEntry("K").ValueAsString);
+            Assert.Equal(MetadataValueType.Unknown, metadata.GetMetadataEntry("K").ValueType);
+        }
+
+        [Fact]
+        public void Tcp_CloneWithUpperCaseTopic_ArrivesWhole()
+        {
+            var port = UpdaterInstall.FreePort();
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                server.Start(new EchoHandler());
+                // "ɐ" takes 2 bytes in UTF-8, its upper case "Ɐ" 3
+                var request = ((Message)Message.CreateMessage("ɐ/q", 1, new Ping { Text = "hi" })).Clone(1, topicToUpper: true);
+
+                var reply = client.GetResponseSync(request, 3000);
+
+                Assert.Equal("Ɐ/Q", reply.Topic);
+                Assert.Equal("re:hi", reply.GetBody<Ping>().Text);
+            }
+        }
+
+        [Fact]
+        public void Tcp_CloneOfPooledMessage_KeepsItsBodyAfterTheOriginalIsReleased()
+        {
+            var port = UpdaterInstall.FreePort();
+            IMessage original = null, clone = null;
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port))
+            {
+                // Type 170 bodies of at least 1001 bytes are received into pooled arrays
+                server.SetPoolArrayThresh(1001);
+                server.Start((c, m) => { clone = ((Message)m).Clone(); original = m; }, (c, e) => { });
+                var text = Incompressible(1500);
+                client.ConnectAsync().Wait();
+                client.SendMessageAsync("POOL", 170, new Ping { Text = text }).Wait();
+                WaitFor(() => original != null);
+
+                original.RegisterRefRelease();
+                // The next rent (here of the gzipped body's size class) overwrites the array
+                // the original gave back
+                Array.Clear(Message.ArrayPool.Rent(2000), 0, 2000);
+
+                Assert.Equal(text, clone.GetBody<Ping>().Text);
+            }
+        }
+
+        [Fact]
         public void Tcp_NobodyAnswers_TimesOut()
         {
             var port = UpdaterInstall.FreePort();
