@@ -189,13 +189,13 @@ namespace DraleLio.Utils.TypeExtensions
 
         /// <summary>
         /// Multipliers assume text expands more than binary: 2,000 bytes of text gives 40,000. For
-        /// very large inputs the product can overflow int.
+        /// very large inputs the product is capped at int.MaxValue rather than overflowing.
         /// </summary>
         private static int GetUnzipAllocationSize(int numBytes, bool isBinaryData = false)
         {
             if (numBytes < 1000) { return (numBytes * (isBinaryData ? 4 : 10)); }
             if (numBytes < 10000) { return (numBytes * (isBinaryData ? 8 : 20)); }
-            return (numBytes * (isBinaryData ? 10 : 25));
+            return (int)Math.Min(int.MaxValue, (long)numBytes * (isBinaryData ? 10 : 25));
         }
 
 
