@@ -58,5 +58,20 @@ namespace DraleLio.Tests
             var tags = new List<object[]> { new object[] { "t1", 1 }, new object[] { "t1", 2 }, new object[] { "t2" } }.ToTagValuesDic(true);
             Assert.Equal(new Dictionary<string, object> { { "t1", "1" }, { "t2", null } }, tags);
         }
+
+        [Fact]
+        public void Enumerables_ForEachAndDistinctByRL_RunOverACopyOfAList()
+        {
+            var l = new List<string> { "a1", "b2", "a3" };
+            ((IEnumerable<string>)l).ForEach(s => l.Add(s + "x"));
+            Assert.Equal(6, l.Count);
+            var seen = new List<string>();
+            foreach (var s in l.DistinctByRL(s => s[0]))
+            {
+                seen.Add(s);
+                l.Remove(s);
+            }
+            Assert.Equal(new[] { "a1", "b2" }, seen);
+        }
     }
 }

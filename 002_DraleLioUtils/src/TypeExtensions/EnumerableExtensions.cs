@@ -583,9 +583,8 @@ public static class EnumerableExtensions
     public static List<T> ToListSafe<T>(this IEnumerable<T> enumerable)
     {
         if (enumerable is null) { return null; }
-        // A List is returned as is, not copied. The only protection here is for sources other than
-        // List, and a concurrent change to the returned list is still visible to the caller.
-        if (enumerable is List<T> list) { return list; }
+        // A List is copied, so a later change to the source is not visible through the result.
+        if (enumerable is List<T> list) { return new List<T>(list); }
         Exception ThrownException = null;
         const int MAX_RETRIES = 10;
         int currCnt;
