@@ -47,6 +47,14 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void ListAddThreadSafe_NoDupes_IndexAppliesAfterRemoval()
+        {
+            var l = new List<string> { "a", "b", "x", "x" };
+            l.AddThreadSafe("x", true, 3);
+            Assert.Equal(new[] { "a", "b", "x" }, l);
+        }
+
+        [Fact]
         public void Enumerables_ForEachDistinctPermutationsTagValues()
         {
             var items = new[] { "a1", "b2", "a3" };

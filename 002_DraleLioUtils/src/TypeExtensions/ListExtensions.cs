@@ -30,9 +30,9 @@ public static class ListExtensions
 			throw new ArgumentException("List is null");
 		lock (((System.Collections.ICollection)l).SyncRoot)
 		{
-			int actualIndex = (index == null || index >= l.Count) ? -1 : (int)index;
 			if (noDupes)
 				l.RemoveAll((i) => i?.Equals(item) ?? false);
+			int actualIndex = (index == null || index >= l.Count) ? -1 : (int)index;
 			if (actualIndex >= 0) l.Insert(actualIndex, item);
 			else l.Add(item);
 		}
@@ -117,7 +117,8 @@ public static class ListExtensions
 		while (n > 1)
 		{
 			n--;
-			int k = rnd.Next(n + 1);
+			int k;
+			lock (rnd) k = rnd.Next(n + 1);
 			T value = list[k];
 			list[k] = list[n];
 			list[n] = value;
@@ -134,7 +135,8 @@ public static class ListExtensions
 		while (n > 1)
 		{
 			n--;
-			int k = rnd.Next(n + 1);
+			int k;
+			lock (rnd) k = rnd.Next(n + 1);
 			T value = list[k];
 			list[k] = list[n];
 			list[n] = value;
