@@ -93,7 +93,7 @@ namespace DraleLio.Utils.TypeExtensions {
 					}
 
 					if(!_disposed)
-						_process();
+						_process?.Invoke();
 
 					if(_useQuickPostProcessCheck)
 						sleepMillis = 0;
