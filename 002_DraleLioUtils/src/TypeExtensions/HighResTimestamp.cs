@@ -24,6 +24,7 @@ namespace DraleLio.Utils.TypeExtensions
 		private static ThreadLocal<DateTime> _startTime = new ThreadLocal<DateTime>(() => DateTime.UtcNow, false);
 		private static ThreadLocal<long> _startTimestamp = new ThreadLocal<long>(() => Stopwatch.GetTimestamp(), false);
 		private static DateTime _maxDtUtc = DateTime.MinValue;
+		private static readonly object _maxDtLockObj = new object();
 		private static readonly TimeZoneInfo _localTzInfo = TimeZoneInfo.Local;
 		/// <summary>
 		/// Equals 1 / 9,000,000,000, the tick count of 15 minutes, so the product counts 15-minute
@@ -68,10 +69,14 @@ namespace DraleLio.Utils.TypeExtensions
 			}
 
 			// Keeps results from going backwards between calls, e.g. after resampling lands
-			// slightly behind the last value.
-			_maxDtUtc = DateTimeExtensions.Max(_maxDtUtc, firstSecondDt.AddTicks(elapsedTicks));
+			// slightly behind the last value. The lock keeps a smaller value from another thread
+			// from overwriting a larger one.
+			lock (_maxDtLockObj)
+			{
+				_maxDtUtc = DateTimeExtensions.Max(_maxDtUtc, firstSecondDt.AddTicks(elapsedTicks));
 
-			return _maxDtUtc;
+				return _maxDtUtc;
+			}
 		}
 
 
@@ -85,10 +90,12 @@ namespace DraleLio.Utils.TypeExtensions
 
 			// The time zone offset is looked up again only when a new 15-minute block starts,
 			// which catches daylight saving changes at low cost.
-			if (ticksMod > _lastTzOffsetCheckTicksMod)
+			// The offset is stored before the block marker, so a thread that sees the new marker
+			// also sees its offset.
+			if (ticksMod > Volatile.Read(ref _lastTzOffsetCheckTicksMod))
 			{
-				_lastTzOffsetCheckTicksMod = ticksMod;
 				_tzOffsetTicks = (long)(_localTzInfo.GetUtcOffset(utcDt.ToLocalTime()).TotalMilliseconds * TimeSpan.TicksPerMillisecond);
+				Volatile.Write(ref _lastTzOffsetCheckTicksMod, ticksMod);
 			}
 
 			return new DateTime(utcDt.Ticks + _tzOffsetTicks, DateTimeKind.Local);
