@@ -95,6 +95,18 @@ namespace DraleLio.Tests
             Assert.Null(new CellAddress(0, 0).ToCellAddressInMatrix(a));
         }
 
+        [Fact]
+        public void CellAddresses_IntersectAMatrixThatCoversThem()
+        {
+            var a = At(2, 3, 4, 5);
+            Assert.True(new CellAddress(3, 4).Intersects(a));
+            Assert.True(new CellAddressInMatrix(4, 5).Intersects(a));
+            Assert.False(new CellAddress(5, 4).Intersects(a));
+            Assert.False(new CellAddressInMatrix(3, 2).Intersects(a));
+            Assert.False(new CellAddress(3, 4).Contains(a));   // a cell contains only its own one-cell address
+            Assert.True(new CellAddress(3, 4).Contains(At(3, 4, 3, 4)));
+        }
+
         [Theory]
         [InlineData(1, 1, false, false, 54, -1, "1,1-3,3")]
         [InlineData(2, 2, false, false, 54, -1, "2,2-3,3")]  // without lookUp/lookLeft the region starts at the anchor

@@ -53,10 +53,9 @@ namespace DraleLio.Utils.TypeExtensions.Matrices
         /// <summary>
         /// A single cell contains a matrix address only when that address is the same one cell.
         /// </summary>
-        public bool Contains(MatrixAddress matrixAddress) => Intersects(matrixAddress);
+        public bool Contains(MatrixAddress matrixAddress) => matrixAddress.IsCell() && Intersects(matrixAddress);
 
-        public bool Intersects(MatrixAddress matrixAddress) =>
-            matrixAddress.IsCell() && Matches(new CellAddress(matrixAddress.TopLeft.RowIndex, matrixAddress.TopLeft.ColumnIndex));
+        public bool Intersects(MatrixAddress matrixAddress) => matrixAddress.Contains(this);
 
         public bool Matches(CellAddress cellAddress) =>
             cellAddress.ColumnIndex == ColumnIndex &&

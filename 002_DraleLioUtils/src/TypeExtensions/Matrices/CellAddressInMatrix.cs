@@ -53,13 +53,13 @@ namespace DraleLio.Utils.TypeExtensions.Matrices
             cellAddress.RowIndex == RowIndex &&
             cellAddress.ColumnIndex == ColumnIndex &&
             cellAddress.RowIndex == RowIndex;
-        public bool Contains(MatrixAddress matrixAddress) => Intersects(matrixAddress);
+        public bool Contains(MatrixAddress matrixAddress) => matrixAddress.IsCell() && Intersects(matrixAddress);
 
         /// <summary>
-        /// The matrix top left is compared as a relative index, with no conversion.
+        /// The matrix corners are compared as relative indices, with no conversion.
         /// </summary>
         public bool Intersects(MatrixAddress matrixAddress) =>
-            matrixAddress.IsCell() && Matches(new CellAddressInMatrix(matrixAddress.TopLeft.RowIndex, matrixAddress.TopLeft.ColumnIndex));
+            matrixAddress.Contains(new CellAddress(RowIndex, ColumnIndex));
 
         public bool Matches(CellAddressInMatrix cellAddressInMatrix) =>
             cellAddressInMatrix.ColumnIndex == ColumnIndex &&
