@@ -245,7 +245,7 @@ namespace DraleLio.Utils.TypeExtensions
             }
             try
             {
-                if (!dic.ContainsKey(key))
+                if (key == null || !dic.ContainsKey(key))
                 {
                     return default;
                 }

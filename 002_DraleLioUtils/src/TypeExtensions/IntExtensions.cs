@@ -129,9 +129,9 @@ public static class IntExtensions
         if (endTickCount < startTickCount)
         {
             // TickCount wraps from int.MaxValue to int.MinValue after about 24.9 days. The two
-            // parts of this expression are measured on each side of the wrap. The result is one
-            // less than the true difference.
-            return (int.MaxValue - startTickCount) + (endTickCount - int.MinValue);
+            // parts of this expression are measured on each side of the wrap, and the 1 is the
+            // step from int.MaxValue to int.MinValue itself.
+            return (int.MaxValue - startTickCount) + (endTickCount - int.MinValue) + 1;
         }
         return endTickCount - startTickCount;
     }

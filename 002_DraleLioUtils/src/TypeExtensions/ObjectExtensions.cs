@@ -395,10 +395,10 @@ namespace DraleLio.Utils.TypeExtensions {
                 }
                 rpt = rpt.ToExcelVals(stringChecker)  as object[][][];
                 if (numCells==1) {
-                    // With one cell, the null-tolerant chain returns the first element even if
-                    // leading inner arrays were counted differently. A null there prints as empty
-                    // text.
-                    return $"{fmtStr}{rpt?.FirstOrDefault()?.FirstOrDefault()?.FirstOrDefault()}{Delimiter}";
+                    // With one cell, the first element of the first non-empty row is written,
+                    // even if leading inner arrays are empty or null. A null there prints as
+                    // empty text.
+                    return $"{fmtStr}{rpt?.Where(pg => pg != null).SelectMany(pg => pg).FirstOrDefault(r => r?.Length > 0)?[0]}{Delimiter}";
                 }
                 var sb = new System.Text.StringBuilder(Math.Max(1,Math.Min(strMax,numCells)) * 50);
                 sb.Append(fmtStr);
