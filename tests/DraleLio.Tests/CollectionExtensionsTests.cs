@@ -47,6 +47,14 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void ListAddThreadSafe_NoDupes_IndexAppliesAfterRemoval()
+        {
+            var l = new List<string> { "a", "b", "x", "x" };
+            l.AddThreadSafe("x", true, 3);
+            Assert.Equal(new[] { "a", "b", "x" }, l);
+        }
+
+        [Fact]
         public void Enumerables_ForEachDistinctPermutationsTagValues()
         {
             var items = new[] { "a1", "b2", "a3" };
@@ -57,6 +65,21 @@ namespace DraleLio.Tests
             Assert.Equal(120, new[] { 1, 2, 3, 4, 5 }.GetPermutations(true).Select(p => string.Join("", p)).Distinct().Count());
             var tags = new List<object[]> { new object[] { "t1", 1 }, new object[] { "t1", 2 }, new object[] { "t2" } }.ToTagValuesDic(true);
             Assert.Equal(new Dictionary<string, object> { { "t1", "1" }, { "t2", null } }, tags);
+        }
+
+        [Fact]
+        public void Enumerables_ForEachAndDistinctByRL_RunOverACopyOfAList()
+        {
+            var l = new List<string> { "a1", "b2", "a3" };
+            ((IEnumerable<string>)l).ForEach(s => l.Add(s + "x"));
+            Assert.Equal(6, l.Count);
+            var seen = new List<string>();
+            foreach (var s in l.DistinctByRL(s => s[0]))
+            {
+                seen.Add(s);
+                l.Remove(s);
+            }
+            Assert.Equal(new[] { "a1", "b2" }, seen);
         }
     }
 }
