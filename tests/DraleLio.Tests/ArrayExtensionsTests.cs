@@ -93,6 +93,13 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void FillGaps_PadsRowsAndKeepsEmptyPage()
+        {
+            Assert.Equal(new[] { new object[] { 1, 2 }, new object[] { null, null } }, new[] { new object[] { 1, 2 }, null }.FillGaps());
+            Assert.Empty(new object[0][].FillGaps());
+        }
+
+        [Fact]
         public void ShrinkIfPadded_CutsRowsAndColumnsTogether()
         {
             var page = new[] { new object[] { 1, null, "" }, new object[] { null, null, null }, new object[] { "", null, null } };

@@ -229,7 +229,7 @@ namespace DraleLio.Utils.TypeExtensions
 
             // Rows shorter than the longest one, and null rows, are replaced by new arrays padded
             // with default(T). Rows that are already full width are kept as the same instances.
-            var maxWidth = page?.Max(r => r?.Length ?? 0) ?? 0;
+            var maxWidth = page.Length == 0 ? 0 : page.Max(r => r?.Length ?? 0);
             for (int r = 0; r < page.Length; r++)
             {
                 var row = page[r];
