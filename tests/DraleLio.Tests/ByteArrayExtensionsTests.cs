@@ -20,6 +20,12 @@ namespace DraleLio.Tests
             Assert.Equal(text, ((ReadOnlySpan<byte>)Encoding.UTF8.GetBytes(text.JsonEncode())).JsonDecode());
         }
 
+        [Fact]
+        public void JsonDecode_SurrogatePairEscape()
+        {
+            Assert.Equal("a\U0001F600b", ((ReadOnlySpan<byte>)Encoding.UTF8.GetBytes("a\\uD83D\\uDE00b")).JsonDecode());
+        }
+
         [Theory]
         [InlineData("-0.5", true, -0.5)]
         [InlineData("1.5e3", true, 1500)]
@@ -28,6 +34,8 @@ namespace DraleLio.Tests
         [InlineData("1.", false, 0)]
         [InlineData("1e", false, 0)]
         [InlineData("1x", false, 0)]
+        [InlineData("-", false, 0)]
+        [InlineData("+", false, 0)]
         public void IsDouble_ReadsUtf8Numbers(string text, bool ok, double expected)
         {
             double val = 0;

@@ -84,6 +84,11 @@ namespace DraleLio.Utils.TypeExtensions
             var negVal = utf8Bytes[0] == BYTE_MINUS_NEG_VAL;
             if (negVal || utf8Bytes[0] == BYTE_PLUS_POS_VAL)
             {
+                // A sign with no digits after it is not a number.
+                if (max == 1)
+                {
+                    return false;
+                }
                 curIdx = 1;
             }
 

@@ -137,8 +137,9 @@ namespace DraleLio.Utils.TypeExtensions {
 
 		/// <summary>
 		/// A backslash before a mapped letter gives its control byte. Before 'u' it reads up to
-		/// four hex digits as one UTF-8 encoded char. Before any other byte it is dropped and the
-		/// byte kept. A trailing lone backslash is dropped.
+		/// four hex digits as one UTF-8 encoded char, or a surrogate pair of two such escapes as
+		/// one char. Before any other byte it is dropped and the byte kept. A trailing lone
+		/// backslash is dropped.
 		/// </summary>
 		public static string JsonDecode(this ReadOnlySpan<byte> utf8Bytes) {
 			int len = utf8Bytes.Length;
@@ -157,7 +158,7 @@ namespace DraleLio.Utils.TypeExtensions {
 						//decode unicode char
 						curNdx++;
 						byteList.AddRange(GetUnicodeCharBytes(utf8Bytes, curNdx, out int numChars));
-						// Skips the digits consumed. With no digits, numChars is 0, so the byte
+						// Skips the bytes consumed. With no digits, numChars is 0, so the byte
 						// after 'u' is read again as plain text after a NUL char's bytes.
 						curNdx += numChars - 1;
 					}else{
@@ -210,6 +211,19 @@ namespace DraleLio.Utils.TypeExtensions {
 			else if(numChars == 2) unicodeChar = (char) (charValues[0] * unicode2Mult + charValues[1]);
 			else if(numChars == 1) unicodeChar = (char) charValues[0];
 			else return zeroCharArray;
+
+			// A high surrogate followed by an escaped low surrogate ("\uD83D\uDE00") is one char
+			// outside the basic plane: the second escape is consumed too and the pair encoded.
+			if(char.IsHighSurrogate(unicodeChar) && utf8Bytes.Length - startIdx >= 10
+					&& utf8Bytes[startIdx + 4] == (byte) '\\' && utf8Bytes[startIdx + 5] == unicodePrefixByte) {
+				int lowChar = 0, lowIdx = startIdx + 6;
+				for(; lowIdx < startIdx + 10 && UnicodeCharValues.TryGetValue(utf8Bytes[lowIdx], out int intVal); lowIdx++)
+					lowChar = lowChar * unicode2Mult + intVal;
+				if(lowIdx == startIdx + 10 && char.IsLowSurrogate((char) lowChar)) {
+					numChars += 6;
+					return Encoding.UTF8.GetBytes(new[] { unicodeChar, (char) lowChar });
+				}
+			}
 
 			return Encoding.UTF8.GetBytes(new[] { unicodeChar });
 		}
