@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using DraleLio.Utils.TypeExtensions;
 using Xunit;
 
@@ -22,6 +23,17 @@ namespace DraleLio.Tests
             Assert.Equal("a\"b", back.Name);
             Assert.Equal(3, back.Qty);
             Assert.Equal(new[] { "x" }, back.Tags);
+        }
+
+        [Fact]
+        public void DateTimeJsonConverter_ReadsBackUtc()
+        {
+            var options = new JsonSerializerOptions();
+            options.Converters.Add(new DateTimeJsonConverter());
+            var dt = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            var back = JsonSerializer.Deserialize<DateTime>(JsonSerializer.Serialize(dt, options), options);
+            Assert.Equal(DateTimeKind.Utc, back.Kind);
+            Assert.Equal(dt, back);
         }
 
         // The lenient options, then the repairs tried after a failed parse
@@ -53,6 +65,13 @@ namespace DraleLio.Tests
         {
             var expected = "{\n\t\"a\": 1,\n\t/* c, d */\"b\": [\n\t\t2\n\t]\n}".Replace("\n", Environment.NewLine);
             Assert.Equal(expected, "{\"a\":1, /* c, d */\"b\":[2]}".ToPrettyJson());
+        }
+
+        [Fact]
+        public void ToPrettyJson_StringEndingInBackslash()
+        {
+            var expected = "{\n\t\"a\": \"C:\\\\x\\\\\",\n\t\"b\": 1\n}".Replace("\n", Environment.NewLine);
+            Assert.Equal(expected, "{\"a\":\"C:\\\\x\\\\\",\"b\":1}".ToPrettyJson());
         }
     }
 }

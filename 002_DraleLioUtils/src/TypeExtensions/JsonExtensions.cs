@@ -471,8 +471,9 @@ public static class JsonExtensions
             case '\"':
                 sb.Append('\"');
                 // For when there are nested quotes...these shouldn't count for changing the
-                // quote status...so we check the char before it to see if it was an escape char.
-                if (!inComment && !(i != 0 && json[i - 1] == '\\')) { inQuotes = !inQuotes; }
+                // quote status...so we check for an odd run of escape chars before it (an even
+                // run, such as the end of "C:\\", is escaped backslashes).
+                if (!inComment && !json.IsEscaped(i, out _)) { inQuotes = !inQuotes; }
                 break;
             case ',':
                 sb.Append(',');
