@@ -20,6 +20,16 @@ namespace DraleLio.Tests
             Assert.Equal(parsed, iso.ToDateTimeFromIso8601String());
         }
 
+        // Trailing zeros go, a one-digit fraction stays
+        [Theory]
+        [InlineData(500, "2024-03-05T14:37:09.5Z")]
+        [InlineData(250, "2024-03-05T14:37:09.25Z")]
+        [InlineData(0, "2024-03-05T14:37:09Z")]
+        public void ToIso8601String_TrimPrecision(int millis, string iso)
+        {
+            Assert.Equal(iso, new DateTime(2024, 3, 5, 14, 37, 9, millis, DateTimeKind.Utc).ToIso8601String(3, true));
+        }
+
         [Theory]
         [InlineData("2024-03-05T10:00:00.000-05:30", "2024-03-05T15:30:00.000Z")]
         [InlineData("2024-03-05T10:00:00+02:00", "2024-03-05T08:00:00.000Z")]
@@ -30,10 +40,11 @@ namespace DraleLio.Tests
             Assert.Equal(utc, parsed.ToUtcIso8601String());
         }
 
-        // denver kept DST and mumbai's id was one the system zone list lacks
+        // denver kept DST, calgary is on Mountain time and mumbai's id was one the system zone list lacks
         [Theory]
         [InlineData("New York", 8, 0)]
         [InlineData("denver", 6, 0)]
+        [InlineData("calgary", 6, 0)]
         [InlineData("mumbai", 17, 30)]
         public void ConvertTimezoneByLocation_FromUtc(string city, int hour, int minute)
         {

@@ -144,8 +144,9 @@ namespace DraleLio.Utils.TypeExtensions
             // minutes step is +30, so 10:00-05:30 becomes 15:30 UTC.
             if (utcOffsetMin != 0) { dateTime = dateTime.AddMinutes(utcOffsetHour < 0 ? utcOffsetMin : -utcOffsetMin); }
 
-            // Determine timezone offsets of the converted date time, and apply them
-            var tplOffsets = GetOffsetTuple(dateTime, _utcOffsetByUtcKey);
+            // Determine timezone offsets of the converted date time, and apply them. The offset is
+            // taken for the UTC instant, not for the same clock reading as a local time.
+            var tplOffsets = GetOffsetTuple(DateTime.SpecifyKind(dateTime, DateTimeKind.Utc), _utcOffsetByUtcKey);
             // The UTC instant is moved to local wall time using the local offset cached under the
             // UTC quarter-hour key. Overflow past the DateTime range yields DateTime.MinValue
             // instead of throwing.
@@ -414,7 +415,7 @@ namespace DraleLio.Utils.TypeExtensions
             {"budapest", "Central Europe Standard Time"},
             {"buenos aires", "Argentina Standard Time"},
             {"cairo", "Egypt Standard Time"},
-            {"calgary", "Atlantic Standard Time"},
+            {"calgary", "Mountain Standard Time"},
             {"canberra", "AUS Eastern Standard Time"},
             {"cape town", "South Africa Standard Time"},
             {"cape verde", "Cape Verde Standard Time"},
@@ -524,7 +525,7 @@ namespace DraleLio.Utils.TypeExtensions
             {"panama", "SA Pacific Standard Time"},
             {"paris", "Romance Standard Time"},
             {"philadelphia", "Eastern Standard Time"},
-            {"phoenix", "Mountain Standard Time"},
+            {"phoenix", "US Mountain Standard Time"},
             {"port louis", "Mauritius Standard Time"},
             {"port moresby", "West Pacific Standard Time"},
             {"portland", "Pacific Standard Time"},
@@ -573,7 +574,7 @@ namespace DraleLio.Utils.TypeExtensions
             {"toledo", "Eastern Standard Time"},
             {"toronto", "Eastern Standard Time"},
             {"trinidad and tobago", "SA Western Standard Time"},
-            {"tucson", "Mountain Standard Time"},
+            {"tucson", "US Mountain Standard Time"},
             {"ulaanbaatar", "Ulaanbaatar Standard Time"},
             {"urumqi", "China Standard Time"},
             {"vancouver", "Pacific Standard Time"},
@@ -1082,7 +1083,7 @@ namespace DraleLio.Utils.TypeExtensions
                     if (tickSpan[i] != ISO8601_ZERO_CHAR) break;
                     hasTicks--;
                 }
-                return hasTicks <= offset ? null : tickSpan.Slice(offset, (hasTicks - offset) + 1);
+                return hasTicks < offset ? null : tickSpan.Slice(offset, (hasTicks - offset) + 1);
             }
             // Without trimming, the first precision digits are taken, which truncates rather than
             // rounds. For example, "1239999" at precision 3 gives "123".
