@@ -40,9 +40,10 @@ namespace DraleLio.Tests
             Assert.Equal(utc, parsed.ToUtcIso8601String());
         }
 
-        // denver kept DST, calgary is on Mountain time and mumbai's id was one the system zone list lacks
+        // denver kept DST, calgary is on Mountain time, toledo was only in the Windows table and mumbai's id was one the system zone list lacks
         [Theory]
         [InlineData("New York", 8, 0)]
+        [InlineData("toledo", 8, 0)]
         [InlineData("denver", 6, 0)]
         [InlineData("calgary", 6, 0)]
         [InlineData("mumbai", 17, 30)]
