@@ -232,6 +232,31 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void Tcp_SendWaitingLongerThanItsTimeout_ThrowsAndClientStaysOpen()
+        {
+            // A peer that never reads, so a large send stays in its write and keeps the send lock
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Server.ReceiveBufferSize = 4096;
+            peer.Start();
+            try
+            {
+                using (var client = new TcpMessageClient("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port))
+                {
+                    client.ConnectAsync().Wait();
+                    var large = client.SendMessageAsync("LARGE", 1, new Ping { Text = Incompressible(8000000) });
+                    Assert.False(large.IsCompleted);
+
+                    Assert.Throws<TimeoutException>(() => client.SendMessageAsync("SMALL", 1, new Ping(), null, 300).GetAwaiter().GetResult());
+                    Assert.False(client.IsClosed());
+                }
+            }
+            finally
+            {
+                peer.Stop();
+            }
+        }
+
+        [Fact]
         public void Tcp_UnsolicitedMessage_ReachesClientCallback()
         {
             var port = UpdaterInstall.FreePort();
@@ -249,6 +274,29 @@ namespace DraleLio.Tests
 
                 WaitFor(() => pushed.Count == 1);
                 Assert.Equal("PUSH:news", pushed[0]);
+            }
+        }
+
+        [Fact]
+        public void Tcp_QueuedClient_ClosesAfterTenBodyErrorsInARow()
+        {
+            var port = UpdaterInstall.FreePort();
+            IMessageClient serverSide = null;
+            var errors = 0;
+            using (var server = new TcpMessageServer(Loopback(port)))
+            using (var client = new TcpMessageClient("127.0.0.1", port, (c, m) => m.GetBody<TelneTecBody>(), (c, e) => Interlocked.Increment(ref errors), queueMillis: 20))
+            {
+                server.Start((c, m) => serverSide = c, (c, e) => { });
+                client.ConnectAsync().Wait();
+                client.SendMessageAsync("HELLO", 1).Wait();
+                WaitFor(() => serverSide != null);
+
+                // A text whose Data array is cut short is no TelneTecBody, so each callback fails to read its body
+                for (var i = 0; i < 10; i++)
+                    serverSide.SendMessageAsync("TEXT", 5, new StringUtf8Body { Value = "{\"Data\":[[[1,2" }).Wait();
+
+                WaitFor(() => client.IsClosed());
+                Assert.Equal(10, errors);
             }
         }
 
@@ -284,6 +332,21 @@ namespace DraleLio.Tests
                 var e = Assert.ThrowsAny<Exception>(() => client.SendMessageAsync("AGAIN", 1).Wait());
                 Assert.Contains("already closed", (e.InnerException ?? e).Message);
             }
+        }
+
+        [Fact]
+        public void Tcp_ClosedServer_FreesPlainAndSecurePorts()
+        {
+            var port = UpdaterInstall.FreePort();
+            var securePort = UpdaterInstall.FreePort();
+            var server = new TcpMessageServer(new SocketServerConfig { SocketPort = port, SecureSocketPort = securePort, LocalIpAddress = "127.0.0.1" });
+            server.Start((c, m) => { }, (c, e) => { }, name => null);
+
+            server.Close();
+            Thread.Sleep(300);
+
+            foreach (var closedPort in new[] { port, securePort })
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", closedPort).Close());
         }
 
         [Theory]

@@ -237,6 +237,8 @@ namespace DraleLio.Utils.Networking
                                 continue;
                             }
                         }
+                        // Ten body errors in a row close the client, as any other error has already done
+                        Close();
                         // Clean up messages in queue - no callbacks though since client is closed
                         while (_newMessages?.TryDequeue(out msg) ?? false) {
                             try {
@@ -697,7 +699,9 @@ namespace DraleLio.Utils.Networking
 
             async Task<bool> waitForWriteAccess() {
                 try {
-                    await (_streamWriteMutexSlim?.WaitAsync(timeoutInMillis) ?? Task.FromResult(true)).ConfigureAwait(false);
+                    if (!await (_streamWriteMutexSlim?.WaitAsync(timeoutInMillis) ?? Task.FromResult(true)).ConfigureAwait(false)) {
+                        throw new TimeoutException($"Timeout getting lock to send {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}; timeoutInMillis = {timeoutInMillis}");
+                    }
                     return true;
                 } catch (Exception e) {
                     _currAccessNum++;

@@ -269,7 +269,7 @@ namespace DraleLio.Utils.Networking
                 }
                 catch { }
             }
-            if (_securePort <= 0)
+            if (_securePort <= 0 || _closed)
             {
                 return false;
             }
