@@ -413,6 +413,48 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void Udp_ServerMadeClientClosed_ServerStillAnswers()
+        {
+            var port = FreeUdpPort();
+            var server = new UdpMessageServer(Loopback(port));
+            try
+            {
+                // The handler answers and then closes the client the server made for the sender
+                server.Start((c, m) => { c.SendMessageAsync(m.Topic, 2, new Ping { Text = "re:" + m.GetBody<Ping>().Text }, m.Metadata).Wait(); ((UdpMessageClient)c).Close(); }, (c, e) => { });
+
+                foreach (var text in new[] { "one", "two" })
+                    using (var client = new UdpMessageClient("127.0.0.1", port))
+                        Assert.Equal("re:" + text, client.GetResponseSync("UREQ", 1, new Ping { Text = text }, null, 3000).GetBody<Ping>().Text);
+            }
+            finally
+            {
+                server.Close();
+            }
+        }
+
+        [Fact]
+        public void Udp_ServerOnIPv6Address_ReceivesDatagrams()
+        {
+            var bytes = new byte[] { 0, 1, 0, 40 }.Concat(System.Text.Encoding.UTF8.GetBytes("#NotDrale!")).Concat(new byte[26]).ToArray();
+            var port = FreeUdpPort();
+            Exception reported = null;
+            var server = new UdpMessageServer(new SocketServerConfig { SocketPort = port, LocalIpAddress = "::1" });
+            try
+            {
+                server.Start((c, m) => { }, (c, e) => reported = e);
+                using (var raw = new UdpClient(AddressFamily.InterNetworkV6))
+                    raw.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.IPv6Loopback, port));
+
+                WaitFor(() => reported != null);
+                Assert.Contains("header key", reported.ToString());
+            }
+            finally
+            {
+                server.Close();
+            }
+        }
+
+        [Fact]
         public void Discovery_ListenerAnswersUpdateDownloaderRequest()
         {
             var port = FreeUdpPort();

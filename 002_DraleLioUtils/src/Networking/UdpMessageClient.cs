@@ -143,9 +143,10 @@ namespace DraleLio.Utils.Networking
         }
         private void SetRemoteIp(string host)
         {
-            // Takes the first resolved address. When DNS gives nothing, falls back to parsing the
-            // host as a literal IP. If neither works, sends go by host name.
-            IPAddress ipAdx = Dns.GetHostAddresses(host)?.FirstOrDefault();
+            // Takes the first resolved IPv4 address, the family of the socket. When DNS gives
+            // none, falls back to parsing the host as a literal IP. If neither works, sends go by
+            // host name.
+            IPAddress ipAdx = Dns.GetHostAddresses(host)?.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
             if (ipAdx == null && !IPAddress.TryParse(host, out ipAdx))
             {
                 return;
@@ -566,9 +567,13 @@ namespace DraleLio.Utils.Networking
             {
                 _udpServer?.ForgetEndpoint(_remoteEndpoint);
             }
+            // A server-owned client shares the server's own socket, which only the server closes.
+            if (_udpServer != null)
+            {
+                return;
+            }
             try
             {
-                // For a server-owned client this socket is the server's own socket.
                 _udpClient.Client.Shutdown(SocketShutdown.Send);
             }
             catch { }

@@ -70,14 +70,18 @@ namespace DraleLio.Utils.Networking
             UdpReceiveResult result = default(UdpReceiveResult);
             try
             {
-                // A failed receive, for example after the socket is disposed, leaves result at its
-                // default; the parse below then throws and is reported only while the server is
-                // still open.
                 result = await _udpListener.ReceiveAsync().ConfigureAwait(false);
             }
-            catch
+            catch(Exception ex)
             {
-                // ignored
+                // A failed receive, for example after the socket is disposed, is reported as it is
+                // only while the server is still open, and the next receive is started.
+                if(!_closed)
+                {
+                    _exceptionCallback?.Invoke(null, ex);
+                }
+                ReceiveMessagesAsync();
+                return;
             }
 
             // This call is not awaited; it starts the next receive before the current buffer is
@@ -158,7 +162,7 @@ namespace DraleLio.Utils.Networking
                 {
                     Cleanup();
                 }
-                _udpListener = new UdpClient();
+                _udpListener = new UdpClient(_ipAddress.AddressFamily);
                 // allow it to cross networks
                 _udpListener.Ttl = 255;
                 // ReuseAddress has to be set before Bind, or it has no effect on this socket.
