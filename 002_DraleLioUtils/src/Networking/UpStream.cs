@@ -156,10 +156,10 @@ namespace DraleLio.Utils.Networking
             return bytes;
         }
 
-        internal async Task GetBytesAsync(byte[] bytes, int numBytes = 0)
+        internal async Task GetBytesAsync(byte[] bytes, int numBytes = -1)
         {
-            // Zero or a negative count means fill the whole array.
-            if(numBytes < 1)
+            // A negative count, the default, means fill the whole array; zero reads nothing.
+            if(numBytes < 0)
             {
                 numBytes = bytes.Length;
             }
