@@ -88,7 +88,9 @@ namespace DraleLio.Utils.Networking
 
                 try
                 {
-                    curClient?.Dispose();
+                    // Other posts may still be running on the old client; it is disposed only after
+                    // they have had its 30 s timeout.
+                    Task.Delay(TimeSpan.FromSeconds(60)).ContinueWith(t => curClient?.Dispose());
                 }
                 catch
                 {
@@ -120,9 +122,9 @@ namespace DraleLio.Utils.Networking
 
             try
             {
-                // The old client can be disposed here even when another thread's new one was kept,
-                // and a request still using the old client can then fail.
-                curClient?.Dispose();
+                // Requests still running on the old client are not cut off: it is disposed only
+                // after they have had its 30 s timeout.
+                Task.Delay(TimeSpan.FromSeconds(60)).ContinueWith(t => curClient?.Dispose());
             }
             catch
             {
