@@ -52,22 +52,29 @@ namespace DraleLio.Utils.InProcPubSub
         internal void Subscribe(TTopic topic, ConcurrentQueue<TMsg> messageQueue)
         {
             // The first subscriber to a topic creates that topic's queue set; subscribing twice
-            // leaves a single entry.
-            _subscribersQueuesByTopic
-                .GetOrAdd(topic, new ConcurrentDictionary<ConcurrentQueue<TMsg>, bool>())
-                .AddOrUpdate(messageQueue, false, (key, val) => false);
+            // leaves a single entry. The lock keeps an unsubscribe from dropping the set as empty
+            // while a queue is being added to it.
+            lock (_subscribersQueuesByTopic)
+            {
+                _subscribersQueuesByTopic
+                    .GetOrAdd(topic, new ConcurrentDictionary<ConcurrentQueue<TMsg>, bool>())
+                    .AddOrUpdate(messageQueue, false, (key, val) => false);
+            }
         }
 
         internal void UnSubscribeFromTopic(TTopic topic, ConcurrentQueue<TMsg> messageQueue)
         {
-            if (_subscribersQueuesByTopic.TryGetValue(topic, out var subscribersQueue))
+            lock (_subscribersQueuesByTopic)
             {
-                subscribersQueue.TryRemove(messageQueue, out var nonsense);
-                // A topic with no subscribers left is dropped so the dictionary does not keep
-                // empty sets.
-                if (subscribersQueue.Count == 0)
+                if (_subscribersQueuesByTopic.TryGetValue(topic, out var subscribersQueue))
                 {
-                    _subscribersQueuesByTopic.TryRemove(topic, out var nonsense1);
+                    subscribersQueue.TryRemove(messageQueue, out var nonsense);
+                    // A topic with no subscribers left is dropped so the dictionary does not keep
+                    // empty sets.
+                    if (subscribersQueue.Count == 0)
+                    {
+                        _subscribersQueuesByTopic.TryRemove(topic, out var nonsense1);
+                    }
                 }
             }
         }
@@ -76,12 +83,15 @@ namespace DraleLio.Utils.InProcPubSub
         {
             // Removing entries while enumerating is allowed on ConcurrentDictionary, so emptied
             // topics can be pruned in this loop.
-            foreach (var subscribers in _subscribersQueuesByTopic)
+            lock (_subscribersQueuesByTopic)
             {
-                subscribers.Value.TryRemove(messageQueue, out var nonsense);
-                if (subscribers.Value.Count == 0)
+                foreach (var subscribers in _subscribersQueuesByTopic)
                 {
-                    _subscribersQueuesByTopic.TryRemove(subscribers.Key, out var nonsense1);
+                    subscribers.Value.TryRemove(messageQueue, out var nonsense);
+                    if (subscribers.Value.Count == 0)
+                    {
+                        _subscribersQueuesByTopic.TryRemove(subscribers.Key, out var nonsense1);
+                    }
                 }
             }
         }
