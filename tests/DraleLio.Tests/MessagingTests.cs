@@ -153,6 +153,47 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void InProc_UiClients_DeliverOnTheControlsThread()
+        {
+            System.Windows.Forms.Form form = null;
+            var shown = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                form = new System.Windows.Forms.Form();
+                form.Shown += (s, e) => shown.Set();
+                System.Windows.Forms.Application.Run(form);
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(shown.Wait(30000));
+            var single = new List<string>();
+            var batched = new List<string>();
+            var clients = new[]
+            {
+                InProcClient<string>.CreateUiClient(form, m => { lock (single) single.Add(m + (Thread.CurrentThread == ui ? "" : " off the UI thread")); }, privateChannelName: "ui-desk"),
+                InProcClient<string>.CreateUiBatchClient(form, ms => { lock (batched) batched.AddRange(ms.Select(m => m + (Thread.CurrentThread == ui ? "" : " off the UI thread"))); }, privateChannelName: "ui-desk")
+            };
+            clients[0].SubscribeToAll();
+            clients[1].SubscribeToTopic("T");
+            try
+            {
+                var pub = InProcClient<string>.CreatePubOnlyClient("ui-desk");
+                pub.Publish("plain");
+                pub.Publish("T", "topic");
+
+                WaitFor(() => single.Count == 2 && batched.Count == 1);
+                Assert.Equal(new[] { "plain", "topic" }, single);
+                Assert.Equal(new[] { "topic" }, batched);
+            }
+            finally
+            {
+                foreach (var client in clients)
+                    client.Close();
+                form.Invoke(new Action(form.Close));
+            }
+        }
+
+        [Fact]
         public void Tcp_HandlerAnswersRequest_WithMetadataBothWays()
         {
             var port = UpdaterInstall.FreePort();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace DraleLio.Utils.InProcPubSub
 {
@@ -13,6 +14,7 @@ namespace DraleLio.Utils.InProcPubSub
   {
     private const int DefaultBatchThrottleInMillis = 1;
     private readonly CallbackThreadType _callbackThreadType;
+    private readonly Control _uiControl;
     private readonly Action<TMsg> _messageCallback;
     private Action<TMsg> _wrappedCallback;
     private readonly Action<IEnumerable<TMsg>> _batchMessageCallback;
@@ -35,6 +37,7 @@ namespace DraleLio.Utils.InProcPubSub
       string privateChannelName = null)
     {
       this._callbackThreadType = callbackThreadType;
+      this._uiControl = (Control) uiControl;
       this._messageCallback = messageCallback;
       this._batchMessageCallback = batchMessageCallback;
       // Negative throttle values count as 0, meaning no throttle.
@@ -42,8 +45,9 @@ namespace DraleLio.Utils.InProcPubSub
       this._privateChannelName = privateChannelName;
       this._msgServer = privateChannelName == null ? InProcMsgServer<TMsg>.GetInstance() : InProcMsgServer<TMsg>.GetInstance(privateChannelName);
       this._open = true;
-      // Publish-only and UI clients use CallbackThreadType.None, so they get no monitor thread and
-      // no wrapped callback.
+      // Publish-only clients use CallbackThreadType.None, so they get no monitor thread and no
+      // wrapped callback. UI clients use it too, but get both: their callback runs on the control's
+      // thread.
       if (!this.HasCallback())
         return;
       this.SetupCallback();
@@ -109,7 +113,7 @@ namespace DraleLio.Utils.InProcPubSub
       switch (this._callbackThreadType)
       {
         case CallbackThreadType.None:
-          return false;
+          return this._uiControl != null;
         default:
           return true;
       }
@@ -118,7 +122,7 @@ namespace DraleLio.Utils.InProcPubSub
     private void SetupCallback()
     {
       // A batch callback is used only when no single-message callback was given. The thread type
-      // decides where each call runs.
+      // decides where each call runs; with None (a UI client) it runs on the control's thread.
       if (this._messageCallback == null)
       {
         switch (this._callbackThreadType)
@@ -134,6 +138,9 @@ namespace DraleLio.Utils.InProcPubSub
             {
               IsBackground = true
             }.Start((object) msgs));
+            break;
+          case CallbackThreadType.None:
+            this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => this._uiControl.BeginInvoke((Delegate) new Action<object>(this.InvokeBatchCallback), (object) msgs));
             break;
           default:
             this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => {});
@@ -155,6 +162,9 @@ namespace DraleLio.Utils.InProcPubSub
             {
               IsBackground = true
             }.Start((object) msg));
+            break;
+          case CallbackThreadType.None:
+            this._wrappedCallback = (Action<TMsg>) (msg => this._uiControl.BeginInvoke((Delegate) new Action<object>(this.InvokeCallback), (object) msg));
             break;
           default:
             this._wrappedCallback = (Action<TMsg>) (msg => {});
