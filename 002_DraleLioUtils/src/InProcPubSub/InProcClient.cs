@@ -200,7 +200,7 @@ namespace DraleLio.Utils.InProcPubSub
           // pulsed.
           lock (this._msgServer.MonitorLockObj)
           {
-            if (this._msgQueue.IsEmpty)
+            if (this._msgQueue.IsEmpty && this._open)
               Monitor.Wait(this._msgServer.MonitorLockObj);
           }
         }
@@ -236,7 +236,7 @@ namespace DraleLio.Utils.InProcPubSub
         {
           lock (this._msgServer.MonitorLockObj)
           {
-            if (this._msgQueue.IsEmpty)
+            if (this._msgQueue.IsEmpty && this._open)
               Monitor.Wait(this._msgServer.MonitorLockObj);
           }
         }
@@ -354,8 +354,11 @@ namespace DraleLio.Utils.InProcPubSub
 
     public void Close()
     {
-      // A monitor thread blocked in Monitor.Wait sees this flag only after it wakes up again.
+      // A monitor thread blocked in Monitor.Wait sees this flag only after it wakes up, so the
+      // lock is pulsed.
       this._open = false;
+      lock (this._msgServer.MonitorLockObj)
+        Monitor.PulseAll(this._msgServer.MonitorLockObj);
       this._msgServer.ReleaseQueue(this._msgQueue);
       this.ClearTopicSubscriptions();
     }
