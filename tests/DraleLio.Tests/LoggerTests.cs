@@ -49,10 +49,8 @@ namespace DraleLio.Tests
             Assert.Contains(Directory.GetFiles(log.Directory, "t-roll.*.log"), f => new FileInfo(f).Length == 1048576);
         }
 
-        [Fact]
-        public void Log_PostsLinesToCentralLogUrl_ExceptLocalOnly()
+        private static HttpListener StartCentralLog(BlockingCollection<string> posted, int replyDelayMillis = 0)
         {
-            var posted = new BlockingCollection<string>();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + TestConfig.CentralLogPort + "/");
             listener.Start();
@@ -63,6 +61,7 @@ namespace DraleLio.Tests
                     while (true)
                     {
                         var context = listener.GetContext();
+                        Thread.Sleep(replyDelayMillis);
                         using (var reader = new StreamReader(context.Request.InputStream))
                             posted.Add(context.Request.Url.AbsolutePath + " " + reader.ReadToEnd());
                         context.Response.Close();
@@ -70,7 +69,14 @@ namespace DraleLio.Tests
                 }
                 catch { }
             }) { IsBackground = true }.Start();
+            return listener;
+        }
 
+        [Fact]
+        public void Log_PostsLinesToCentralLogUrl_ExceptLocalOnly()
+        {
+            var posted = new BlockingCollection<string>();
+            var listener = StartCentralLog(posted);
             try
             {
                 var marker = Guid.NewGuid().ToString("N");
@@ -86,6 +92,27 @@ namespace DraleLio.Tests
                 Assert.Equal(4, fileLines.Length);
                 Assert.Equal(fileLines.Skip(2).Select(l => "/log " + l), received.OrderBy(r => r.Contains("level=Error")));
                 Assert.Empty(posted);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void Flush_WaitsForCentralLogPosts()
+        {
+            var posted = new BlockingCollection<string>();
+            var listener = StartCentralLog(posted, 300);
+            try
+            {
+                var marker = Guid.NewGuid().ToString("N");
+                var log = Logger.GetLogger("t-central");
+                log.LogInfo("one " + marker);
+                log.LogInfo("two " + marker);
+                log.Flush();
+
+                Assert.Equal(2, posted.Count(p => p.Contains(marker)));
             }
             finally
             {

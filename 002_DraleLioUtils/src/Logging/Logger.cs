@@ -596,26 +596,23 @@ namespace DraleLio.Utils.Logging
                             continue;
 
                         Exception err = null;
-                        // _midPosts counts batches being handed to the central client;
+                        // _midPosts counts batches being posted to the central log;
                         // AwaitCentralLogPosts polls it during a flush or a kill.
                         Interlocked.Increment(ref _midPosts);
-                        // ForEach with an async lambda does not wait for the posts. Each lambda
-                        // runs until its first await and then returns, so the decrement below can
-                        // happen while posts are still in flight, and err is only set if a post
-                        // fails before that point.
-                        formattedMessagesList.ForEach(async fm =>
+                        // Each post is waited for in turn, so the decrement below comes only after
+                        // the whole batch is posted; after the first failure the rest are skipped.
+                        formattedMessagesList.ForEach(fm =>
                         {
                             try
                             {
                                 if (err != null)
                                     return;
-                                await _centralLogClient.PostAsync(fm, centralLogUrl).ConfigureAwait(false);
+                                _centralLogClient.PostAsync(fm, centralLogUrl).GetAwaiter().GetResult();
                             }
                             catch (Exception ex)
                             {
-                                // This counter is not interlocked and can be updated from
-                                // continuations on several threads. Above 10 it suspends central
-                                // logging for 180 minutes after the last recorded error time.
+                                // Above 10 errors central logging is suspended for 180 minutes
+                                // after the last recorded error time.
                                 ++_numCappCentralErrors;
                                 err = err ?? ex;
                             }
