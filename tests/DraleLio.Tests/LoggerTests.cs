@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using DraleLio.Utils.Configuration;
 using DraleLio.Utils.Logging;
 using Xunit;
 
@@ -47,6 +48,36 @@ namespace DraleLio.Tests
 
             Assert.EndsWith("message=after roll", File.ReadAllText(path).Trim());
             Assert.Contains(Directory.GetFiles(log.Directory, "t-roll.*.log"), f => new FileInfo(f).Length == 1048576);
+        }
+
+        [Fact]
+        public void GetLogger_LoggingConfigLocked_WriterStillWrites()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "dltlock" + Guid.NewGuid().ToString("N").Substring(0, 8), "config");
+            Directory.CreateDirectory(Path.Combine(dir, "default"));
+            File.WriteAllText(Path.Combine(dir, "default", "default_linux.cfg"), "disable-cappcentral-discovery=true\n");
+            File.WriteAllText(Path.Combine(dir, "default", "logging-config.json"), "[]");
+            // Held open by another handle (an editor, a copy) while the logger starts; Config and
+            // the logger are process-wide, so they start afresh in a domain of their own
+            var domain = AppDomain.CreateDomain("locked" + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("dir", dir);
+            using (new FileStream(Path.Combine(dir, "default", "logging-config.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                domain.DoCallBack(LogWithoutFlush);
+            try { Directory.Delete(Path.GetDirectoryName(dir), true); } catch { }
+
+            Assert.Equal(1, domain.GetData("lines"));
+        }
+
+        private static void LogWithoutFlush()
+        {
+            Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", (string)AppDomain.CurrentDomain.GetData("dir"), new string[0], null, true);
+            var log = Logger.GetLogger("t-locked");
+            log.LogInfo("written");
+            var path = Path.Combine(log.Directory, "dralelio_tests.log");
+            int Lines() => File.Exists(path) ? File.ReadAllLines(path).Count(l => l.EndsWith("message=written")) : 0;
+            for (var i = 0; i < 30 && Lines() == 0; i++)
+                Thread.Sleep(100);
+            AppDomain.CurrentDomain.SetData("lines", Lines());
         }
 
         private static HttpListener StartCentralLog(BlockingCollection<string> posted, int replyDelayMillis = 0)

@@ -962,8 +962,8 @@ namespace DraleLio.Utils.Logging
             try
             {
                 // The file is read first as an array; if that throws, it is read again as one
-                // object. If both throw, configs stays null and the loop below throws, which
-                // leaves the default channel unregistered.
+                // object. If both throw, no configs are read and the channels keep the ones they
+                // have.
                 configs = Config.GetConfigArrayFromJsonFile<LoggingConfig>(LoggingConfigFileName) ?? new LoggingConfig[0];
             }
             catch { }
@@ -975,7 +975,10 @@ namespace DraleLio.Utils.Logging
                     var config = Config.GetConfigObjFromJsonFile<LoggingConfig>(LoggingConfigFileName);
                     configs = config == null ? new LoggingConfig[0] : new LoggingConfig[] { config };
                 }
-                catch { }
+                catch
+                {
+                    configs = new LoggingConfig[0];
+                }
             }
 
             foreach (var config in configs)
