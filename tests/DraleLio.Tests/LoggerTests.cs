@@ -50,6 +50,13 @@ namespace DraleLio.Tests
             Assert.Contains(Directory.GetFiles(log.Directory, "t-roll.*.log"), f => new FileInfo(f).Length == 1048576);
         }
 
+        [Theory]
+        [InlineData("/var/log/app/", "a.log", "/var/log/app/a.log")]
+        [InlineData(null, "a.log", null)]
+        [InlineData("/var/log/app", null, null)]
+        public void GetFilePath_JoinsDirectoryAndFileName_NullWithoutEither(string directory, string fileName, string expected)
+            => Assert.Equal(expected, new LoggingConfig { Directory = directory, FileName = fileName }.GetFilePath());
+
         [Fact]
         public void GetLogger_LoggingConfigLocked_WriterStillWrites()
         {

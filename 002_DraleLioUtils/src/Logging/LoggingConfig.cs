@@ -111,7 +111,9 @@ namespace DraleLio.Utils.Logging
     public string GetFilePath()
     {
       string directory = this.GetDirectory();
-      if (string.IsNullOrWhiteSpace(directory) && string.IsNullOrWhiteSpace(this.FileName) && string.IsNullOrWhiteSpace(this.FileNameFormat))
+      // A path needs both a directory and a file name (or their formats); without either there is
+      // none.
+      if (string.IsNullOrWhiteSpace(directory) || string.IsNullOrWhiteSpace(this.FileName) && string.IsNullOrWhiteSpace(this.FileNameFormat))
         return (string) null;
       string path = this.FileName;
       if (string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(this.FileNameFormat))
