@@ -27,5 +27,25 @@ namespace DraleLio.Tests
             Assert.InRange(delta.ElapsedSeconds, 0.04, 30);
             Assert.Contains("; ElapsedSeconds = ", delta.LogMessage);
         }
+
+        [Fact]
+        public void TotalCpu_WithEveryCoreBusy_IsAboveOneCoresShare()
+        {
+            var stop = false;
+            for (var i = 0; i < Environment.ProcessorCount; i++)
+                new Thread(() => { while (!Volatile.Read(ref stop)) { } }) { IsBackground = true }.Start();
+            try
+            {
+                new ResourceStats();
+                Thread.Sleep(1000);
+                var busy = new ResourceStats();
+
+                Assert.InRange(busy.TotalCpuPctUsage, 100.0 / busy.NumProcessors + 1, 100);
+            }
+            finally
+            {
+                Volatile.Write(ref stop, true);
+            }
+        }
     }
 }

@@ -187,10 +187,11 @@ namespace DraleLio.Utils.Logging
       try
       {
         // A rate counter returns 0 on its first NextValue because it needs two samples. So a zero
-        // reading is sampled once more. The value is divided by the processor count.
-        this.TotalCpuPctUsage = Math.Round((double) ((float) ResourceStats._totalCpuPctUsageCtr.NextValue() / (float) this.NumProcessors), 3, MidpointRounding.AwayFromZero);
+        // reading is sampled once more. The _Total instance is already averaged over all
+        // processors, 0..100.
+        this.TotalCpuPctUsage = Math.Round((double) ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
         if (DoubleExtensions.AlmostEquals(this.TotalCpuPctUsage, 0.0, 1E-15))
-          this.TotalCpuPctUsage = Math.Round((double) ((float) ResourceStats._totalCpuPctUsageCtr.NextValue() / (float) this.NumProcessors), 3, MidpointRounding.AwayFromZero);
+          this.TotalCpuPctUsage = Math.Round((double) ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
       {
