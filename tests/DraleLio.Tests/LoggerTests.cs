@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using DraleLio.Utils.Configuration;
 using DraleLio.Utils.Logging;
 using Xunit;
 
@@ -49,10 +50,45 @@ namespace DraleLio.Tests
             Assert.Contains(Directory.GetFiles(log.Directory, "t-roll.*.log"), f => new FileInfo(f).Length == 1048576);
         }
 
+        [Theory]
+        [InlineData("/var/log/app/", "a.log", "/var/log/app/a.log")]
+        [InlineData(null, "a.log", null)]
+        [InlineData("/var/log/app", null, null)]
+        public void GetFilePath_JoinsDirectoryAndFileName_NullWithoutEither(string directory, string fileName, string expected)
+            => Assert.Equal(expected, new LoggingConfig { Directory = directory, FileName = fileName }.GetFilePath());
+
         [Fact]
-        public void Log_PostsLinesToCentralLogUrl_ExceptLocalOnly()
+        public void GetLogger_LoggingConfigLocked_WriterStillWrites()
         {
-            var posted = new BlockingCollection<string>();
+            var dir = Path.Combine(Path.GetTempPath(), "dltlock" + Guid.NewGuid().ToString("N").Substring(0, 8), "config");
+            Directory.CreateDirectory(Path.Combine(dir, "default"));
+            File.WriteAllText(Path.Combine(dir, "default", "default_linux.cfg"), "disable-cappcentral-discovery=true\n");
+            File.WriteAllText(Path.Combine(dir, "default", "logging-config.json"), "[]");
+            // Held open by another handle (an editor, a copy) while the logger starts; Config and
+            // the logger are process-wide, so they start afresh in a domain of their own
+            var domain = AppDomain.CreateDomain("locked" + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("dir", dir);
+            using (new FileStream(Path.Combine(dir, "default", "logging-config.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                domain.DoCallBack(LogWithoutFlush);
+            try { Directory.Delete(Path.GetDirectoryName(dir), true); } catch { }
+
+            Assert.Equal(1, domain.GetData("lines"));
+        }
+
+        private static void LogWithoutFlush()
+        {
+            Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", (string)AppDomain.CurrentDomain.GetData("dir"), new string[0], null, true);
+            var log = Logger.GetLogger("t-locked");
+            log.LogInfo("written");
+            var path = Path.Combine(log.Directory, "dralelio_tests.log");
+            int Lines() => File.Exists(path) ? File.ReadAllLines(path).Count(l => l.EndsWith("message=written")) : 0;
+            for (var i = 0; i < 30 && Lines() == 0; i++)
+                Thread.Sleep(100);
+            AppDomain.CurrentDomain.SetData("lines", Lines());
+        }
+
+        private static HttpListener StartCentralLog(BlockingCollection<string> posted, int replyDelayMillis = 0)
+        {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + TestConfig.CentralLogPort + "/");
             listener.Start();
@@ -63,6 +99,7 @@ namespace DraleLio.Tests
                     while (true)
                     {
                         var context = listener.GetContext();
+                        Thread.Sleep(replyDelayMillis);
                         using (var reader = new StreamReader(context.Request.InputStream))
                             posted.Add(context.Request.Url.AbsolutePath + " " + reader.ReadToEnd());
                         context.Response.Close();
@@ -70,7 +107,14 @@ namespace DraleLio.Tests
                 }
                 catch { }
             }) { IsBackground = true }.Start();
+            return listener;
+        }
 
+        [Fact]
+        public void Log_PostsLinesToCentralLogUrl_ExceptLocalOnly()
+        {
+            var posted = new BlockingCollection<string>();
+            var listener = StartCentralLog(posted);
             try
             {
                 var marker = Guid.NewGuid().ToString("N");
@@ -86,6 +130,27 @@ namespace DraleLio.Tests
                 Assert.Equal(4, fileLines.Length);
                 Assert.Equal(fileLines.Skip(2).Select(l => "/log " + l), received.OrderBy(r => r.Contains("level=Error")));
                 Assert.Empty(posted);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void Flush_WaitsForCentralLogPosts()
+        {
+            var posted = new BlockingCollection<string>();
+            var listener = StartCentralLog(posted, 300);
+            try
+            {
+                var marker = Guid.NewGuid().ToString("N");
+                var log = Logger.GetLogger("t-central");
+                log.LogInfo("one " + marker);
+                log.LogInfo("two " + marker);
+                log.Flush();
+
+                Assert.Equal(2, posted.Count(p => p.Contains(marker)));
             }
             finally
             {
