@@ -637,7 +637,7 @@ namespace DraleLio.Utils.Files
 		private static bool DecompressFile(string outputDir, GZipStream zipStream, Regex filter)
 		{
 			byte[] lenBytes = new byte[4];
-			if (zipStream.Read(lenBytes, 0, 4) < 4)
+			if (ReadFull(zipStream, lenBytes) < 4)
 			{
 				return false;
 			}
@@ -647,17 +647,17 @@ namespace DraleLio.Utils.Files
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < dirInfoLen; ++i)
 			{
-				zipStream.Read(bytes, 0, bytes.Length);
+				ReadFull(zipStream, bytes);
 				sb.Append(BitConverter.ToChar(bytes, 0));
 			}
 			var subpath = sb.ToString();
 
 			byte[] lenBytes2 = new byte[4];
-			zipStream.Read(lenBytes2, 0, 4);
+			ReadFull(zipStream, lenBytes2);
 			var fileByteLen = BitConverter.ToInt32(lenBytes2, 0);
 
 			byte[] buffer = new byte[fileByteLen];
-			zipStream.Read(buffer, 0, buffer.Length);
+			ReadFull(zipStream, buffer);
 
 			if (filter?.IsMatch(subpath) ?? true)
 			{
@@ -679,6 +679,22 @@ namespace DraleLio.Utils.Files
 			}
 
 			return true;
+		}
+
+		/// <summary>
+		/// A GZipStream read may return fewer bytes than asked, e.g. at the end of an inflate
+		/// chunk, so reads are repeated until the buffer is full or the stream ends.
+		/// </summary>
+		private static int ReadFull(Stream stream, byte[] buffer)
+		{
+			int read = 0;
+			int n;
+			while (read < buffer.Length && (n = stream.Read(buffer, read, buffer.Length - read)) > 0)
+			{
+				read += n;
+			}
+
+			return read;
 		}
 
 		private static bool IsWithinDirectory(string baseDir, string path)
