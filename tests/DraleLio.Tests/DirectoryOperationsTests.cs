@@ -178,6 +178,24 @@ namespace DraleLio.Tests
             }
         }
 
+        [Fact]
+        public void WatchDirectory_PollsNoMoreOftenThanItsInterval()
+        {
+            var polls = 0;
+            using (DirectoryOperations.WatchDirectory(P("watch"), (n, o, p) => Interlocked.Increment(ref polls), "*.txt", true, -25))
+            {
+                Thread.Sleep(1200);
+                // a file changed every 100 ms for 3.5 s meets at most one poll of a 25-second interval
+                for (var i = 0; i < 35; i++)
+                {
+                    FileOperations.WriteFile(i.ToString(), P("watch", "w.txt"));
+                    File.SetLastWriteTimeUtc(P("watch", "w.txt"), DateTime.UtcNow.AddSeconds(i));
+                    Thread.Sleep(100);
+                }
+            }
+            Assert.InRange(polls, 0, 1);
+        }
+
         private static void Wait(Func<bool> done)
         {
             for (var i = 0; i < 100 && !done(); i++)

@@ -1617,10 +1617,10 @@ namespace DraleLio.Utils.Files
 					{
 						try
 						{
-							// A watcher is polled only when the cycle count is divisible by both
-							// 50 and its Item3 value. For example, with Item3 = 60 that happens
-							// every 300 cycles, about 6 seconds of sleep.
-							if (cycles % (ulong)w.Value.Item3 != 0)
+							// A watcher is polled only when the cycle count is a multiple of 50
+							// times its Item3 value. For example, with Item3 = 60 that happens
+							// every 3000 cycles, about 60 seconds of sleep.
+							if (cycles % (50 * (ulong)w.Value.Item3) != 0)
 							{
 								continue;
 							}
