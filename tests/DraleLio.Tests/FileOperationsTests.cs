@@ -128,6 +128,7 @@ namespace DraleLio.Tests
             Assert.Equal(P("src", "sub", "c.txt"), FileOperations.FindFile("c.txt", _root));
             Assert.Equal(P("src", "sub"), DirectoryOperations.FindDirectory("sub", _root));
             Assert.Equal(new[] { "src/sub", "src/sub/deep/sub" }, Rel(DirectoryOperations.FindDirectories("sub", _root)).OrderBy(d => d));
+            Assert.Equal(new[] { "src/sub", "src/sub/deep/sub" }, Rel(DirectoryOperations.FindDirectories("sub/", _root)).OrderBy(d => d));   // a trailing separator names the same folders
             Assert.Null(FileOperations.FindFile("none.txt", _root));
         }
     }

@@ -1507,8 +1507,9 @@ namespace DraleLio.Utils.Files
 
 		/// <summary>
 		/// Returns the pattern unchanged unless it contains a path separator. Otherwise it
-		/// normalises the pattern to forward slashes without leading or trailing ones, sets
-		/// patternDir, and builds a case-insensitive regex when the pattern has wildcards.
+		/// normalises the pattern to forward slashes without leading or trailing ones and, when a
+		/// slash is left inside it, sets patternDir and builds a case-insensitive regex when the
+		/// pattern has wildcards.
 		/// </summary>
 		private static string GetCleanSearchPattern(string searchPattern, string topDir, bool includeSubDirs, bool isFiles, out string patternDir, out Regex patternRegex)
 		{ 
@@ -1548,6 +1549,13 @@ namespace DraleLio.Utils.Files
 			if (searchPattern == "/")
 			{
 				return string.Empty;
+			}
+
+			// A pattern whose only slashes were leading or trailing ones, such as "sub/", is a
+			// plain name.
+			if (!searchPattern.Contains("/"))
+			{
+				return searchPattern;
 			}
 
 			// Leading slashes are trimmed above, so any remaining slash is inside the pattern and
