@@ -132,6 +132,13 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void GetMD5Hash_IsTheSameOnThreadsHashingAtOnce()
+        {
+            var hash = DirectoryOperations.GetMD5HashAsHexString(P("src"));
+            Assert.Equal(new[] { hash }, Enumerable.Range(0, 40).AsParallel().WithDegreeOfParallelism(2).Select(_ => DirectoryOperations.GetMD5HashAsHexString(P("src"))).Distinct());
+        }
+
+        [Fact]
         public void CreateLink_LinksAFolderOrFile_ReplacingALinkOnlyWhenAllowed()
         {
             DirectoryOperations.CopyFiles(P("src"), P("other"), true, false);

@@ -89,6 +89,15 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void GetMD5Hash_IsTheSameOnThreadsHashingAtOnce()
+        {
+            Directory.CreateDirectory(_root);
+            FileOperations.WriteFileBytes(Enumerable.Range(0, 300000).Select(i => (byte)(i * 7919 >> 3)).ToArray(), P("big.bin"));
+            var hash = FileOperations.GetMD5HashAsHexString(P("big.bin"));
+            Assert.Equal(new[] { hash }, Enumerable.Range(0, 40).AsParallel().WithDegreeOfParallelism(2).Select(_ => FileOperations.GetMD5HashAsHexString(P("big.bin"))).Distinct());
+        }
+
+        [Fact]
         public void ZipAndUnZip_RoundTripAFolder_AddToZipNamesEntries()
         {
             FileOperations.WriteFile("a", P("src", "a.txt"));

@@ -29,6 +29,10 @@ namespace DraleLio.Utils.Files
 		/// </summary>
 		private static readonly ConcurrentDictionary<FileSystemWatcher, Tuple<ConcurrentDictionary<string, DateTime>, Action<string, string, bool>, int, bool>> _fileUpdateUtcTimesByWatcher = new ConcurrentDictionary<FileSystemWatcher, Tuple<ConcurrentDictionary<string, DateTime>, Action<string, string, bool>, int, bool>>();
 
+		/// <summary>
+		/// One hasher per thread, since a hasher shared by threads hashing at once mixes their data.
+		/// </summary>
+		[ThreadStatic]
 		private static MD5CryptoServiceProvider _md5;
 
 		private static readonly object _pollLockObj = new object();

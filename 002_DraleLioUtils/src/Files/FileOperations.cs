@@ -604,6 +604,7 @@ namespace DraleLio.Utils.Files
 
 
 
+		[ThreadStatic]
 		private static MD5CryptoServiceProvider _md5 = null;
 		public static byte[] GetMD5Hash(string filepath, bool includeFileName = false)
 		{
@@ -613,7 +614,8 @@ namespace DraleLio.Utils.Files
 				return null;
 			var bytes = File.ReadAllBytes(filepath) ?? new byte[] { };
 
-			// One hasher instance is reused across calls.
+			// One hasher instance per thread is reused across calls, since a hasher shared by
+			// threads hashing at once mixes their data.
 			if (_md5 == null)
 				_md5 = new MD5CryptoServiceProvider();
 
