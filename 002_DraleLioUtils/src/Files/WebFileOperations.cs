@@ -587,8 +587,11 @@ namespace DraleLio.Utils.Files {
         private static void GetCreds(string url, out string username, out string pwd) {
             username = pwd = null;
             if (string.IsNullOrWhiteSpace(url)) return;
-            // Only the text before the first '@' is used. Its last path segment is split into user
-            // and password, and both must be non-blank for either one to be set.
+            // Only the text before the first '@' is used, and a url without one carries no
+            // credentials (a last segment such as "host:21" is no user and password). Its last
+            // path segment is split into user and password, and both must be non-blank for either
+            // one to be set.
+            if (!url.Contains('@')) return;
             var parts = url.Split('@')[0].Split('/').Last()
                 .Split(':');
             if (parts.Length == 2 && parts[0].IsNotWhite() && parts[1].IsNotWhite()) {
