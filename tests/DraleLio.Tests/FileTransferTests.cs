@@ -67,6 +67,25 @@ namespace DraleLio.Tests
             Assert.False(File.Exists(onServer));
         }
 
+        [Theory]
+        [InlineData("ftp")]
+        [InlineData("http")]
+        public void DownloadToABareFileName_WritesInTheCurrentFolder(string scheme)
+        {
+            var name = "dlft" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bin";
+            try
+            {
+                Assert.True(scheme == "ftp"
+                    ? WebFileOperations.DownloadFtpFile(name, _servers.Url(scheme, "file.bin"), LocalServers.FtpUser, LocalServers.Pwd)
+                    : WebFileOperations.DownloadHttpFile(name, _servers.Url(scheme, "file.bin")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(_servers.Files, "file.bin")), File.ReadAllBytes(name));
+            }
+            finally
+            {
+                File.Delete(name);
+            }
+        }
+
         /// <summary>
         /// The folders for the upload and the second append don't exist yet, and the login folder
         /// is not "/", so they must be made from the root.

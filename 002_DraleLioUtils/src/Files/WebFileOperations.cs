@@ -421,8 +421,8 @@ namespace DraleLio.Utils.Files {
             if (targetFilename.IsNullOrWhitespace() || ftpUrl.IsNullOrWhitespace()) return false;
             ftpUrl = ftpUrl.Replace("\\", "/");
             // The local folder is created first so that writing the file cannot fail for a missing
-            // directory.
-            Directory.CreateDirectory(Path.GetDirectoryName(targetFilename));
+            // directory. A bare file name has no folder part, so its full path is used.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFilename)));
             if (username == null && pwd == null) GetCreds(ftpUrl, out username, out pwd);
             username = username ?? Environment.UserName;
             pwd = pwd ?? "user@mail.example";
@@ -442,7 +442,7 @@ namespace DraleLio.Utils.Files {
         public static bool DownloadHttpFile(string targetFilename, string httpUrl, string username = null, string pwd = null) {
             if (targetFilename.IsNullOrWhitespace() || httpUrl.IsNullOrWhitespace()) return false;
             httpUrl = httpUrl.Replace("\\", "/");
-            Directory.CreateDirectory(Path.GetDirectoryName(targetFilename));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFilename)));
             if (username == null && pwd == null) GetCreds(httpUrl, out username, out pwd);
             username = username ?? Environment.UserName;
             pwd = pwd ?? "user@mail.example";
