@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using DraleLio.Admin.Updaters.TelneTec;
 using DraleLio.Utils.Files;
 using Xunit;
@@ -84,6 +85,29 @@ namespace DraleLio.Tests
             {
                 File.Delete(name);
             }
+        }
+
+        /// <summary>
+        /// "port" ends the name of its folder "report"; the server refuses SIZE here, so each file
+        /// listed by itself echoes its own name.
+        /// </summary>
+        [Fact]
+        public void Ftp_ListingsEndAndFilter_DeleteReportsAFolderItCannotRemove()
+        {
+            var dir = Path.Combine(_servers.Files, "ftpwalk", "report");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "port"), "p");
+            File.WriteAllText(Path.Combine(dir, "a.log"), "l");
+            var url = _servers.Url("ftp", "ftpwalk/report");
+            const string user = LocalServers.FtpUser, pwd = LocalServers.Pwd;
+
+            Assert.Equal(new[] { url + "/a.log", url + "/port" }, WebFileOperations.GetFtpFiles(url, user, pwd, true, 10));
+            Assert.Equal(new[] { url + "/a.log" }, WebFileOperations.GetFtpFiles(url, user, pwd, filenameRegex: new Regex(@"\.log$")));
+
+            Assert.False(WebFileOperations.DeleteFtpFile(url, user, pwd));
+            Assert.True(Directory.Exists(dir));
+            Assert.True(WebFileOperations.DeleteFtpFile(url, user, pwd, true, 10));
+            Assert.False(Directory.Exists(dir));
         }
 
         /// <summary>

@@ -254,6 +254,10 @@ namespace DraleLio.Utils.Files {
                         // the url is treated as a directory. modUrl is used because the original
                         // scheme may not be one WebRequest.Create accepts.
                         if (!isFile) if (equal) try {
+                                // The listing was read to its end; it is closed before the probe
+                                // reuses the response, stream and reader variables.
+                                try { reader.Close(); } catch { }
+                                try { response.Close(); } catch { }
                                 ftpWebRequest = (FtpWebRequest)WebRequest.Create(modUrl);
                                 if (isSecure) try {
                                         ftpWebRequest.EnableSsl = true;
@@ -284,8 +288,8 @@ namespace DraleLio.Utils.Files {
                         // names. When an entry already starts with this folder's name, that
                         // leading segment is dropped before joining, so "dir/x" under ".../dir"
                         // becomes ".../dir/x" and not ".../dir/dir/x". An entry equal to the url's
-                        // tail maps back to the url itself.
-                        if (!urlLower.TrimEnd().EndsWith(fname)) { // some directory listings just give relative entries/path to descendant nodes at any generation.
+                        // tail, whole segments only, maps back to the url itself.
+                        if (!urlLower.TrimEnd().EndsWith("/" + fname)) { // some directory listings just give relative entries/path to descendant nodes at any generation.
                             return url + (fname.StartsWith(dir)
                                 ? n.Substring(n.IndexOf('/'))
                                 : "/" + n
@@ -294,10 +298,14 @@ namespace DraleLio.Utils.Files {
                     }).ForEach((n) => {
                         // For dirsOnly without recursive, only the first level's children are
                         // pushed, so each is popped once to classify it as a file or a dir. Later
-                        // pops push nothing further.
-                        if (recursive || (dirsOnly && firstPush))
+                        // pops push nothing further. An entry that maps back to this url is the
+                        // url's own name echoed, e.g. a file whose SIZE probe failed; listing it
+                        // again would give the same entry without end, so it is taken as a file,
+                        // as in a plain listing.
+                        if ((recursive || (dirsOnly && firstPush)) && n != url)
                             namesStack.Push(n);
-                        else if (!dirsOnly) filesList.Add(n);
+                        else if (!dirsOnly && (filenameRegex == null || filenameRegex.IsMatch(n.Split('/').Last())))
+                            filesList.Add(n);
                     });
                     // firstPush is cleared only after the root's children are handled. A
                     // non-recursive plain listing exits after the single NLST.
@@ -540,12 +548,13 @@ namespace DraleLio.Utils.Files {
             var netCred = new NetworkCredential(username, pwd);
             // Deepest paths are deleted first by sorting on descending length, so files and
             // subfolders go before their parents. The listing throws on timeout, so nothing is
-            // deleted in that case.
+            // deleted in that case. A url the listing holds both as a file and as a dir is
+            // deleted once.
             var urlsToDelete = recursive
                 ? GetFtpFiles(
                         ftpUrl, username, pwd, true, true, false, timeoutSeconds,
                         out _ /* will thrw before here + stored in files list if aplic. */
-                    )?.OrderByDescending((n) => n.Length).ThenByDescending((n) => n).ToList()
+                    )?.Distinct().OrderByDescending((n) => n.Length).ThenByDescending((n) => n).ToList()
                 : null;
             if (urlsToDelete == null) {
                 urlsToDelete = new List<string>();
@@ -556,13 +565,14 @@ namespace DraleLio.Utils.Files {
             // after its contents.
             if (!toDelete.Any((u) => u.Trim().ToLower() == ftpUrl.Trim().ToLower()))
                 toDelete.Add(ftpUrl);
+            var ret = true;
             foreach (var url in toDelete) {
                 var ftpWebRequest = GetFtpWebRequest(url, out var isSecure, out var modUrl);
                 ftpWebRequest.Credentials = netCred;
                 ftpWebRequest.Method = "DELE";
                 WebResponse response = null;
                 // DELE is tried first. Its failure is taken to mean a directory, and RMD is then
-                // attempted. Failures of RMD are ignored, so the method returns true regardless.
+                // attempted. If RMD fails too, the url was not deleted and the method returns false.
                 try {
                     response = ftpWebRequest.GetResponse();
                 } catch {
@@ -576,12 +586,12 @@ namespace DraleLio.Utils.Files {
                         ftpWebRequest.Credentials = netCred;
                         ftpWebRequest.Method = "RMD";
                         response = ftpWebRequest.GetResponse();
-                    } catch { }
+                    } catch { ret = false; }
                 } finally {
                     try { if (response != null) response.Close(); } catch { }
                 }
             }
-            return true;
+            return ret;
         }
 
         private static void GetCreds(string url, out string username, out string pwd) {
