@@ -132,6 +132,13 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void GetMD5Hash_IsTheSameOnThreadsHashingAtOnce()
+        {
+            var hash = DirectoryOperations.GetMD5HashAsHexString(P("src"));
+            Assert.Equal(new[] { hash }, Enumerable.Range(0, 40).AsParallel().WithDegreeOfParallelism(2).Select(_ => DirectoryOperations.GetMD5HashAsHexString(P("src"))).Distinct());
+        }
+
+        [Fact]
         public void CreateLink_LinksAFolderOrFile_ReplacingALinkOnlyWhenAllowed()
         {
             DirectoryOperations.CopyFiles(P("src"), P("other"), true, false);
@@ -176,6 +183,24 @@ namespace DraleLio.Tests
                 Thread.Sleep(200);
                 Assert.DoesNotContain(seen, s => s.Contains("w.log"));
             }
+        }
+
+        [Fact]
+        public void WatchDirectory_PollsNoMoreOftenThanItsInterval()
+        {
+            var polls = 0;
+            using (DirectoryOperations.WatchDirectory(P("watch"), (n, o, p) => Interlocked.Increment(ref polls), "*.txt", true, -25))
+            {
+                Thread.Sleep(1200);
+                // a file changed every 100 ms for 3.5 s meets at most one poll of a 25-second interval
+                for (var i = 0; i < 35; i++)
+                {
+                    FileOperations.WriteFile(i.ToString(), P("watch", "w.txt"));
+                    File.SetLastWriteTimeUtc(P("watch", "w.txt"), DateTime.UtcNow.AddSeconds(i));
+                    Thread.Sleep(100);
+                }
+            }
+            Assert.InRange(polls, 0, 1);
         }
 
         private static void Wait(Func<bool> done)

@@ -89,6 +89,15 @@ namespace DraleLio.Tests
         }
 
         [Fact]
+        public void GetMD5Hash_IsTheSameOnThreadsHashingAtOnce()
+        {
+            Directory.CreateDirectory(_root);
+            FileOperations.WriteFileBytes(Enumerable.Range(0, 300000).Select(i => (byte)(i * 7919 >> 3)).ToArray(), P("big.bin"));
+            var hash = FileOperations.GetMD5HashAsHexString(P("big.bin"));
+            Assert.Equal(new[] { hash }, Enumerable.Range(0, 40).AsParallel().WithDegreeOfParallelism(2).Select(_ => FileOperations.GetMD5HashAsHexString(P("big.bin"))).Distinct());
+        }
+
+        [Fact]
         public void ZipAndUnZip_RoundTripAFolder_AddToZipNamesEntries()
         {
             FileOperations.WriteFile("a", P("src", "a.txt"));
@@ -128,6 +137,7 @@ namespace DraleLio.Tests
             Assert.Equal(P("src", "sub", "c.txt"), FileOperations.FindFile("c.txt", _root));
             Assert.Equal(P("src", "sub"), DirectoryOperations.FindDirectory("sub", _root));
             Assert.Equal(new[] { "src/sub", "src/sub/deep/sub" }, Rel(DirectoryOperations.FindDirectories("sub", _root)).OrderBy(d => d));
+            Assert.Equal(new[] { "src/sub", "src/sub/deep/sub" }, Rel(DirectoryOperations.FindDirectories("sub/", _root)).OrderBy(d => d));   // a trailing separator names the same folders
             Assert.Null(FileOperations.FindFile("none.txt", _root));
         }
     }

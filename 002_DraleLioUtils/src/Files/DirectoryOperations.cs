@@ -29,6 +29,10 @@ namespace DraleLio.Utils.Files
 		/// </summary>
 		private static readonly ConcurrentDictionary<FileSystemWatcher, Tuple<ConcurrentDictionary<string, DateTime>, Action<string, string, bool>, int, bool>> _fileUpdateUtcTimesByWatcher = new ConcurrentDictionary<FileSystemWatcher, Tuple<ConcurrentDictionary<string, DateTime>, Action<string, string, bool>, int, bool>>();
 
+		/// <summary>
+		/// One hasher per thread, since a hasher shared by threads hashing at once mixes their data.
+		/// </summary>
+		[ThreadStatic]
 		private static MD5CryptoServiceProvider _md5;
 
 		private static readonly object _pollLockObj = new object();
@@ -637,7 +641,7 @@ namespace DraleLio.Utils.Files
 		private static bool DecompressFile(string outputDir, GZipStream zipStream, Regex filter)
 		{
 			byte[] lenBytes = new byte[4];
-			if (zipStream.Read(lenBytes, 0, 4) < 4)
+			if (ReadFull(zipStream, lenBytes) < 4)
 			{
 				return false;
 			}
@@ -647,17 +651,17 @@ namespace DraleLio.Utils.Files
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < dirInfoLen; ++i)
 			{
-				zipStream.Read(bytes, 0, bytes.Length);
+				ReadFull(zipStream, bytes);
 				sb.Append(BitConverter.ToChar(bytes, 0));
 			}
 			var subpath = sb.ToString();
 
 			byte[] lenBytes2 = new byte[4];
-			zipStream.Read(lenBytes2, 0, 4);
+			ReadFull(zipStream, lenBytes2);
 			var fileByteLen = BitConverter.ToInt32(lenBytes2, 0);
 
 			byte[] buffer = new byte[fileByteLen];
-			zipStream.Read(buffer, 0, buffer.Length);
+			ReadFull(zipStream, buffer);
 
 			if (filter?.IsMatch(subpath) ?? true)
 			{
@@ -679,6 +683,22 @@ namespace DraleLio.Utils.Files
 			}
 
 			return true;
+		}
+
+		/// <summary>
+		/// A GZipStream read may return fewer bytes than asked, e.g. at the end of an inflate
+		/// chunk, so reads are repeated until the buffer is full or the stream ends.
+		/// </summary>
+		private static int ReadFull(Stream stream, byte[] buffer)
+		{
+			int read = 0;
+			int n;
+			while (read < buffer.Length && (n = stream.Read(buffer, read, buffer.Length - read)) > 0)
+			{
+				read += n;
+			}
+
+			return read;
 		}
 
 		private static bool IsWithinDirectory(string baseDir, string path)
@@ -1491,8 +1511,9 @@ namespace DraleLio.Utils.Files
 
 		/// <summary>
 		/// Returns the pattern unchanged unless it contains a path separator. Otherwise it
-		/// normalises the pattern to forward slashes without leading or trailing ones, sets
-		/// patternDir, and builds a case-insensitive regex when the pattern has wildcards.
+		/// normalises the pattern to forward slashes without leading or trailing ones and, when a
+		/// slash is left inside it, sets patternDir and builds a case-insensitive regex when the
+		/// pattern has wildcards.
 		/// </summary>
 		private static string GetCleanSearchPattern(string searchPattern, string topDir, bool includeSubDirs, bool isFiles, out string patternDir, out Regex patternRegex)
 		{ 
@@ -1532,6 +1553,13 @@ namespace DraleLio.Utils.Files
 			if (searchPattern == "/")
 			{
 				return string.Empty;
+			}
+
+			// A pattern whose only slashes were leading or trailing ones, such as "sub/", is a
+			// plain name.
+			if (!searchPattern.Contains("/"))
+			{
+				return searchPattern;
 			}
 
 			// Leading slashes are trimmed above, so any remaining slash is inside the pattern and
@@ -1601,10 +1629,10 @@ namespace DraleLio.Utils.Files
 					{
 						try
 						{
-							// A watcher is polled only when the cycle count is divisible by both
-							// 50 and its Item3 value. For example, with Item3 = 60 that happens
-							// every 300 cycles, about 6 seconds of sleep.
-							if (cycles % (ulong)w.Value.Item3 != 0)
+							// A watcher is polled only when the cycle count is a multiple of 50
+							// times its Item3 value. For example, with Item3 = 60 that happens
+							// every 3000 cycles, about 60 seconds of sleep.
+							if (cycles % (50 * (ulong)w.Value.Item3) != 0)
 							{
 								continue;
 							}
