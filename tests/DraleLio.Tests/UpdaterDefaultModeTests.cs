@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using DraleLio.Stubs.CappCentral;
 using DraleLio.Utils.Configuration;
@@ -63,6 +65,54 @@ namespace DraleLio.Tests
             Assert.Equal("Skipping config update check", updater.ConfigLabel);
             Assert.Null(updater.UpdateConfigs(true));
             Assert.Equal("No config updates available", updater.ConfigLabel);
+        }
+
+        [Fact]
+        public void ConfigUpdate_KeepsTheNewest20Archives()
+        {
+            var archive = Path.Combine(_install.Current, "config-archive");
+            for (var i = 10; i < 65; i++)
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(archive, "20000101_0000" + i)).FullName, "default.cfg"), "");
+            File.WriteAllText(Path.Combine(ServedConfigSet, "default", "extra.cfg"), "extra=1");
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+
+            Assert.Null(updater.UpdateConfigs(false));
+            var archived = Directory.GetDirectories(archive).OrderBy(d => d).ToArray();
+            Assert.Equal(20, archived.Length);
+            Assert.Equal("20000101_000046", Path.GetFileName(archived[0]));
+            Assert.True(File.Exists(Path.Combine(archived[19], "default", "default_linux.cfg")));
+        }
+
+        [Fact]
+        public void ConfigUpdate_ThatCannotClearTheConfig_PutsItBack()
+        {
+            var locked = Path.Combine(_install.ConfigDir, "user", "locked.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(locked));
+            File.WriteAllText(locked, "");
+            File.WriteAllText(Path.Combine(ServedConfigSet, "default", "extra.cfg"), "extra=1");
+            Chattr("+i", locked); // not even root can delete it
+            try
+            {
+                var updater = UpdaterDomain.Create(_install.ConfigDir);
+
+                Assert.Null(updater.UpdateConfigs(false));
+                Assert.Equal("Configs not updated", updater.ConfigLabel);
+                Assert.True(File.Exists(Path.Combine(_install.ConfigDir, "default", "telnetec-addin-config.json")));
+                Assert.False(File.Exists(Path.Combine(_install.ConfigDir, "default", "extra.cfg")));
+            }
+            finally
+            {
+                Chattr("-i", locked);
+            }
+        }
+
+        private static void Chattr(string attribute, string path)
+        {
+            using (var chattr = Process.Start(new ProcessStartInfo("chattr", attribute + " \"" + path + "\"") { UseShellExecute = false }))
+            {
+                chattr.WaitForExit();
+                Assert.True(chattr.ExitCode == 0, "chattr " + attribute + " needs root and a file system with the immutable attribute");
+            }
         }
 
         [Fact]

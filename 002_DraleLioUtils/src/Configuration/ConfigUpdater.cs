@@ -127,6 +127,7 @@ namespace DraleLio.Utils.Configuration
 				CopyFile(CappCentralCfgFilename, Path.Combine(configDir, "host"), tempHostDir, false, true);
 				CopyFile("localhost.cfg", Path.Combine(configDir, "host"), tempHostDir, false, true);
 
+				result.LogMessages = toLog.ToArray();
 				return result;
 			}
 			catch (Exception e)
@@ -172,12 +173,13 @@ namespace DraleLio.Utils.Configuration
                 //Delete all in `Current`
 				try
 				{
-					DirectoryOperations.DeleteContents(configRootDir);
                     replacedConfig = true;
+					DirectoryOperations.DeleteContents(configRootDir);
 				}
 				catch (Exception e)
 				{
 					toLog.Add($"Problem deleting config root {configRootDir}: {e?.Message}");
+					throw;
                 }
 
                 //Then, copy all files from temp to Current
@@ -232,7 +234,7 @@ namespace DraleLio.Utils.Configuration
 
 			if (doCopyRollback && archiveDir.IsNotWhite() && Directory.Exists(archiveDir))
 			{
-				var toDelete = Directory.GetDirectories(archiveDir)?.OrderBy(d => d)?.ToArray();
+				var toDelete = Directory.GetDirectories(Config.ConfigArchiveDirectory)?.OrderBy(d => d)?.ToArray();
 				if ((toDelete?.Length ?? 0) > 50)
 				{
 					//first delete any empty ones in the directory...noticed empty directores that weren't being deleted below sometimes are left for some ( unknown?) reason during dev testing.  They will be destroyed here always regardless of date if empty
@@ -249,10 +251,10 @@ namespace DraleLio.Utils.Configuration
 					});
 
 					//Then refresh the list and delete any that are too many
-					toDelete = Directory.GetDirectories(archiveDir)?.OrderBy(d => d)?.ToArray();
+					toDelete = Directory.GetDirectories(Config.ConfigArchiveDirectory)?.OrderBy(d => d)?.ToArray();
 					if ((toDelete?.Length ?? 0) > 50)
 					{
-						toDelete = toDelete.Skip(20)
+						toDelete = toDelete.Take(toDelete.Length - 20)
 							.ToArray();
 
 						toLog.Add("Removing oldest config archive dirs");
