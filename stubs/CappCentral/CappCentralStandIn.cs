@@ -29,6 +29,12 @@ namespace DraleLio.Stubs.CappCentral
         private readonly ConcurrentDictionary<string, string> _payloadsById = new ConcurrentDictionary<string, string>();
         private static readonly string[] _ignorePatterns = new UpdaterIgnorePatterns().Get();
 
+        /// <summary>
+        /// A download chunk whose answers are cut off after their first byte, as by a network
+        /// error (0: none).
+        /// </summary>
+        public int DropChunk { get; set; }
+
         public CappCentralStandIn(string root, int port)
         {
             _root = root;
@@ -73,6 +79,14 @@ namespace DraleLio.Stubs.CappCentral
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 json = reader.ReadToEnd();
             var request = json.ToObjectFromJson<GetAppRequestMessage>();
+            if (DropChunk > 0 && request?.ChunkNumber == DropChunk && !request.ReturnLatestIdOnly)
+            {
+                Console.WriteLine($"POST {context.Request.Url.AbsolutePath} chunk={request.ChunkNumber} -> dropped");
+                context.Response.ContentLength64 = 100;
+                context.Response.OutputStream.Write(new byte[1], 0, 1);
+                context.Response.Abort();
+                return;
+            }
 
             var dir = request == null ? null : GetServedDir(kind, request);
             var response = dir == null ? null : GetResponse(kind, dir, request);

@@ -78,6 +78,23 @@ namespace DraleLio.Tests
                 Directory.GetDirectories(_pythonDir, "py311_*").Select(Path.GetFileName).OrderBy(d => d));
         }
 
+        [Fact]
+        public void Python_CutOffAtALaterChunk_WritesError_ThenFetchesItAgain()
+        {
+            var big = new byte[CappCentralStandIn.ChunkChars];
+            new Random(1).NextBytes(big);
+            Directory.CreateDirectory(Path.Combine(_install.Root, "env-20240101"));
+            File.WriteAllBytes(Path.Combine(_install.Root, "env-20240101", "big.bin"), big);
+            ServeEnv("20240101");
+            _cappCentral.DropChunk = 2;
+
+            Assert.StartsWith("ERROR: ", RunPython());
+
+            _cappCentral.DropChunk = 0;
+            Assert.Equal(EnvPath, RunPython());
+            Assert.Equal("20240101", File.ReadAllText(Path.Combine(EnvPath, "bin", "python")));
+        }
+
         [Theory]
         [InlineData("unknown name")]
         [InlineData("stand-in stopped")]

@@ -475,7 +475,8 @@ namespace DraleLio.Utils.Configuration {
                         if (returnVals.RequestException == null)
                             returnVals.RequestException = ex;
                         toLog?.Add($"Problem posting cappcentral request to path {path}: {ex?.Message}".Fmt());
-                        break;
+                        progressChannel?.Publish(new Tuple<string, double>(path, -1));
+                        return null;
                     }
 
 
@@ -501,8 +502,9 @@ namespace DraleLio.Utils.Configuration {
                         toLog?.Add($"Problem getting content from cappcentral response sent to path {path}: {ex?.Message}".Fmt());
                     }
 
-                    if (responseJson.IsNullOrWhitespace() && !exThrown) {
-                        toLog?.Add($"No content in response from cappcentral request to {path} (chunk number {(requestBody.ReturnLatestIdOnly ? "check" : index.ToString())})".Fmt());
+                    if (responseJson.IsNullOrWhitespace()) {
+                        if (!exThrown)
+                            toLog?.Add($"No content in response from cappcentral request to {path} (chunk number {(requestBody.ReturnLatestIdOnly ? "check" : index.ToString())})".Fmt());
                         progressChannel?.Publish(new Tuple<string, double>(path, -1));
                         return null;
                     }
