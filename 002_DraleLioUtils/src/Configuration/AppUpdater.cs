@@ -150,6 +150,7 @@ namespace DraleLio.Utils.Configuration
 				CopyFile("localhost.cfg", appHostDir, tempConfigHostDir, true, true);
 				
 
+				result.LogMessages = toLog.ToArray();
 				return result;
 			}
 			catch (Exception e)
