@@ -49,6 +49,7 @@ namespace DraleLio.Tests
         {
             Assert.True(Config.FlagIsSet("TFlag"));
             Assert.True(Config.FlagIsSet("tflag"));
+            Assert.True(Config.FlagIsSet("AfterSwitch"));
             Assert.False(Config.FlagIsSet("layer-8"));
         }
 

@@ -54,7 +54,7 @@ namespace DraleLio.Tests
                     "{ \"Channel\": \"t-file\", \"FileName\": \"t-file.log\", \"MaxLoggingLevel\": \"warning\" },\n" +
                     "{ \"Channel\": \"t-roll\", \"FileName\": \"t-roll.log\", \"MaxFileSizeInMb\": 1 },\n" +
                     "{ \"Channel\": \"t-central\", \"FileName\": \"t-central.log\", \"CentralLogUrl\": \"http://127.0.0.1:" + CentralLogPort + "/log\" }\n]");
-                Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", dir, new[] { "TFlag", "-layer-8=switch" }, null, true);
+                Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", dir, new[] { "TFlag", "-layer-8=switch", "AfterSwitch" }, null, true);
                 ConfigDir = dir;
                 AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { Directory.Delete(Path.GetDirectoryName(dir), true); } catch { } };
             }

@@ -825,8 +825,8 @@ namespace DraleLio.Utils.Configuration
                 if (!IsSwitch(arg))
                 {
                     // An argument right after a switch is treated as that switch's value, not a
-                    // flag.
-                    if (!IsSwitch(i > 0 ? commandLineArgs[i - 1] : null))
+                    // flag, unless the switch already carries its value after '='.
+                    if (!IsSwitch(i > 0 ? commandLineArgs[i - 1] : null) || commandLineArgs[i - 1].IndexOfUnescaped("=", out _) >= 0)
                     {
                         resultList.Add(arg);
                     }
