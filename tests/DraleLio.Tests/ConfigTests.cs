@@ -69,6 +69,15 @@ namespace DraleLio.Tests
             Assert.Equal("switch", Config.GetConfigArrayFromJsonFile<Item>(name).Single().Name);
         }
 
+        [Fact]
+        public void JsonConfig_TakesSettingsWithBackslashesAndQuotesAsText()
+        {
+            File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "json-text.json"), "{ \"Name\": \"${win-dir}\", \"Note\": \"${win-dir}\\\\${said}\" }");
+
+            var item = Config.GetConfigObjFromJsonFile<Item>("json-text.json");
+            Assert.Equal(new[] { @"C:\books\temp", @"C:\books\temp\say ""hi""" }, new[] { item.Name, item.Note });
+        }
+
         /// <summary>The file is written to each folder given ({0} is the host name); the first in Config's search order wins.</summary>
         [Theory]
         [InlineData("some/deep", "some/deep")]

@@ -48,7 +48,7 @@ namespace DraleLio.Tests
                         File.AppendAllText(file, "layer-" + key + "=" + Layers[i] + "\n");
                 }
                 File.AppendAllText(Path.Combine(dir, Layers[0]), "disable-cappcentral-discovery=true\nenv=test\n# commented=1\n" +
-                    "multi=<multiline>a\n b\nc</multiline>\nempty=\nquoted=\"\"\n");
+                    "multi=<multiline>a\n b\nc</multiline>\nempty=\nquoted=\"\"\nwin-dir=C:\\books\\temp\nsaid=say \"hi\"\n");
                 CentralLogPort = UpdaterInstall.FreePort();
                 File.WriteAllText(Path.Combine(dir, "default", "logging-config.json"), "[ // channels of LoggerTests\n" +
                     "{ \"Channel\": \"t-file\", \"FileName\": \"t-file.log\", \"MaxLoggingLevel\": \"warning\" },\n" +

@@ -14,6 +14,8 @@ namespace DraleLio.Utils.Configuration
     using System.Security.Claims;
     using System.Security.Principal;
     using System.Text;
+    using System.Text.Encodings.Web;
+    using System.Text.Json;
     using System.Threading;
     using TypeExtensions;
 
@@ -248,10 +250,13 @@ namespace DraleLio.Utils.Configuration
             text = text.StripCStyleComments();
             // Each setting is substituted twice: first a quoted "${key}" becomes a JSON string, or
             // the bare literal null when the value is null; then any unquoted ${key} left inside a
-            // longer string gets the raw value. Quoted forms must go first, or the second pass
-            // would leave them wrapped in an extra pair of quotes.
+            // longer string gets the value escaped as string content. Quoted forms must go first,
+            // or the second pass would leave them wrapped in an extra pair of quotes.
             text = kvps.Aggregate(text, (modText, kvp) =>
-                modText.Replace("\"${" + kvp.Key + "}\"", (kvp.Value == null) ? "null" : "\"{0}\"".Fmt(kvp.Value), true).Replace("${" + kvp.Key + "}", kvp.Value ?? "null", true));
+            {
+                var val = (kvp.Value == null) ? null : JsonEncodedText.Encode(kvp.Value, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).Value;
+                return modText.Replace("\"${" + kvp.Key + "}\"", (val == null) ? "null" : "\"{0}\"".Fmt(val), true).Replace("${" + kvp.Key + "}", val ?? "null", true);
+            });
 
             // strip out unused injection placeholder (formatted '${placeholder}')
             text = text.StripCStyleComments();
