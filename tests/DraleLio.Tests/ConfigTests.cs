@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using DraleLio.Utils.Configuration;
 using DraleLio.Utils.Cryptography;
 using Xunit;
@@ -118,6 +120,74 @@ namespace DraleLio.Tests
             File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "Watched.json"), "{\"Name\":\"json-2\"}");
             Assert.True(provided.TryTake(out name, 20000));
             Assert.Equal("json-2", name);
+        }
+
+        [Fact]
+        public void CfgChange_WhileACfgStaysLocked_KeepsTheSettings()
+        {
+            var published = new BlockingCollection<string>();
+            Config.GetChangeNotificationClient(published.Add).SubscribeToTopic("after-lock.json");
+            using (new FileStream(Path.Combine(TestConfig.ConfigDir, "user", "tester.cfg"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                File.AppendAllText(Path.Combine(TestConfig.ConfigDir, "host", "localhost.cfg"), "while-locked=1\n");
+                File.WriteAllText(Path.Combine(TestConfig.ConfigDir, "default", "after-lock.json"), "{}");
+                Assert.True(published.TryTake(out _, 30000));
+            }
+
+            Assert.Equal("switch", Config.TryGetStringVal("layer-8"));
+            Assert.False(Config.IsDefined("while-locked"));
+        }
+
+        [Fact]
+        public void CfgChange_WithNoNotificationClient_RefreshesEveryJsonConfig()
+        {
+            Assert.Equal("a-two b-two", InOwnDomain(RefreshJsonConfigs));
+        }
+
+        private static void RefreshJsonConfigs()
+        {
+            var dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            File.WriteAllText(Path.Combine(dir, "default", "a.json"), "{\"Name\":\"a-${probe}\"}");
+            File.WriteAllText(Path.Combine(dir, "default", "b.json"), "{\"Name\":\"b-${probe}\"}");
+            Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", dir, new string[0], null, true);
+            Func<string> names = () => Config.GetConfigObjFromJsonFile<Item>("a.json").Name + " " + Config.GetConfigObjFromJsonFile<Item>("b.json").Name;
+            names();
+
+            File.AppendAllText(Path.Combine(dir, "default", "default_linux.cfg"), "probe=two\n");
+            SpinWait.SpinUntil(() => names() == "a-two b-two", 20000);
+            AppDomain.CurrentDomain.SetData("result", names());
+        }
+
+        [Fact]
+        public void Config_StartedOnAMissingFolder_MovesToAnotherAndWatchesIt()
+        {
+            Assert.Equal("two", InOwnDomain(MoveFromMissingFolder));
+        }
+
+        private static void MoveFromMissingFolder()
+        {
+            var dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", null, new[] { "-codebase=" + dir + "-missing" }, null, true);
+            Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", dir, new string[0], null, true);
+
+            File.AppendAllText(Path.Combine(dir, "default", "default_linux.cfg"), "probe=two\n");
+            SpinWait.SpinUntil(() => Config.TryGetStringVal("probe") == "two", 20000);
+            AppDomain.CurrentDomain.SetData("result", Config.TryGetStringVal("probe"));
+        }
+
+        /// <summary>
+        /// Runs the test with a Config of its own, in an AppDomain of its own, on a new config
+        /// folder (its "dir") that sets probe=one; returns what the test sets as "result".
+        /// </summary>
+        private static object InOwnDomain(CrossAppDomainDelegate test)
+        {
+            var dir = Path.Combine(Path.GetDirectoryName(TestConfig.ConfigDir), Guid.NewGuid().ToString("N").Substring(0, 8), "config");
+            Directory.CreateDirectory(Path.Combine(dir, "default"));
+            File.WriteAllText(Path.Combine(dir, "default", "default_linux.cfg"), "disable-cappcentral-discovery=true\nprobe=one\n");
+            var domain = AppDomain.CreateDomain("config" + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("dir", dir);
+            domain.DoCallBack(test);
+            return domain.GetData("result");
         }
     }
 }

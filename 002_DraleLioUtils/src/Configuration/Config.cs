@@ -427,9 +427,9 @@ namespace DraleLio.Utils.Configuration
                     return;
 
                 JsonConfigs[filename] = procText;
-                // _fileChangePubClient is created only by GetChangeNotificationClient. It must
-                // have been called before any file change arrives, or this line throws.
-                _fileChangePubClient.Publish(filename.ToLower(), filename.ToLower());
+                // _fileChangePubClient is created only by GetChangeNotificationClient; until a
+                // caller asks for one there is no subscriber to tell.
+                _fileChangePubClient?.Publish(filename.ToLower(), filename.ToLower());
             }
             else // not a JSON file, refresh all config and check all json for possible change
             {
@@ -446,7 +446,7 @@ namespace DraleLio.Utils.Configuration
                     if (procText != curText)
                     {
                         JsonConfigs[kvp.Key] = procText;
-                        _fileChangePubClient.Publish(kvp.Key.ToLower(), kvp.Key.ToLower());
+                        _fileChangePubClient?.Publish(kvp.Key.ToLower(), kvp.Key.ToLower());
                     }
                 }
             }
@@ -512,7 +512,8 @@ namespace DraleLio.Utils.Configuration
             }
             catch
             {
-                // continue loading the configuration
+                // a settings file that can't be read leaves the caller's settings as they were
+                throw;
             }
 
             try

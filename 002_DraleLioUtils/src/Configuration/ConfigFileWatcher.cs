@@ -99,7 +99,8 @@ namespace DraleLio.Utils.Configuration
 				_watchedDir = watchedDir;
 				if (_configFileWatcher != null)
 				{
-					var enabled = _configFileWatcher._cfgWatcher.EnableRaisingEvents;
+					//A watcher started while its directory was missing has no OS watchers; it counts as enabled
+					var enabled = _configFileWatcher._cfgWatcher?.EnableRaisingEvents ?? true;
 					var existingWatcher = _configFileWatcher;
 					//Disable the current so that it doesn't do straight-up load again to this new directory...this should be slen and not required since the next line will change the OS watcher to new directory which will start new watcher
 					existingWatcher.Disable();
@@ -210,6 +211,8 @@ namespace DraleLio.Utils.Configuration
 
 		private void Disable()
 		{
+			if (_cfgWatcher == null)
+				return;
 			_cfgWatcher.EnableRaisingEvents = false; //Just make sure no more callbacks happen until we create the new watcher
 			_jsonWatcher.EnableRaisingEvents = false; //Just make sure no more callbacks happen until we create the new watcher
 		}
