@@ -48,13 +48,13 @@ namespace DraleLio.Tests
                         File.AppendAllText(file, "layer-" + key + "=" + Layers[i] + "\n");
                 }
                 File.AppendAllText(Path.Combine(dir, Layers[0]), "disable-cappcentral-discovery=true\nenv=test\n# commented=1\n" +
-                    "multi=<multiline>a\n b\nc</multiline>\nempty=\nquoted=\"\"\n");
+                    "multi=<multiline>a\n b\nc</multiline>\nempty=\nquoted=\"\"\nwin-dir=C:\\books\\temp\nsaid=say \"hi\"\n");
                 CentralLogPort = UpdaterInstall.FreePort();
                 File.WriteAllText(Path.Combine(dir, "default", "logging-config.json"), "[ // channels of LoggerTests\n" +
                     "{ \"Channel\": \"t-file\", \"FileName\": \"t-file.log\", \"MaxLoggingLevel\": \"warning\" },\n" +
                     "{ \"Channel\": \"t-roll\", \"FileName\": \"t-roll.log\", \"MaxFileSizeInMb\": 1 },\n" +
                     "{ \"Channel\": \"t-central\", \"FileName\": \"t-central.log\", \"CentralLogUrl\": \"http://127.0.0.1:" + CentralLogPort + "/log\" }\n]");
-                Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", dir, new[] { "TFlag", "-layer-8=switch" }, null, true);
+                Config.InitConfig("DraleLio_Tests", "1.0.0", "tester", dir, new[] { "TFlag", "-layer-8=switch", "AfterSwitch" }, null, true);
                 ConfigDir = dir;
                 AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { Directory.Delete(Path.GetDirectoryName(dir), true); } catch { } };
             }

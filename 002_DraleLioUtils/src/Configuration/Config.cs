@@ -14,6 +14,8 @@ namespace DraleLio.Utils.Configuration
     using System.Security.Claims;
     using System.Security.Principal;
     using System.Text;
+    using System.Text.Encodings.Web;
+    using System.Text.Json;
     using System.Threading;
     using TypeExtensions;
 
@@ -248,10 +250,13 @@ namespace DraleLio.Utils.Configuration
             text = text.StripCStyleComments();
             // Each setting is substituted twice: first a quoted "${key}" becomes a JSON string, or
             // the bare literal null when the value is null; then any unquoted ${key} left inside a
-            // longer string gets the raw value. Quoted forms must go first, or the second pass
-            // would leave them wrapped in an extra pair of quotes.
+            // longer string gets the value escaped as string content. Quoted forms must go first,
+            // or the second pass would leave them wrapped in an extra pair of quotes.
             text = kvps.Aggregate(text, (modText, kvp) =>
-                modText.Replace("\"${" + kvp.Key + "}\"", (kvp.Value == null) ? "null" : "\"{0}\"".Fmt(kvp.Value), true).Replace("${" + kvp.Key + "}", kvp.Value ?? "null", true));
+            {
+                var val = (kvp.Value == null) ? null : JsonEncodedText.Encode(kvp.Value, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).Value;
+                return modText.Replace("\"${" + kvp.Key + "}\"", (val == null) ? "null" : "\"{0}\"".Fmt(val), true).Replace("${" + kvp.Key + "}", val ?? "null", true);
+            });
 
             // strip out unused injection placeholder (formatted '${placeholder}')
             text = text.StripCStyleComments();
@@ -422,9 +427,9 @@ namespace DraleLio.Utils.Configuration
                     return;
 
                 JsonConfigs[filename] = procText;
-                // _fileChangePubClient is created only by GetChangeNotificationClient. It must
-                // have been called before any file change arrives, or this line throws.
-                _fileChangePubClient.Publish(filename.ToLower(), filename.ToLower());
+                // _fileChangePubClient is created only by GetChangeNotificationClient; until a
+                // caller asks for one there is no subscriber to tell.
+                _fileChangePubClient?.Publish(filename.ToLower(), filename.ToLower());
             }
             else // not a JSON file, refresh all config and check all json for possible change
             {
@@ -441,7 +446,7 @@ namespace DraleLio.Utils.Configuration
                     if (procText != curText)
                     {
                         JsonConfigs[kvp.Key] = procText;
-                        _fileChangePubClient.Publish(kvp.Key.ToLower(), kvp.Key.ToLower());
+                        _fileChangePubClient?.Publish(kvp.Key.ToLower(), kvp.Key.ToLower());
                     }
                 }
             }
@@ -507,7 +512,8 @@ namespace DraleLio.Utils.Configuration
             }
             catch
             {
-                // continue loading the configuration
+                // a settings file that can't be read leaves the caller's settings as they were
+                throw;
             }
 
             try
@@ -825,8 +831,8 @@ namespace DraleLio.Utils.Configuration
                 if (!IsSwitch(arg))
                 {
                     // An argument right after a switch is treated as that switch's value, not a
-                    // flag.
-                    if (!IsSwitch(i > 0 ? commandLineArgs[i - 1] : null))
+                    // flag, unless the switch already carries its value after '='.
+                    if (!IsSwitch(i > 0 ? commandLineArgs[i - 1] : null) || commandLineArgs[i - 1].IndexOfUnescaped("=", out _) >= 0)
                     {
                         resultList.Add(arg);
                     }
