@@ -67,6 +67,16 @@ namespace DraleLio.Tests
             Assert.False(File.Exists(onServer));
         }
 
+        /// <summary>The upload only reads its source, so a reader that lets others only read doesn't stop it.</summary>
+        [Fact]
+        public void Sftp_Upload_OfASourceHeldOpenForReading_Uploads()
+        {
+            using (new FileStream(_servers.Source, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(SftpOperations.UploadFile(_servers.Source, _servers.Url("sftp", "sftpheld/u.txt"), _servers.SftpUser, LocalServers.Pwd));
+
+            Assert.Equal("line\n", File.ReadAllText(Path.Combine(_servers.Files, "sftpheld", "u.txt")));
+        }
+
         /// <summary>
         /// The folders for the upload and the second append don't exist yet, and the login folder
         /// is not "/", so they must be made from the root.

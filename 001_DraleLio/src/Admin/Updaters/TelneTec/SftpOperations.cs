@@ -350,7 +350,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                     s.AppendFile(s.SftpUrlPath, slurped, requireDir);
                 }
                 else {
-                    using (var fs = new FileStream(sourcePath, FileMode.Open)) {
+                    using (var fs = new FileStream(sourcePath, FileMode.Open, FileAccess.Read)) {
                         s.UploadFile(fs, s.SftpUrlPath, requireDir);
                     }
                 }
