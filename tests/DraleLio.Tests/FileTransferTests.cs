@@ -77,6 +77,18 @@ namespace DraleLio.Tests
             Assert.Equal("line\n", File.ReadAllText(Path.Combine(_servers.Files, "sftpheld", "u.txt")));
         }
 
+        [Fact]
+        public void Sftp_Delete_OfAFolderThatIsNotEmpty_ThrowsAndKeepsIt()
+        {
+            var file = Path.Combine(_servers.Files, "sftpfull", "f.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "x");
+
+            Assert.ThrowsAny<Exception>(() => SftpOperations.DeleteFile(_servers.Url("sftp", "sftpfull"), 10, out _, _servers.SftpUser, LocalServers.Pwd));
+
+            Assert.True(File.Exists(file));
+        }
+
         /// <summary>
         /// The folders for the upload and the second append don't exist yet, and the login folder
         /// is not "/", so they must be made from the root.

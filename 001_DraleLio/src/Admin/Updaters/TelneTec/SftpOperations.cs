@@ -379,6 +379,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 toDelete.Add(sftpUrl);
             }
 
+            Exception ex = null;
             using (UpSftpClient s = new UpSftpClient(sftpUrl, username, pwd, privateKey)) {
                 //go in reverse order for directories, so we go depth-first
                 //  (delete contents of a dir first)
@@ -388,9 +389,15 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                         string relativeUrl = url.Substring(url.IndexOf(s.SftpDomain) + s.SftpDomain.Length);
                         s.DeleteFile(relativeUrl);
                     }
-                    catch {
+                    catch (Exception e) {
+                        // The rest are still tried; the first error is thrown once all are done.
+                        ex = ex ?? e;
                     }
                 }
+            }
+
+            if (ex != null) {
+                throw ex;
             }
 
             return true;
