@@ -21,7 +21,7 @@ namespace DraleLio.Tests
         private readonly int _port = UpdaterInstall.FreePort();
         private readonly UpdaterInstall _install;
         private readonly string _served;
-        private readonly CappCentralStandIn _cappCentral;
+        private CappCentralStandIn _cappCentral;
 
         public UpdaterDefaultModeTests()
         {
@@ -105,6 +105,26 @@ namespace DraleLio.Tests
             Assert.Equal("Add-In update available", updater.AddInLabel);
             Assert.True(updater.UpdateEnabledLime);
             Assert.Equal("Skip Update", updater.ExitText);
+        }
+
+        [Fact]
+        public void AddInCheck_AfterThreeFailures_BacksOff_ThenChecksAgain()
+        {
+            _cappCentral.Stop();
+            var updater = UpdaterDomain.Create(_install.ConfigDir);
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.False(updater.CheckForAppUpdate());
+                Assert.StartsWith("Add-In check error (see ", updater.AddInLabel);
+                updater.PassAddInCheckThrottle();
+            }
+            ServeNewerAddIn();
+            _cappCentral = new CappCentralStandIn(_served, _port);
+            _cappCentral.Start();
+
+            Assert.False(updater.CheckForAppUpdate());
+            for (var i = 0; i < 240 && !updater.CheckForAppUpdate(); i++) { }
+            Assert.Equal("Add-In update available", updater.AddInLabel);
         }
 
         [Fact]

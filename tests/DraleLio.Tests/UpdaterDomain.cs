@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DraleLio.Admin.Updaters.TelneTec;
@@ -75,6 +76,10 @@ namespace DraleLio.Tests
             _form.SetButtons(available);
             return available;
         }
+
+        /// <summary>Lets the next add-in check past its 2-minute throttle, as if that time had gone by.</summary>
+        public void PassAddInCheckThrottle() =>
+            typeof(ConfigAppUpdater).GetField("_lastAppCheckUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
 
         public void Click(string button) => OnUi(() =>
         {

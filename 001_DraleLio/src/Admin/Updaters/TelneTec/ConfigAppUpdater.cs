@@ -191,7 +191,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 			string? cKeyOverride = GetConfigKeyOverride();
 
 			// After 3 consecutive failures, checks back off and only run when the count is a
-			// multiple of 240; the count only grows on failures.
+			// multiple of 240; the count grows on failures and on each check skipped here.
 			if (_consecutiveAppUpdateFails < 3 || _consecutiveAppUpdateFails % 240 == 0)
 			{
 				bSaveLastAppCheckUtc = true;
@@ -210,6 +210,10 @@ namespace DraleLio.Admin.Updaters.TelneTec
 				{
 					ex = e;
 				}
+			}
+			else
+			{
+				_consecutiveAppUpdateFails++;
 			}
 
 			if (ex != null)
