@@ -93,7 +93,18 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
                 var cont = new Action(() =>
                 {
-                    if (downloaded && ConfigAppUpdater.InstallAppUpdate())
+                    bool installed = false;
+                    try
+                    {
+                        installed = downloaded && ConfigAppUpdater.InstallAppUpdate();
+                    }
+                    catch (Exception installEx)
+                    {
+                        _logger?.LogError("Problem installing add-in", installEx);
+                        UpdateLabelText(AddInLbl, $"Add-In update error (see {Program.LogFile})");
+                    }
+
+                    if (installed)
                     {
                         // If UpdateConfigs throws before assigning this, the error is reported as
                         // an update error, not a check error.
@@ -110,8 +121,8 @@ namespace DraleLio.Admin.Updaters.TelneTec
                         return;
                     }
 
-                    // Reached only when the install fails; the button comes back as "Retry
-                    // Update".
+                    // Reached only when the install fails or throws; the button comes back as
+                    // "Retry Update".
                     EnableInstallButton(postUpdateAttempt: true);
                 });
 
