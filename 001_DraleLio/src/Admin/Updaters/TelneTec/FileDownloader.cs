@@ -56,7 +56,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
             httpUrl = httpUrl.Replace(@"\", "/");
             
             //make sure the directory we're downloading to exists
-            Directory.CreateDirectory(Path.GetDirectoryName(targetFilename));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFilename)));
 
             //does the url have login info?
             if (username == null && pwd == null) {
@@ -99,7 +99,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
             ftpUrl = ftpUrl.Replace(@"\", "/");
 
             //make sure the directory we're downloading to exists
-            Directory.CreateDirectory(Path.GetDirectoryName(targetFilename));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFilename)));
 
             //does the url have login info?
             if (username == null && pwd == null) {

@@ -237,7 +237,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
             }
 
             //always make sure the target directory exists
-            Directory.CreateDirectory(Path.GetDirectoryName(targetFilename));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFilename)));
 
             Exception ex = null;
             using (UpSftpClient s = new UpSftpClient(sftpUrl, username, pwd, privateKey)) {
