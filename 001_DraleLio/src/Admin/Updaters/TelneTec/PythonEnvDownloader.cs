@@ -100,7 +100,8 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 try {
                     FileOperations.MultiTryWriteFile(outFileContent, outFile);
                 }
-                catch {
+                catch (Exception e) {
+                    logger?.LogError("Problem writing out file " + outFile, e);
                 }
             }
         }
