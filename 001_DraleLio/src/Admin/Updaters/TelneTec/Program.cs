@@ -238,9 +238,9 @@ namespace DraleLio.Admin.Updaters.TelneTec
                 {
                     _logger?.LogError("Problem getting Python environment " + pythonEnv, exc);
 
-                    // The error text goes to the output path only when no file exists there yet,
-                    // so a file already written is not overwritten.
-                    if (outputPath == null || !File.Exists(outputPath))
+                    // The error text goes to the output path only when one was given and no file
+                    // exists there yet, so a file already written is not overwritten.
+                    if (outputPath != null && !File.Exists(outputPath))
                     {
                         FileOperations.WriteFile("ERROR: " + exc?.Message, outputPath);
                     }
