@@ -93,6 +93,7 @@ namespace DraleLio.Tests
 		[Fact]
 		public void VoiceShortcutOptions_HoldAfterTheEngineReset()
 		{
+			TestConfig.Init(); // VoiceEvent starts the process-wide logger
 			var heard = Path.GetTempFileName();
 			var opened = 0;
 			var schedules = new List<WorkbookSchedule> { new WorkbookSchedule { WorkbookName = "Book1.xlsx", VoiceShortcut = "OPEN BOOK ONE [95%]" } };
