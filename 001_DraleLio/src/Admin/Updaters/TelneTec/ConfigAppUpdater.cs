@@ -36,11 +36,11 @@ namespace DraleLio.Admin.Updaters.TelneTec
 		{
 			wasCheckError = false;
 
-            DateTime _checkForUpdateUtc = HighResTimestamp.UtcNow();
+            DateTime checkForUpdateUtc = HighResTimestamp.UtcNow();
 
 			// Checks are throttled to once per 2 minutes unless forced by a just-completed app
 			// update.
-			if (!afterAppUpdate && ((_checkForUpdateUtc - _lastConfigCheckUtc).TotalMinutes < 2))
+			if (!afterAppUpdate && ((checkForUpdateUtc - _lastConfigCheckUtc).TotalMinutes < 2))
 			{
 				_mainForm.UpdateLabelText(_mainForm.ConfigLbl, "Skipping config update check");
 				return false;
@@ -62,16 +62,13 @@ namespace DraleLio.Admin.Updaters.TelneTec
             // Check for updates
             if (!bUpdateAvailable)
 			{
-				bool bSaveLastDateFirstCheckUtc = false;
-				bSaveLastDateFirstCheckUtc = true;
-
 				try
 				{
 					updater = new ConfigUpdater(Config.CappCentralEndpoints, cKeyOverride);
 
 					result = updater.DownloadConfigUpdate(false, 15000, AppNameOverride, GetAppVersionOverride(), true);
-					ex = (result == null ? (Exception?)null : result.FailureException);
-					messages = (result == null ? (string[]?)null : result.LogMessages);
+					ex = (result == null ? null : result.FailureException);
+					messages = (result == null ? null : result.LogMessages);
 					bUpdateAvailable = (result == null ? false : result.UpdateAvailable);
 				}
 				catch (Exception e)
@@ -95,7 +92,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 					_mainForm.UpdateLabelText(_mainForm.ConfigLbl, "No config updates available");
 				}
 
-				if (bSaveLastDateFirstCheckUtc) _lastConfigCheckUtc = _checkForUpdateUtc;
+				_lastConfigCheckUtc = checkForUpdateUtc;
 			}
 
 
@@ -200,8 +197,8 @@ namespace DraleLio.Admin.Updaters.TelneTec
 				{
                     var updater = new AppUpdater(Config.CappCentralEndpoints, cKeyOverride);
                     _appCheckResult = updater.DownloadAppUpdate(GetBinaryDir(), AppNameOverride, GetAppVersionOverride(), true);
-					ex = (_appCheckResult == null ? (Exception?)null : _appCheckResult.FailureException);
-                    messages = (_appCheckResult == null ? (string[]?)null : _appCheckResult.LogMessages);
+					ex = (_appCheckResult == null ? null : _appCheckResult.FailureException);
+                    messages = (_appCheckResult == null ? null : _appCheckResult.LogMessages);
                     bUpdateAvailable = (_appCheckResult == null ? false : _appCheckResult.UpdateAvailable);
                     // Only a clean check resets the failure count.
                     if (ex == null) _consecutiveAppUpdateFails = 0;
@@ -269,8 +266,8 @@ namespace DraleLio.Admin.Updaters.TelneTec
                 // The final flag false performs the real download, unlike the check call that
                 // passes true; its result replaces the check result used by InstallAppUpdate.
                 _appCheckResult = updater.DownloadAppUpdate(GetBinaryDir(), AppNameOverride, GetAppVersionOverride(), false);
-                messages = (_appCheckResult == null ? (string[]?)null : _appCheckResult.LogMessages);
-				ex = (_appCheckResult == null ? (Exception?)null : _appCheckResult.FailureException);
+                messages = (_appCheckResult == null ? null : _appCheckResult.LogMessages);
+				ex = (_appCheckResult == null ? null : _appCheckResult.FailureException);
 			}
 			catch (Exception e)
 			{
