@@ -259,7 +259,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
                 string tempDir = null;
                 try
                 {
-                    bool dummy = false;
+                    bool targetExists = false;
                     string url = Config.GetStringVal("url");
                     if (url.IsNullOrWhitespace())
                     {
@@ -272,11 +272,11 @@ namespace DraleLio.Admin.Updaters.TelneTec
                         throw new Exception("No target provided");
                     }
 
-                    try { dummy = File.Exists(targetPath); } catch { }
+                    try { targetExists = File.Exists(targetPath); } catch { }
                     // MinValue means no earlier file existed, so any write time of the copied file
                     // counts as newer.
                     DateTime modTime = DateTime.MinValue;
-                    if (dummy)
+                    if (targetExists)
                     {
                         try { modTime = File.GetLastWriteTime(targetPath); } catch { }
                         _logger?.LogInfo(StringExtensions.Fmt("Target file {0} already exists; last write time = {1}", targetPath, modTime.ToIso8601String()));
@@ -601,11 +601,11 @@ namespace DraleLio.Admin.Updaters.TelneTec
                     var logger = _logger ?? Logger.GetLogger(LoggerChannel);
                     if (isTerminating)
                     {
-                        logger.LogFatal(StringExtensions.Fmt("Fatal application exception occurred (num = {0}); error = {1}; is terminating = {2}", _numExceptions, exc?.Message,  (bool?)args?.IsTerminating ?? false), exc);
+                        logger.LogFatal(StringExtensions.Fmt("Fatal application exception occurred (num = {0}); error = {1}; is terminating = {2}", _numExceptions, exc?.Message,  args?.IsTerminating ?? false), exc);
                     }
                     else
                     {
-                        logger.LogError(StringExtensions.Fmt("Application exception occurred (num = {0}); error = {1}; is terminating = {2}", _numExceptions, exc?.Message, (bool?)args?.IsTerminating ?? false), exc);
+                        logger.LogError(StringExtensions.Fmt("Application exception occurred (num = {0}); error = {1}; is terminating = {2}", _numExceptions, exc?.Message, args?.IsTerminating ?? false), exc);
                     }
                     logger.Flush();
 

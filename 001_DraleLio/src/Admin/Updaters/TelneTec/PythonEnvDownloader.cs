@@ -17,20 +17,20 @@ namespace DraleLio.Admin.Updaters.TelneTec {
         internal static void DownloadPythonEnv(string pyEnv, string pythonDir, string outFile, ILogger logger) {
             const int TIMEOUT_MS = 1000 * 60 * 5;
 
-            ResourceUpdater ru = new ResourceUpdater(Config.CappCentralEndpoints, ConfigAppUpdater.GetConfigKeyOverride());
+            ResourceUpdater resourceUpdater = new ResourceUpdater(Config.CappCentralEndpoints, ConfigAppUpdater.GetConfigKeyOverride());
             string resourcesDir = Path.Combine(pythonDir, "Resources");
             if (!Directory.Exists(resourcesDir)) {
                 Directory.CreateDirectory(resourcesDir);
             }
-            ru.UpdateResource(
+            resourceUpdater.UpdateResource(
                 pyEnv,
                 resourcesDir,
                 out string targetFilename,
                 s => logger?.LogInfo(s),
                 TIMEOUT_MS,
-                out var e2);
-            if (e2 != null) {
-                throw e2;
+                out var updateError);
+            if (updateError != null) {
+                throw updateError;
             }
 
             if (targetFilename.IsNotWhite() && File.Exists(targetFilename)) {
@@ -67,7 +67,7 @@ namespace DraleLio.Admin.Updaters.TelneTec {
 
                 //apart from the current environment directories, keep only the two most
                 //  recent environments once there are more than three of them
-                var venvsOld3 = DirectoryOperations.GetDirectories(
+                var oldEnvDirs = DirectoryOperations.GetDirectories(
                     pythonDir, "*", false, false, true, false, int.MaxValue)
                     .Where(d => {
                         string dl = DirectoryOperations.RemovePathSeparatorIfPresent(d.Replace(@"\", "/")).ToLower();
@@ -78,8 +78,8 @@ namespace DraleLio.Admin.Updaters.TelneTec {
                 // Deletion starts only once more than three old folders exist, and then all but
                 // the two highest-sorted are removed. For example, with five old folders, three
                 // are deleted and two kept. The ordering is by name, not by date.
-                if (venvsOld3.Count > 3) {
-                    foreach (var envDir in venvsOld3.ToList().Skip(2)) {
+                if (oldEnvDirs.Count > 3) {
+                    foreach (var envDir in oldEnvDirs.Skip(2)) {
                         logger?.LogInfo("About to delete Python environment dir " + envDir);
                         try {
                             DirectoryOperations.Delete(envDir, true);
