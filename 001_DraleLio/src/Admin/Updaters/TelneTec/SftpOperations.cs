@@ -281,57 +281,57 @@ namespace DraleLio.Admin.Updaters.TelneTec {
 
             username = username ?? Environment.UserName;
 
-            bool costForgivenessUpload = false;
+            bool uploaded = false;
             try {
                 // The first attempt assumes the remote directory exists and swallows any error.
                 // The retry creates the directories first, unless requireDir is set, and lets its
                 // errors propagate.
-                costForgivenessUpload = Upload(
+                uploaded = Upload(
                     sourcePath, sftpUrl, username, pwd, privateKey, false, requireDir);
             }
             catch {
             }
 
-            if (!costForgivenessUpload) {
+            if (!uploaded) {
                 if (requireDir == false) {
                     CreateDirectories(sftpUrl.Substring(0, sftpUrl.LastIndexOf('/')), username, pwd, privateKey);
                 }
 
                 //don't stomp any exceptions that may be thrown here
-                costForgivenessUpload = Upload(sourcePath, sftpUrl, username, pwd, privateKey, false, requireDir);
+                uploaded = Upload(sourcePath, sftpUrl, username, pwd, privateKey, false, requireDir);
             }
 
-            return costForgivenessUpload;
+            return uploaded;
         }
 
-        public static bool AppendFile(string sourcePath, string ftpUrl,
+        public static bool AppendFile(string sourcePath, string sftpUrl,
             string username = null, string pwd = null, string privateKey = null, bool requireDir = false) {
 
             //validate
-            if (sourcePath.IsNullOrWhitespace() || !File.Exists(sourcePath) || ftpUrl.IsNullOrWhitespace()) {
+            if (sourcePath.IsNullOrWhitespace() || !File.Exists(sourcePath) || sftpUrl.IsNullOrWhitespace()) {
                 return false;
             }
 
             username = username ?? Environment.UserName;
 
-            bool costForgivenessUpload = false;
+            bool uploaded = false;
             try {
-                costForgivenessUpload = Upload(
-                    sourcePath, ftpUrl, username, pwd, privateKey, true, requireDir);
+                uploaded = Upload(
+                    sourcePath, sftpUrl, username, pwd, privateKey, true, requireDir);
             }
             catch {
             }
 
-            if (!costForgivenessUpload) {
+            if (!uploaded) {
                 if (requireDir == false) {
-                    CreateDirectories(ftpUrl.Substring(0, ftpUrl.LastIndexOf('/')), username, pwd, privateKey);
+                    CreateDirectories(sftpUrl.Substring(0, sftpUrl.LastIndexOf('/')), username, pwd, privateKey);
                 }
 
                 //don't stomp any exceptions that may be thrown here
-                costForgivenessUpload = Upload(sourcePath, ftpUrl, username, pwd, privateKey, true, requireDir);
+                uploaded = Upload(sourcePath, sftpUrl, username, pwd, privateKey, true, requireDir);
             }
 
-            return costForgivenessUpload;
+            return uploaded;
         }
 
         private static bool Upload(string sourcePath, string sftpUrl, string username, string pwd,

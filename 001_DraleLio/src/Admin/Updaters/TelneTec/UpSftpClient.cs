@@ -129,8 +129,8 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
             // Check if there were options set on the SFTP url
             bool useCommandArgs = pwd.IsNotWhite();
-            bool bThrowNeitherPwdNorKey = !useCommandArgs;
-            bool bThrowUsePwdOrKey = !useCommandArgs;
+            bool bNoKeyPassphrase = !useCommandArgs;
+            bool bNoPasswordAuth = !useCommandArgs;
             if (tUrl.StartsWith("["))
             {
                 int nCloseAt = tUrl.IndexOf("]");
@@ -146,8 +146,8 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
                     if (useCommandArgs)
                     {
-                        if (opts.Any(p => p == "pwdforuseronly")) { bThrowNeitherPwdNorKey = true; }
-                        if (opts.Any(p => p == "pwdforkeyonly")) { bThrowUsePwdOrKey = true; }
+                        if (opts.Any(p => p == "pwdforuseronly")) { bNoKeyPassphrase = true; }
+                        if (opts.Any(p => p == "pwdforkeyonly")) { bNoPasswordAuth = true; }
                     }
                 }
             }
@@ -155,7 +155,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
             // Both flags true means the password is used neither for the user nor as key
             // passphrase, so a key is mandatory.
-            if (bThrowNeitherPwdNorKey && bThrowUsePwdOrKey && privateKey.IsNullOrWhitespace())
+            if (bNoKeyPassphrase && bNoPasswordAuth && privateKey.IsNullOrWhitespace())
             {
                 throw new Exception("Password and/or private key must be provided for SFTP");
             }
@@ -200,7 +200,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
 
             // With "pwdforkeyonly" the password is only a key passphrase, so no password method is
             // created.
-            if (!bThrowUsePwdOrKey)
+            if (!bNoPasswordAuth)
             {
                 pam = new PasswordAuthenticationMethod(username, pwd);
             }
@@ -211,7 +211,7 @@ namespace DraleLio.Admin.Updaters.TelneTec
                 this.buf = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(privateKey));
                 // With "pwdforuseronly", or with no password, the key is loaded without a
                 // passphrase.
-                if (bThrowNeitherPwdNorKey)
+                if (bNoKeyPassphrase)
                 {
                     // No passphrase required
                     pkf = new PrivateKeyFile(this.buf);
