@@ -116,9 +116,7 @@ namespace DraleLio.Utils.Configuration
         {
             get
             {
-                var currentEntity = _entity;
-
-                return currentEntity;
+                return _entity;
             }
         }
 
@@ -334,11 +332,11 @@ namespace DraleLio.Utils.Configuration
         {
             // Copy, modify, then swap the reference, so that readers enumerating
             // CappCentralEndpoints never see a list that is being changed.
-            var wasSet = _cappCentralEndpoints.CopyThreadSafe();
-            wasSet.Insert(0, endpoint); // Always set most recent endpoint at top of list
+            var endpoints = _cappCentralEndpoints.CopyThreadSafe();
+            endpoints.Insert(0, endpoint); // Always set most recent endpoint at top of list
             // Duplicates are keyed on lower-cased host plus port, for example "Srv:443" and
             // "srv:443". The first occurrence is kept, which is the newly inserted endpoint.
-            _cappCentralEndpoints = wasSet.DistinctByRL(e => "{0}:{1}".Fmt(e.host?.Trim().ToLower(), e.port)).ToList();
+            _cappCentralEndpoints = endpoints.DistinctByRL(e => "{0}:{1}".Fmt(e.host?.Trim().ToLower(), e.port)).ToList();
         }
         public static string ConfigDirectory // top level directory for all config directories
         {
@@ -468,9 +466,9 @@ namespace DraleLio.Utils.Configuration
                     results[kvp.Key] = kvp.Value;
                 }
 
-                var kvps2 = GetConfigFileKvps(Path.Combine(configDir, "default", "entity.cfg"));
+                var entityKvps = GetConfigFileKvps(Path.Combine(configDir, "default", "entity.cfg"));
 
-                foreach (var kvp in kvps2)
+                foreach (var kvp in entityKvps)
                 {
                     results[kvp.Key] = kvp.Value;
                 }
@@ -864,11 +862,11 @@ namespace DraleLio.Utils.Configuration
 
         private static string GetAssemblyDir()
         {
-            if (!CommandLineSwitches.TryGetValue("codebase", out var configDirectory) || string.IsNullOrWhiteSpace(configDirectory))
+            if (!CommandLineSwitches.TryGetValue("codebase", out var assemblyDirectory) || string.IsNullOrWhiteSpace(assemblyDirectory))
             {
                 try
                 {
-                    configDirectory = DirectoryOperations.GetCodeDirectory();
+                    assemblyDirectory = DirectoryOperations.GetCodeDirectory();
                 }
                 catch
                 {
@@ -876,12 +874,12 @@ namespace DraleLio.Utils.Configuration
                 }
             }
 
-            if (string.IsNullOrWhiteSpace(configDirectory))
+            if (string.IsNullOrWhiteSpace(assemblyDirectory))
             {
-                configDirectory = Directory.GetCurrentDirectory();
+                assemblyDirectory = Directory.GetCurrentDirectory();
             }
 
-            return configDirectory;
+            return assemblyDirectory;
         }
     }
 }
