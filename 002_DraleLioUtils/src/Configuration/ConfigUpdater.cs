@@ -91,7 +91,6 @@ namespace DraleLio.Utils.Configuration
 				var endpointReturn = new GoodEndpointAndErrorReturn();
 				var response = TryGetUpdate<GetConfigResponseMessage, GetConfigRequestMessage>(ConfigMessageType.GetConfigRequest, cappCentralConfig, _entityEndpoints, body, toLog, failFast, timeoutMillis, !Config.CappCentralDiscoveryOn, endpointReturn);
 
-				_ = endpointReturn.GoodEndpoint;
 				result.FailureException = endpointReturn.RequestException;
 
 				result.UpdateAvailable = response != null && response.Id.IsNotWhite() && response.Id != cappCentralConfig.configId;
@@ -158,7 +157,7 @@ namespace DraleLio.Utils.Configuration
 			string archiveDir = null;
 			var replacedConfig = false;
 			var toLog = new List<string>();
-			var doCopyRollback = false;
+			var archived = false;
 
 			try
 			{
@@ -167,7 +166,7 @@ namespace DraleLio.Utils.Configuration
 				configRootDir = Config.ConfigDirectory?.Replace("\\", "/") ?? string.Empty;
 				archiveDir = GetArchiveDir();
 				DirectoryOperations.CopyFiles(configRootDir, archiveDir, true, false, 120);
-				doCopyRollback = true;
+				archived = true;
 
 				
                 //Delete all in `Current`
@@ -232,7 +231,7 @@ namespace DraleLio.Utils.Configuration
 			}
 
 
-			if (doCopyRollback && archiveDir.IsNotWhite() && Directory.Exists(archiveDir))
+			if (archived && archiveDir.IsNotWhite() && Directory.Exists(archiveDir))
 			{
 				var toDelete = Directory.GetDirectories(Config.ConfigArchiveDirectory)?.OrderBy(d => d)?.ToArray();
 				if ((toDelete?.Length ?? 0) > 50)
