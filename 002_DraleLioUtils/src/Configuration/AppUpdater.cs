@@ -94,7 +94,6 @@ namespace DraleLio.Utils.Configuration
 				var endpointReturn = new GoodEndpointAndErrorReturn();
 				var response = TryGetUpdate<GetAppResponseMessage, GetAppRequestMessage>(ConfigMessageType.GetAppRequest, cappCentralConfig, _entityEndpoints, body, toLog, false, returnIndicationOnly ? 30000 /* 30 sec for indication only */ : 180000 /* 3 min otherwise */, !Config.CappCentralDiscoveryOn, endpointReturn);
 
-				_ = endpointReturn.GoodEndpoint;
 				result.FailureException = endpointReturn.RequestException;
 
 				result.UpdateAvailable = response != null && response.Id.IsNotWhite() && response.Id != cappCentralConfig.appId;
@@ -191,19 +190,19 @@ namespace DraleLio.Utils.Configuration
 
 				var codeBaseDir = Directory.GetParent(appDir);
 				var newVersionedDir = downloadDetails.TempVersionedDir;
-				var currentParent = Path.Combine(codeBaseDir.FullName, newVersionedDir.Split(Path.DirectorySeparatorChar).Last());
+				var installDir = Path.Combine(codeBaseDir.FullName, newVersionedDir.Split(Path.DirectorySeparatorChar).Last());
 
 				//If that dir already exists in the parent, add a number at the end until it does not
-				var newDirBase = currentParent;
+				var newDirBase = installDir;
 				var suffixNumber = 1;
-				while(Directory.Exists(currentParent))
+				while(Directory.Exists(installDir))
 				{
-					currentParent = newDirBase + "_" + suffixNumber;
+					installDir = newDirBase + "_" + suffixNumber;
 					suffixNumber++;
 				}
 
 				//Now copy these files
-				DirectoryOperations.CopyFiles(newVersionedDir, currentParent, true, false, 120);
+				DirectoryOperations.CopyFiles(newVersionedDir, installDir, true, false, 120);
 
 				//Delete the temp
 				try
@@ -227,11 +226,11 @@ namespace DraleLio.Utils.Configuration
 
 
 				//Update the symbolic link to the new versioned folder
-				DirectoryOperations.CreateLink(appDir, currentParent, true);
+				DirectoryOperations.CreateLink(appDir, installDir, true);
 
 				//Now, make sure we update the CappCentral.cfg file with the new ID
 				var cappCentralConfig = downloadDetails.CappCentralConfig;
-				toLog.Add($"Updated app to id = {cappCentralConfig.appId}; new version dir is {currentParent}");
+				toLog.Add($"Updated app to id = {cappCentralConfig.appId}; new version dir is {installDir}");
 				cappCentralConfig.configId = null; //Start new with each app id for spot checking in new mode
 				WriteUpdatedCappCentralConfig(cappCentralConfig, downloadDetails.CappCentralConfigPath, toLog);
 
