@@ -21,11 +21,11 @@ namespace DraleLio.Utils.Configuration {
         protected const int DiscoverWaitInMillis = 2000;
 
         protected readonly CappCentralEndpoint[] KnownInternalEndpoints = new CappCentralEndpoint[] {
-                                                                  new CappCentralEndpoint() { host = "config-prod1.example", port = 443 },
-                                                                  new CappCentralEndpoint() { host = "config-prod2.example", port = 443 }
+                                                                  new CappCentralEndpoint() { host = "config-prod1.example", port = CappCentralPort },
+                                                                  new CappCentralEndpoint() { host = "config-prod2.example", port = CappCentralPort }
                                                                 };
         protected readonly CappCentralEndpoint[] CommonHostedEndpoints = new CappCentralEndpoint[] {
-                                                                   new CappCentralEndpoint() { host = "config-hosted.example", port = 443 }
+                                                                   new CappCentralEndpoint() { host = "config-hosted.example", port = CappCentralPort }
                                                                 };
         protected readonly string[] IgnorePatterns = new string[] { "/host/",
                                                             $"/{CappCentralCfgFilename}",
