@@ -367,7 +367,7 @@ namespace DraleLio.Utils.Configuration {
             }
 
             var port = ep.port;
-            bool? secure = (port > 0 && port <= 65535) ? (bool?)(port != 80) : (bool?)null;
+            bool? secure = (port > 0 && port <= 65535) ? port != 80 : null;
             var segments = ep.host.Replace("\\", "/").Split('/').Where(p => p.IsNotWhite()).Select(p => p.Trim()).ToArray();
             string host = segments.FirstOrDefault();
             
@@ -387,8 +387,8 @@ namespace DraleLio.Utils.Configuration {
                 segments = host.Split(':');
                 host = segments[0].Trim();
                 if (port <= 0 || port > 65535) {
-                    if (int.TryParse(segments[1], out var temp) && temp > 0 && temp <= 65535)
-                        port = temp;
+                    if (int.TryParse(segments[1], out var parsedPort) && parsedPort > 0 && parsedPort <= 65535)
+                        port = parsedPort;
                 }
             }
 
@@ -440,13 +440,13 @@ namespace DraleLio.Utils.Configuration {
                     index++;
                     requestBody.ChunkNumber = index;
 
-                    HttpResponseMessage s;
+                    HttpResponseMessage httpResponse;
                     try {
                         var content = new StringContent(requestBody.ToJson(), Encoding.UTF8, "application/json");
                         if (requestBody.ReturnLatestIdOnly)
                             timeoutMillis = Math.Max(1000, Math.Min(timeoutMillis, 10000));
                         if (!failFast && timeoutMillis <= 0) {
-                            s = client?.PostAsync(path, content)?.Result;
+                            httpResponse = client?.PostAsync(path, content)?.Result;
                         } else {
                             if (failFast) {
                                 if (timeoutMillis > 10000)
@@ -465,7 +465,7 @@ namespace DraleLio.Utils.Configuration {
 
                             var cancelTokenSrc = new CancellationTokenSource();
                             cancelTokenSrc.CancelAfter(TimeSpan.FromMilliseconds(timeoutMillis));
-                            s = client?.PostAsync(path, content, cancelTokenSrc.Token)?.Result;
+                            httpResponse = client?.PostAsync(path, content, cancelTokenSrc.Token)?.Result;
                         }
                     }
                     catch (Exception ex) {
@@ -484,8 +484,8 @@ namespace DraleLio.Utils.Configuration {
                     elapsedSeconds += elapsedSince;
                     toLog?.Add($"Elapsed Web request seconds for {(requestBody.ReturnLatestIdOnly ? "check" : $"chunk {index}")}: {Math.Round(elapsedSince, 2)}".Fmt());
 
-                    if (s?.IsSuccessStatusCode != true) {
-                        toLog?.Add($"Result status code = {s?.StatusCode}");
+                    if (httpResponse?.IsSuccessStatusCode != true) {
+                        toLog?.Add($"Result status code = {httpResponse?.StatusCode}");
                         progressChannel?.Publish(new Tuple<string, double>(path, -1));
                         return null;
                     }
@@ -493,7 +493,7 @@ namespace DraleLio.Utils.Configuration {
                     var exThrown = false;
                     string responseJson = null;
                     try {
-                        responseJson = s.Content.ReadAsStringAsync().Result;
+                        responseJson = httpResponse.Content.ReadAsStringAsync().Result;
                     }
                     catch (Exception ex) {
                         exThrown = true;
