@@ -80,7 +80,7 @@ namespace DraleLio.Utils.Configuration.Time {
       }
 
       // Order each value in _locationsByTimezoneId
-      locationsByTz.Keys.ToList().ForEach(k => { var locationsOrdered = locationsByTz[k].OrderBy(c => c).ToList(); locationsByTz[k] = locationsOrdered; });
+      locationsByTz.Keys.ToList().ForEach(k => { locationsByTz[k] = locationsByTz[k].OrderBy(c => c).ToList(); });
 
       // The new maps replace the old ones only after they are fully built and sorted.
       _timezoneIdByLocation = tzIdByLocation;
