@@ -10,13 +10,13 @@ namespace DraleLio.Utils.Cryptography
 
         public override int Version => _bytesEncryptor.Version;
 
-        public override string Encrypt(string content, string password, int? numCharsToDecrypt = null)
+        public override string Encrypt(string content, string password, int? numCharsToEncrypt = null)
         {
             if (content == null) { return null; }
 
-            if (numCharsToDecrypt != null)
+            if (numCharsToEncrypt != null)
             {
-                content = content.Substring(0, numCharsToDecrypt.Value);
+                content = content.Substring(0, numCharsToEncrypt.Value);
             }
 
             var contentBytes = Encoding.UTF8.GetBytes(content);
