@@ -87,14 +87,14 @@ namespace DraleLio.Utils.Logging
       // The format is used only when the channel is still the default or blank, so an explicitly
       // set channel always wins.
       if (!string.IsNullOrWhiteSpace(this.ChannelFormat) && (this._channel == LoggingConfig.DefaultChannelName || string.IsNullOrWhiteSpace(this._channel)))
-        channel = StringExtensions.Fmt(this.ChannelFormat, (object) Config.AppName?.ToLower());
+        channel = StringExtensions.Fmt(this.ChannelFormat, Config.AppName?.ToLower());
       return channel;
     }
 
     public string GetDirectory()
     {
       if (string.IsNullOrWhiteSpace(this.Directory) && string.IsNullOrWhiteSpace(this.DirectoryFormat))
-        return (string) null;
+        return null;
       // Backslashes become forward slashes, so "C:\logs\" ends up as "C:/logs" once the trailing
       // slash is removed below.
       string directory = this.Directory?.Replace('\\', '/');
@@ -103,7 +103,7 @@ namespace DraleLio.Utils.Logging
         // On Linux the application name is lowercased, since paths there are case sensitive. On
         // other platforms the name keeps its case.
         string appName = RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? Config.AppName?.ToLower() : Config.AppName;
-        directory = StringExtensions.Fmt(this.DirectoryFormat, (object) appName).Replace('\\', '/');
+        directory = StringExtensions.Fmt(this.DirectoryFormat, appName).Replace('\\', '/');
       }
       return directory.EndsWith("/") ? directory.Substring(0, directory.Length - 1) : directory;
     }
@@ -114,10 +114,10 @@ namespace DraleLio.Utils.Logging
       // A path needs both a directory and a file name (or their formats); without either there is
       // none.
       if (string.IsNullOrWhiteSpace(directory) || string.IsNullOrWhiteSpace(this.FileName) && string.IsNullOrWhiteSpace(this.FileNameFormat))
-        return (string) null;
+        return null;
       string path = this.FileName;
       if (string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(this.FileNameFormat))
-        path = StringExtensions.Fmt(this.FileNameFormat, (object) Config.AppName?.ToLower());
+        path = StringExtensions.Fmt(this.FileNameFormat, Config.AppName?.ToLower());
       // The file name is joined under the directory returned by GetDirectory.
       return System.IO.Path.Combine(directory, path);
     }
@@ -125,15 +125,15 @@ namespace DraleLio.Utils.Logging
     public string GetCentralLogUrl()
     {
       if (string.IsNullOrWhiteSpace(this.CentralLogUrl) && string.IsNullOrWhiteSpace(this.CentralLogUrlFormat))
-        return (string) null;
+        return null;
       string centralLogUrl = this.CentralLogUrl;
       if (string.IsNullOrWhiteSpace(centralLogUrl) && !string.IsNullOrWhiteSpace(this.CentralLogUrlFormat))
       {
         // Placeholder {0} is the lowercased app name and {1} is the lowercased entity. Each falls
         // back to a fixed marker when it is null.
-        string str1 = Config.AppName?.ToLower() ?? "unknownapp";
-        string str2 = Config.Entity?.ToLower() ?? "unknownentity";
-        centralLogUrl = StringExtensions.Fmt(this.CentralLogUrlFormat, (object) str1, (object) str2);
+        string appName = Config.AppName?.ToLower() ?? "unknownapp";
+        string entity = Config.Entity?.ToLower() ?? "unknownentity";
+        centralLogUrl = StringExtensions.Fmt(this.CentralLogUrlFormat, appName, entity);
       }
       return centralLogUrl;
     }
