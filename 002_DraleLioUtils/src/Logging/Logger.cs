@@ -350,10 +350,10 @@ namespace DraleLio.Utils.Logging
                     if (numMessages == 0 && !shouldCheckForDelayAndStop && !isFlush)
                         continue;   // nothing to see here
 
-                    // utcNow holds local time from HighResTimestamp.Now(), because queued
+                    // localNow holds local time from HighResTimestamp.Now(), because queued
                     // timestamps are local and the delay check subtracts one from the other. It is
                     // only read when shouldCheckForDelayAndStop is true.
-                    var utcNow = shouldCheckForDelayAndStop ? HighResTimestamp.Now() : DateTime.MinValue;  // for now use local time until parse to ease dt comparisons
+                    var localNow = shouldCheckForDelayAndStop ? HighResTimestamp.Now() : DateTime.MinValue;  // for now use local time until parse to ease dt comparisons
 
                     // Time to write...
                     bool checkIfFileShouldBeRolled = false;
@@ -387,12 +387,12 @@ namespace DraleLio.Utils.Logging
                                     // longer than KillProcAfterDelaySeconds, the writer has fallen
                                     // that far behind. For example, a message queued 95 seconds
                                     // ago with a limit of 60 stops the process.
-                                    var secondsDiff = (utcNow - message.Item1).TotalSeconds;
+                                    var secondsDiff = (localNow - message.Item1).TotalSeconds;
                                     if (secondsDiff > config.KillProcAfterDelaySeconds)
                                     {
                                         string msgKillProc = $"Killing process since process delay of {secondsDiff} exceeds configured max of {config.KillProcAfterDelaySeconds}";
-                                        var killProcMsg = new Tuple<DateTime, LogLevel, string, Exception, bool>(utcNow, LogLevel.Fatal, msgKillProc, null, false);
-                                        string killProcLogMsg = GetFormattedMessage(channel, killProcMsg, out bool doesNotMatter05);
+                                        var killProcMsg = new Tuple<DateTime, LogLevel, string, Exception, bool>(localNow, LogLevel.Fatal, msgKillProc, null, false);
+                                        string killProcLogMsg = GetFormattedMessage(channel, killProcMsg, out _);
                                         if (formattedMessages != null)
                                         {
                                             try
@@ -488,7 +488,7 @@ namespace DraleLio.Utils.Logging
                             if ((now - _lastLogFileErrorTimeUtc).TotalMinutes >= 10)
                             {
                                 _lastLogFileErrorTimeUtc = now;
-                                string strMessage2 = GetFormattedMessage(channel, new Tuple<DateTime, LogLevel, string, Exception, bool>(HighResTimestamp.Now(), LogLevel.Error, "Problem writing to log file", fileException, false), out bool doesNotMatter04);
+                                string strMessage2 = GetFormattedMessage(channel, new Tuple<DateTime, LogLevel, string, Exception, bool>(HighResTimestamp.Now(), LogLevel.Error, "Problem writing to log file", fileException, false), out _);
                                 formattedMessages.Add(strMessage2);
 
                                 // The message text is matched against an English substring, so
@@ -670,13 +670,13 @@ namespace DraleLio.Utils.Logging
             string exMessage    = ex?.Message;
             // Exceptions whose message says "used by another process" are logged without stack or
             // inner details, and the counters that switch those details off are left alone.
-            bool sqlException   = exMessage?.Contains("used by another process", true) ?? false;
+            bool fileInUse      = exMessage?.Contains("used by another process", true) ?? false;
 
-            string exStackTrace = _doNotLogStack && !sqlException
+            string exStackTrace = _doNotLogStack && !fileInUse
                                 ? "    " + "[not logging stack]"
                                 : null;
 
-            if (!_doNotLogStack && !sqlException)
+            if (!_doNotLogStack && !fileInUse)
             {
                 try
                 {
@@ -704,13 +704,13 @@ namespace DraleLio.Utils.Logging
                 }
             }
 
-            string innerEx      = _doNotLogInnerEx && !sqlException
+            string innerEx      = _doNotLogInnerEx && !fileInUse
                                 ? "    " + "[not logging inner exception]"
                                 : null;
 
             if (!_doNotLogInnerEx || !_doNotLogInnerExMsg)
             {
-                if (!sqlException)
+                if (!fileInUse)
                 {
                     bool doInnerExMsg = !_doNotLogInnerExMsg;
 
