@@ -129,9 +129,9 @@ namespace DraleLio.Utils.Logging
           {
             // Bytes divided by 1048576 gives MB, rounded to 3 decimals. For example, 52428800
             // bytes gives 50.
-            this.PagedMemorySizeMBs = Math.Round((double) currentProcess.PagedMemorySize64 / 1048576.0, 3, MidpointRounding.AwayFromZero);
-            this.NonPagedMemorySizeMBs = Math.Round((double) currentProcess.NonpagedSystemMemorySize64 / 1048576.0, 3, MidpointRounding.AwayFromZero);
-            this.WorkingSetMBs = Math.Round((double) currentProcess.WorkingSet64 / 1048576.0, 3, MidpointRounding.AwayFromZero);
+            this.PagedMemorySizeMBs = Math.Round(currentProcess.PagedMemorySize64 / 1048576.0, 3, MidpointRounding.AwayFromZero);
+            this.NonPagedMemorySizeMBs = Math.Round(currentProcess.NonpagedSystemMemorySize64 / 1048576.0, 3, MidpointRounding.AwayFromZero);
+            this.WorkingSetMBs = Math.Round(currentProcess.WorkingSet64 / 1048576.0, 3, MidpointRounding.AwayFromZero);
             this.NumThreads = currentProcess.Threads.Count;
           }
           catch
@@ -189,9 +189,9 @@ namespace DraleLio.Utils.Logging
         // A rate counter returns 0 on its first NextValue because it needs two samples. So a zero
         // reading is sampled once more. The _Total instance is already averaged over all
         // processors, 0..100.
-        this.TotalCpuPctUsage = Math.Round((double) ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+        this.TotalCpuPctUsage = Math.Round(ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
         if (DoubleExtensions.AlmostEquals(this.TotalCpuPctUsage, 0.0, 1E-15))
-          this.TotalCpuPctUsage = Math.Round((double) ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+          this.TotalCpuPctUsage = Math.Round(ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
       {
@@ -213,27 +213,27 @@ namespace DraleLio.Utils.Logging
       try
       {
         // A zero reading is sampled again, as with the CPU counters.
-        this.AvailableMemoryMBs = Math.Round((double) ResourceStats._availableMemoryCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+        this.AvailableMemoryMBs = Math.Round(ResourceStats._availableMemoryCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
         if (DoubleExtensions.AlmostEquals(this.AvailableMemoryMBs, 0.0, 1E-15))
-          this.AvailableMemoryMBs = Math.Round((double) ResourceStats._availableMemoryCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+          this.AvailableMemoryMBs = Math.Round(ResourceStats._availableMemoryCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
       {
       }
       try
       {
-        this.PagingFilePct = Math.Round((double) ResourceStats._pagingFileCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+        this.PagingFilePct = Math.Round(ResourceStats._pagingFileCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
         if (DoubleExtensions.AlmostEquals(this.PagingFilePct, 0.0, 1E-15))
-          this.PagingFilePct = Math.Round((double) ResourceStats._pagingFileCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+          this.PagingFilePct = Math.Round(ResourceStats._pagingFileCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
       {
       }
       try
       {
-        this.PageReadsPerSec = Math.Round((double) ResourceStats._pageReadsCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+        this.PageReadsPerSec = Math.Round(ResourceStats._pageReadsCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
         if (DoubleExtensions.AlmostEquals(this.PageReadsPerSec, 0.0, 1E-15))
-          this.PageReadsPerSec = Math.Round((double) ResourceStats._pageReadsCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
+          this.PageReadsPerSec = Math.Round(ResourceStats._pageReadsCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
       {
@@ -301,8 +301,8 @@ namespace DraleLio.Utils.Logging
         try
         {
           if (num > 0)
-            instanceName = StringExtensions.Fmt("{0}#{1}", (object) baseName, (object) num);
-          if ((int) System.Math.Round((double) new PerformanceCounter("Process", "ID Process", instanceName, true).NextValue(), 0) == id)
+            instanceName = StringExtensions.Fmt("{0}#{1}", baseName, num);
+          if ((int) System.Math.Round(new PerformanceCounter("Process", "ID Process", instanceName, true).NextValue(), 0) == id)
           {
             ResourceStats._processName = instanceName;
             break;
