@@ -318,23 +318,17 @@ namespace DraleLio.Utils.Logging
 
     private string ToLogMessage()
     {
-      double num1 = Math.Round(this.WorkingSetMBs, 3, MidpointRounding.AwayFromZero);
-      double num2 = Math.Round(this.PagedMemorySizeMBs, 3, MidpointRounding.AwayFromZero);
-      double num3 = Math.Round(this.NonPagedMemorySizeMBs, 3, MidpointRounding.AwayFromZero);
-      double num4 = Math.Round(this.AvailableMemoryMBs, 3, MidpointRounding.AwayFromZero);
-      double num5 = Math.Round(this.PagingFilePct, 3, MidpointRounding.AwayFromZero);
-      double num6 = Math.Round(this.ProcessCpuPctUsage, 3, MidpointRounding.AwayFromZero);
-      double num7 = Math.Round(this.TotalCpuPctUsage, 3, MidpointRounding.AwayFromZero);
-      double num8 = Math.Round(this.PageReadsPerSec, 3, MidpointRounding.AwayFromZero);
-      int minWorkerThreads = this.MinWorkerThreads;
-      int maxWorkerThreads = this.MaxWorkerThreads;
-      int availableWorkerThreads = this.AvailableWorkerThreads;
-      int completionPortThreads1 = this.MinCompletionPortThreads;
-      int completionPortThreads2 = this.MaxCompletionPortThreads;
-      int completionPortThreads3 = this.AvailableCompletionPortThreads;
+      double workingSetMBs = Math.Round(this.WorkingSetMBs, 3, MidpointRounding.AwayFromZero);
+      double pagedMBs = Math.Round(this.PagedMemorySizeMBs, 3, MidpointRounding.AwayFromZero);
+      double nonPagedMBs = Math.Round(this.NonPagedMemorySizeMBs, 3, MidpointRounding.AwayFromZero);
+      double availableMBs = Math.Round(this.AvailableMemoryMBs, 3, MidpointRounding.AwayFromZero);
+      double pagingFilePct = Math.Round(this.PagingFilePct, 3, MidpointRounding.AwayFromZero);
+      double processCpuPct = Math.Round(this.ProcessCpuPctUsage, 3, MidpointRounding.AwayFromZero);
+      double totalCpuPct = Math.Round(this.TotalCpuPctUsage, 3, MidpointRounding.AwayFromZero);
+      double pageReadsPerSec = Math.Round(this.PageReadsPerSec, 3, MidpointRounding.AwayFromZero);
       // The ElapsedSeconds part is added only when it is nonzero, which means only for results of
       // GetChanges.
-      return StringExtensions.Fmt("WorkingSet = {0} MB; Paged = {1} MB; NonPaged = {2} MB; Available = {3} MB; PagingFileUse = {4}%; PageReads/sec = {5}; ProcessCPU = {6}%; TotalCPU = {7}%; NumProcessors = {8}; NumThreads = {9}; MinPoolWorkers = {10}; MaxPoolWorkers = {11}; AvailablePoolWorkers = {12}; MinPoolCompletion = {13}; MaxPoolCompletion = {14}; AvailablePoolCompletion = {15}; ProcessName = {16}; StartTimeUtc = {17}{18}", (object) num1, (object) num2, (object) num3, (object) num4, (object) num5, (object) num8, (object) num6, (object) num7, (object) this.NumProcessors, (object) this.NumThreads, (object) minWorkerThreads, (object) maxWorkerThreads, (object) availableWorkerThreads, (object) completionPortThreads1, (object) completionPortThreads2, (object) completionPortThreads3, (object) ResourceStats._processName, (object) ResourceStats._processStartTimeUtc.ToUtcIso8601String(3), DoubleExtensions.AlmostEquals(this.ElapsedSeconds, 0.0, 1E-15) ? (object) "" : (object) StringExtensions.Fmt("; ElapsedSeconds = {0}", (object) Math.Round(this.ElapsedSeconds, 3, MidpointRounding.AwayFromZero)));
+      return StringExtensions.Fmt("WorkingSet = {0} MB; Paged = {1} MB; NonPaged = {2} MB; Available = {3} MB; PagingFileUse = {4}%; PageReads/sec = {5}; ProcessCPU = {6}%; TotalCPU = {7}%; NumProcessors = {8}; NumThreads = {9}; MinPoolWorkers = {10}; MaxPoolWorkers = {11}; AvailablePoolWorkers = {12}; MinPoolCompletion = {13}; MaxPoolCompletion = {14}; AvailablePoolCompletion = {15}; ProcessName = {16}; StartTimeUtc = {17}{18}", workingSetMBs, pagedMBs, nonPagedMBs, availableMBs, pagingFilePct, pageReadsPerSec, processCpuPct, totalCpuPct, this.NumProcessors, this.NumThreads, this.MinWorkerThreads, this.MaxWorkerThreads, this.AvailableWorkerThreads, this.MinCompletionPortThreads, this.MaxCompletionPortThreads, this.AvailableCompletionPortThreads, ResourceStats._processName, ResourceStats._processStartTimeUtc.ToUtcIso8601String(3), DoubleExtensions.AlmostEquals(this.ElapsedSeconds, 0.0, 1E-15) ? "" : StringExtensions.Fmt("; ElapsedSeconds = {0}", Math.Round(this.ElapsedSeconds, 3, MidpointRounding.AwayFromZero)));
     }
   }
 }
