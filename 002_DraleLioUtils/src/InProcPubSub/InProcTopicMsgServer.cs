@@ -68,12 +68,12 @@ namespace DraleLio.Utils.InProcPubSub
             {
                 if (_subscribersQueuesByTopic.TryGetValue(topic, out var subscribersQueue))
                 {
-                    subscribersQueue.TryRemove(messageQueue, out var nonsense);
+                    subscribersQueue.TryRemove(messageQueue, out _);
                     // A topic with no subscribers left is dropped so the dictionary does not keep
                     // empty sets.
                     if (subscribersQueue.Count == 0)
                     {
-                        _subscribersQueuesByTopic.TryRemove(topic, out var nonsense1);
+                        _subscribersQueuesByTopic.TryRemove(topic, out _);
                     }
                 }
             }
@@ -87,10 +87,10 @@ namespace DraleLio.Utils.InProcPubSub
             {
                 foreach (var subscribers in _subscribersQueuesByTopic)
                 {
-                    subscribers.Value.TryRemove(messageQueue, out var nonsense);
+                    subscribers.Value.TryRemove(messageQueue, out _);
                     if (subscribers.Value.Count == 0)
                     {
-                        _subscribersQueuesByTopic.TryRemove(subscribers.Key, out var nonsense1);
+                        _subscribersQueuesByTopic.TryRemove(subscribers.Key, out _);
                     }
                 }
             }
