@@ -52,7 +52,7 @@ namespace DraleLio.Utils.InProcPubSub
         return;
       this.SetupCallback();
       // A background thread, so it does not keep the process alive.
-      new Thread((ParameterizedThreadStart) (state => this.SetupMonitoring(state)))
+      new Thread(state => this.SetupMonitoring(state))
       {
         IsBackground = true
       }.Start();
@@ -64,7 +64,7 @@ namespace DraleLio.Utils.InProcPubSub
       CallbackThreadType callbackThreadType = CallbackThreadType.MonitorThread,
       string privateChannelName = null)
     {
-      return new InProcClient<TMsg>(messageCallback, (Action<IEnumerable<TMsg>>) null, throttleInMillis, callbackThreadType, privateChannelName: privateChannelName);
+      return new InProcClient<TMsg>(messageCallback, null, throttleInMillis, callbackThreadType, privateChannelName: privateChannelName);
     }
 
     public static InProcClient<TMsg> CreateClient(
@@ -128,22 +128,22 @@ namespace DraleLio.Utils.InProcPubSub
         switch (this._callbackThreadType)
         {
           case CallbackThreadType.MonitorThread:
-            this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => this._batchMessageCallback(msgs));
+            this._wrappedBatchCallback = msgs => this._batchMessageCallback(msgs);
             break;
           case CallbackThreadType.PoolThreads:
-            this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => ThreadPool.QueueUserWorkItem(new WaitCallback(this.InvokeBatchCallback), (object) msgs));
+            this._wrappedBatchCallback = msgs => ThreadPool.QueueUserWorkItem(new WaitCallback(this.InvokeBatchCallback), msgs);
             break;
           case CallbackThreadType.NewThreads:
-            this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => new Thread((ParameterizedThreadStart) (state => this.InvokeBatchCallback(state)))
+            this._wrappedBatchCallback = msgs => new Thread(state => this.InvokeBatchCallback(state))
             {
               IsBackground = true
-            }.Start((object) msgs));
+            }.Start(msgs);
             break;
           case CallbackThreadType.None:
-            this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => this._uiControl.BeginInvoke((Delegate) new Action<object>(this.InvokeBatchCallback), (object) msgs));
+            this._wrappedBatchCallback = msgs => this._uiControl.BeginInvoke(new Action<object>(this.InvokeBatchCallback), msgs);
             break;
           default:
-            this._wrappedBatchCallback = (Action<IEnumerable<TMsg>>) (msgs => {});
+            this._wrappedBatchCallback = msgs => {};
             break;
         }
       }
@@ -152,22 +152,22 @@ namespace DraleLio.Utils.InProcPubSub
         switch (this._callbackThreadType)
         {
           case CallbackThreadType.MonitorThread:
-            this._wrappedCallback = (Action<TMsg>) (msg => this._messageCallback(msg));
+            this._wrappedCallback = msg => this._messageCallback(msg);
             break;
           case CallbackThreadType.PoolThreads:
-            this._wrappedCallback = (Action<TMsg>) (msg => ThreadPool.QueueUserWorkItem(new WaitCallback(this.InvokeCallback), (object) msg));
+            this._wrappedCallback = msg => ThreadPool.QueueUserWorkItem(new WaitCallback(this.InvokeCallback), msg);
             break;
           case CallbackThreadType.NewThreads:
-            this._wrappedCallback = (Action<TMsg>) (msg => new Thread((ParameterizedThreadStart) (state => this.InvokeCallback(state)))
+            this._wrappedCallback = msg => new Thread(state => this.InvokeCallback(state))
             {
               IsBackground = true
-            }.Start((object) msg));
+            }.Start(msg);
             break;
           case CallbackThreadType.None:
-            this._wrappedCallback = (Action<TMsg>) (msg => this._uiControl.BeginInvoke((Delegate) new Action<object>(this.InvokeCallback), (object) msg));
+            this._wrappedCallback = msg => this._uiControl.BeginInvoke(new Action<object>(this.InvokeCallback), msg);
             break;
           default:
-            this._wrappedCallback = (Action<TMsg>) (msg => {});
+            this._wrappedCallback = msg => {};
             break;
         }
       }
@@ -248,7 +248,7 @@ namespace DraleLio.Utils.InProcPubSub
           TMsg[] msgs = new TMsg[count];
           for (int index = 0; index < count; ++index)
             this._msgQueue.TryDequeue(out msgs[index]);
-          this._wrappedBatchCallback((IEnumerable<TMsg>) msgs);
+          this._wrappedBatchCallback(msgs);
         }
       }
     }
@@ -263,7 +263,7 @@ namespace DraleLio.Utils.InProcPubSub
           TMsg[] msgs = new TMsg[count];
           for (int index = 0; index < count; ++index)
             this._msgQueue.TryDequeue(out msgs[index]);
-          this._wrappedBatchCallback((IEnumerable<TMsg>) msgs);
+          this._wrappedBatchCallback(msgs);
         }
         Thread.Sleep(this._throttle);
       }
@@ -281,7 +281,7 @@ namespace DraleLio.Utils.InProcPubSub
     /// </summary>
     public void Publish<TTopic>(TTopic topic, TMsg message)
     {
-      if ((object) topic != null)
+      if (topic != null)
         InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName).Publish(topic, message, this._msgQueue);
       this._msgServer.Publish(message, this._msgQueue);
     }
@@ -291,7 +291,7 @@ namespace DraleLio.Utils.InProcPubSub
     public TMsg GetLastMessage<TTopic>(TTopic topic)
     {
       // A null topic cannot be looked up on a topic server, so it is rejected.
-      if ((object) topic == null)
+      if (topic == null)
         throw new ArgumentException("Topic cannot be null");
       return InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName).GetLastMessage(topic);
     }
@@ -324,7 +324,7 @@ namespace DraleLio.Utils.InProcPubSub
 
     public void SubscribeToTopic<TTopic>(TTopic topic)
     {
-      if ((object) topic == null)
+      if (topic == null)
         return;
       lock (this._subscriptionLock)
       {
@@ -333,14 +333,14 @@ namespace DraleLio.Utils.InProcPubSub
         InProcTopicMsgServer<TTopic, TMsg> instance = InProcTopicMsgServer<TTopic, TMsg>.GetInstance(this._privateChannelName);
         // Records every topic server used, so Close and ClearTopicSubscriptions can release the
         // queue from each of them. The bool value is not read.
-        this._subscribedTopicServers.AddOrUpdate((IMsgServer) instance, false, (Func<IMsgServer, bool, bool>) ((key, val) => false));
+        this._subscribedTopicServers.AddOrUpdate(instance, false, (key, val) => false);
         instance.Subscribe(topic, this._msgQueue);
       }
     }
 
     public void UnSubscribeFromTopic<TTopic>(TTopic topic)
     {
-      if ((object) topic == null)
+      if (topic == null)
         return;
       lock (this._subscriptionLock)
       {
@@ -366,7 +366,7 @@ namespace DraleLio.Utils.InProcPubSub
     private void ClearTopicSubscriptions()
     {
       foreach (KeyValuePair<IMsgServer, bool> subscribedTopicServer in this._subscribedTopicServers)
-        subscribedTopicServer.Key.ReleaseQueue((object) this._msgQueue);
+        subscribedTopicServer.Key.ReleaseQueue(this._msgQueue);
       // Cleared only after every server has released the queue.
       this._subscribedTopicServers.Clear();
     }
