@@ -177,13 +177,13 @@ namespace DraleLio.Utils.InProcPubSub
     {
       // A batch client without a throttle blocks until messages arrive. With a throttle it polls
       // every _throttle ms.
-      int num1 = this._messageCallback == null ? 1 : 0;
-      int num2 = this._throttle > 0 ? 1 : 0;
-      if (num1 != 0 && num2 != 0)
+      bool isBatch = this._messageCallback == null;
+      bool isThrottled = this._throttle > 0;
+      if (isBatch && isThrottled)
         this.MonitorThrottleBatch();
-      else if (num1 != 0)
+      else if (isBatch)
         this.MonitorNoThrottleBatch();
-      else if (num2 != 0)
+      else if (isThrottled)
         this.MonitorThrottle();
       else
         this.MonitorNoThrottle();
