@@ -76,7 +76,7 @@ namespace DraleLio.Utils.InProcPubSub
 
     public static InProcClient<TMsg> CreateBatchClient(
       Action<IEnumerable<TMsg>> batchMessageCallback,
-      int throttleInMillis = 1,
+      int throttleInMillis = DefaultBatchThrottleInMillis,
       CallbackThreadType callbackThreadType = CallbackThreadType.MonitorThread,
       string privateChannelName = null)
     {
@@ -100,7 +100,7 @@ namespace DraleLio.Utils.InProcPubSub
     public static InProcClient<TMsg> CreateUiBatchClient(
       object uiControl,
       Action<IEnumerable<TMsg>> batchMessageCallback,
-      int throttleInMillis = 1,
+      int throttleInMillis = DefaultBatchThrottleInMillis,
       string privateChannelName = null)
     {
       return new InProcClient<TMsg>(batchMessageCallback: batchMessageCallback, throttle: throttleInMillis, callbackThreadType: CallbackThreadType.None, uiControl: uiControl, privateChannelName: privateChannelName);
