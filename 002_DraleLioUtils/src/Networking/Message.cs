@@ -837,11 +837,11 @@ namespace DraleLio.Utils.Networking
 
                         if (deserializedBodyInstance != null)
                         {
-                            bool suspectedJson = deserializedBodyInstance is TelneTecBody;
+                            bool isTelneTecBody = deserializedBodyInstance is TelneTecBody;
                             serializationType = deserializedBodyInstance.GetSerializationType();
                             // Bodies that are TelneTecBody, or whose type is not JsonUtf8, use
                             // their own Serialize. Only other JSON bodies go through ToJson.
-                            serializedBodies[i] = suspectedJson || serializationType != SerializationType.JsonUtf8
+                            serializedBodies[i] = isTelneTecBody || serializationType != SerializationType.JsonUtf8
                                 ? deserializedBodyInstance.Serialize()
                                 : deserializedBodyInstance.ToJson().GetUtf8Bytes();
                         }
@@ -850,9 +850,9 @@ namespace DraleLio.Utils.Networking
                     int[] bodyInstancesSizes = serializedBodies.Select(b => b?.Length ?? 0).ToArray();
                     // When any single body reaches MinZipBytes (800), every body is gzipped, so
                     // the one compression flag in the header holds for all of them.
-                    bool noBodyAboveMinZipBytes =
+                    bool anyBodyAtMinZipBytes =
                         bodyInstancesSizes.Any(bis => bis >= MinZipBytes);
-                    if (noBodyAboveMinZipBytes)
+                    if (anyBodyAtMinZipBytes)
                     {
                         for (var i = 0; i < bodyInstancesLength; i++)
                             serializedBodies[i] = serializedBodies[i].Gzip();
