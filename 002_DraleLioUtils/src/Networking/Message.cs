@@ -430,8 +430,8 @@ namespace DraleLio.Utils.Networking
                 var bodyInstancesLength = SerializedMessageBodyInstances.Length;
                 var deserializedBodyInstances = new MessageBody[bodyInstancesLength];
                 // The value 2 marks encryption, or gzip compression, in the header.
-                var encryptionApplied = Header.BodyEncryptionType == 2;
-                var compressionApplied = Header.BodyCompressionType == 2;
+                var encryptionApplied = Header.BodyEncryptionType == (byte)EncryptionType.Aes;
+                var compressionApplied = Header.BodyCompressionType == (byte)CompressionType.Gzip;
                 for (var i = 0; i < bodyInstancesLength; i++)
                 {
                     var serializedBodyBytes = SerializedMessageBodyInstances[i];
@@ -463,7 +463,7 @@ namespace DraleLio.Utils.Networking
                             }
                         }
 
-                        var isJson = Header.BodySerializationType == 3;
+                        var isJson = Header.BodySerializationType == (byte)SerializationType.JsonUtf8;
                         // A JSON body is decoded through the JSON paths below only when T is not
                         // TelneTecBody; a TelneTecBody body goes through ExtractMembers
                         // instead.
@@ -777,8 +777,8 @@ namespace DraleLio.Utils.Networking
 
                 // After deserializing, the header describes plain bodies. A later Serialize sets
                 // these flags again to match what it produces.
-                Header.SetBodyEncryptionType(0);
-                Header.SetBodyCompressionType(0);
+                Header.SetBodyEncryptionType((byte)EncryptionType.None);
+                Header.SetBodyCompressionType((byte)CompressionType.None);
 
                 DeserializedMessageBodyInstances = deserializedBodyInstances;
 
@@ -858,7 +858,7 @@ namespace DraleLio.Utils.Networking
                             serializedBodies[i] = serializedBodies[i].Gzip();
 
                         bodyInstancesSizes = serializedBodies.Select(b => b?.Length ?? 0).ToArray();
-                        Header.SetBodyCompressionType(2);
+                        Header.SetBodyCompressionType((byte)CompressionType.Gzip);
                     }
 
                     // Encryption runs after compression, which matches the decrypt-then-gunzip
@@ -868,7 +868,7 @@ namespace DraleLio.Utils.Networking
                         for (var i = 0; i < bodyInstancesLength; i++)
                             serializedBodies[i] = _encryptor.Encrypt(serializedBodies[i], Topic ?? Dft);
                         bodyInstancesSizes = serializedBodies.Select(b => b?.Length ?? 0).ToArray();
-                        Header.SetBodyEncryptionType(2);
+                        Header.SetBodyEncryptionType((byte)EncryptionType.Aes);
                         Metadata?.RemoveMetadataValue("DRALELIO.ENCRYPT_REPORT");
                     }
 
@@ -1009,9 +1009,9 @@ namespace DraleLio.Utils.Networking
             var bodyEncryptionType = Header.BodyEncryptionType;
             // The outgoing properties report the body as not encrypted. ENCRYPT_REPORT is added
             // when missing, so that fact is still visible in the metadata.
-            if (bodyEncryptionType == 2)
+            if (bodyEncryptionType == (byte)EncryptionType.Aes)
             {
-                bodyEncryptionType = 0;
+                bodyEncryptionType = (byte)EncryptionType.None;
                 if (Metadata?.GetMetadataEntry("DRALELIO.ENCRYPT_REPORT") == null)
                     Metadata?.AddOrUpdateMetadataEntry("DRALELIO.ENCRYPT_REPORT", null);
             }

@@ -24,7 +24,7 @@ namespace DraleLio.Utils.Networking
     }
 
     /// <summary>
-    /// Header byte values; Message.cs tests JsonUtf8 as the literal 3.
+    /// Header byte values.
     /// </summary>
     public enum SerializationType : byte
     {
@@ -34,7 +34,7 @@ namespace DraleLio.Utils.Networking
     }
 
     /// <summary>
-    /// Header byte values; Message.cs writes and tests Gzip as the literal 2.
+    /// Header byte values.
     /// </summary>
     public enum CompressionType : byte
     {
@@ -43,7 +43,7 @@ namespace DraleLio.Utils.Networking
     }
 
     /// <summary>
-    /// Header byte values; Message.cs writes and tests Aes as the literal 2.
+    /// Header byte values.
     /// </summary>
     public enum EncryptionType : byte
     {
