@@ -249,7 +249,7 @@ namespace DraleLio.Utils.Networking
                 // Messages over 64 KB are rented from the shared pool. A rented array can be
                 // longer than requested, so the returned header size, not the buffer length, marks
                 // valid data.
-                if (messageSize > 65535)
+                if (messageSize > Message.SendMaxNonPoolSize)
                 {
                     byte[] poolBuffer = null;
                     if (Message.ArrayPool == null)
@@ -286,7 +286,7 @@ namespace DraleLio.Utils.Networking
                     // Small messages get 30% headroom, capped at 64 KB, so a reused buffer can
                     // often hold a slightly larger message next time. Example: 1000 bytes gives a
                     // 1300-byte buffer.
-                    buffer = new byte[Math.Min((int) (messageSize * 1.3), 65535)];
+                    buffer = new byte[Math.Min((int) (messageSize * 1.3), Message.SendMaxNonPoolSize)];
                 }
             }
 
@@ -476,7 +476,7 @@ namespace DraleLio.Utils.Networking
             {
                 // Buffers over 8192 bytes are treated as coming from the array pool and are
                 // returned to it; smaller ones are left as stream-owned reuse buffers.
-                if (remainingBytesBuffer != null && numRemainingBytes > 8192)
+                if (remainingBytesBuffer != null && numRemainingBytes > UpStream.MaxSmallBufferBytes)
                 {
                     try
                     {
@@ -500,7 +500,7 @@ namespace DraleLio.Utils.Networking
             {
                 // The pooled buffer is released only after parsing, because the topic and metadata
                 // spans read from it until then.
-                if (remainingBytesBuffer != null && numRemainingBytes > 8192)
+                if (remainingBytesBuffer != null && numRemainingBytes > UpStream.MaxSmallBufferBytes)
                 {
                     try
                     {
@@ -744,7 +744,7 @@ namespace DraleLio.Utils.Networking
                         "Problem resetting metadata size; header size = {0}; topic = {1}; message type = {2}; metadata compression type = {3}; metadata size = {4}; unzipped metadata size = {5}; header bytes (after first four) = {6}"
                         .Fmt(headerSize, topic, messageType, metadataCompressionType, origMetadataSize, metadataBytes.Length, message), e);
                 }
-                metadataCompressionType = 0;
+                metadataCompressionType = (byte)CompressionType.None;
             }
             else
             {
@@ -927,7 +927,7 @@ namespace DraleLio.Utils.Networking
             {
                 // Metadata under 6 bytes is treated as empty. Uncompressed metadata is parsed
                 // straight from the header buffer without copying.
-                metadataCollection = metadataSize >= 6
+                metadataCollection = metadataSize >= MetadataCollection.MinArrayStringSize
                     ? new MetadataCollection(metadataBytes ?? new ReadOnlySpan<byte>(remainingBytesBuffer, metadataCurrIndex, metadataSize))
                     : new MetadataCollection();
             }
