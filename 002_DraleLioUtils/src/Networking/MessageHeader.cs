@@ -825,7 +825,7 @@ namespace DraleLio.Utils.Networking
                     {
                         metadataBytes.ReturnToPool();
                     }
-                    var serializationTypePos = currIndex + 2 + 2; // version number + message header size
+                    var compressionTypePos = currIndex + 2 + 2; // version number + message header size
                     try
                     {
                         message = remainingBytesBuffer.GetUtf8String(0, remainingBytesLen);
@@ -836,7 +836,7 @@ namespace DraleLio.Utils.Networking
                     }
                     throw new TelneTecMessageException(
                         "Problem getting body serialization type at position {0}; header size = {1}; topic = {2}; message type = {3}; metadata compression type = {4}; metadata size = {5}; orig metadata size = {6}; body type = {7}; body serialization type = {8}; header bytes (after first four) = {9}"
-                            .Fmt(serializationTypePos, headerSize, topic, messageType, metadataCompressionType, metadataSize, origMetadataSize, bodyType, serializationType, message), e);
+                            .Fmt(compressionTypePos, headerSize, topic, messageType, metadataCompressionType, metadataSize, origMetadataSize, bodyType, serializationType, message), e);
                 }
                 currIndex += 1;
 
