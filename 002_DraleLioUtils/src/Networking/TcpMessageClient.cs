@@ -98,7 +98,7 @@ namespace DraleLio.Utils.Networking
             _exceptionCallback = exceptionCallback;
             _useTLS = useTLS;
             _poolArrayThresh = Math.Max(0, poolArrayThresh);
-            _usePoolArrays = _poolArrayThresh > 1000;
+            _usePoolArrays = _poolArrayThresh > Message.MinPoolArrayThresh;
             if (queueMillis > 0) {
                 _notFlipped = false;
                 _queueMillis = Math.Min(queueMillis, 10000);

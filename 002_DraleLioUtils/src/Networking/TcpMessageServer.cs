@@ -63,7 +63,7 @@ namespace DraleLio.Utils.Networking
         public void SetPoolArrayThresh(int poolArrayThresh)
         {
             // Values below 1000 are ignored, and the previous threshold stays in effect.
-            if(poolArrayThresh >= 1000)
+            if(poolArrayThresh >= Message.MinPoolArrayThresh)
                 _poolArrayThresh = poolArrayThresh;
         }
 

@@ -47,7 +47,7 @@ namespace DraleLio.Utils.Networking
             _exceptionCallback = exceptionCallback;
             _poolArrayThresh = Math.Max(0, poolArrayThresh);
             // Pooling begins only above 1000 bytes. Any threshold of 1000 or less disables it.
-            _usePoolArrays = _poolArrayThresh > 1000;
+            _usePoolArrays = _poolArrayThresh > Message.MinPoolArrayThresh;
         }
 
         //client constructors
@@ -306,7 +306,7 @@ namespace DraleLio.Utils.Networking
                 msg.RegisterRefRelease();
                 // Serialized buffers larger than 65535 bytes are treated as rented from the shared
                 // pool and returned to it.
-                if (buffer?.Length > 65535)
+                if (buffer?.Length > Message.SendMaxNonPoolSize)
                 {
                     try
                     {

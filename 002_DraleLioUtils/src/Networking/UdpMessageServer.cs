@@ -53,7 +53,7 @@ namespace DraleLio.Utils.Networking
         public void SetPoolArrayThresh(int poolArrayThresh)
         {
             // Values under 1000 are ignored and the previous threshold is kept.
-            if(poolArrayThresh >= 1000)
+            if(poolArrayThresh >= Message.MinPoolArrayThresh)
             {
                 _poolArrayThresh = poolArrayThresh;
             }
