@@ -69,7 +69,7 @@ namespace DraleLio.Utils.Networking
             var utcNow = DateTime.UtcNow;
             
             var timeSinceLastCreateMinutes = _httpClient != null
-                ? (double) (utcNow - _lastCreateDtUtc).TotalMinutes
+                ? (utcNow - _lastCreateDtUtc).TotalMinutes
                 : 99999;
             
             var curClient = _httpClient;

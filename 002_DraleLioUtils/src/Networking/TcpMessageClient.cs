@@ -755,7 +755,7 @@ namespace DraleLio.Utils.Networking
                     _logger?.Invoke(this, $"Message size is zero for {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}", null);
                     return null;
                 }
-                _logger?.Invoke(this, $"Writing async topic {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}; size = {size}", (IMessage)msg);
+                _logger?.Invoke(this, $"Writing async topic {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}; size = {size}", msg);
                 if (_stream == null) {
                     throw new Exception("Stream is null");
                 }

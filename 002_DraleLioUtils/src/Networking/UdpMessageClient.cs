@@ -218,7 +218,7 @@ namespace DraleLio.Utils.Networking
                 int bodyLength = resultBuffer.Length - header.HeaderSize;
                 // The body is everything after the header inside the same datagram. For example, a
                 // 120-byte datagram with a 20-byte header yields a 100-byte body.
-                IMessage msg = Message.ReconstructSerializedMessage(header, new ReadOnlySpan<byte>(resultBuffer, (int)header.HeaderSize, bodyLength), _poolArrayThresh);
+                IMessage msg = Message.ReconstructSerializedMessage(header, new ReadOnlySpan<byte>(resultBuffer, header.HeaderSize, bodyLength), _poolArrayThresh);
 
                 if (syncCount > 0)
                 {
@@ -319,7 +319,7 @@ namespace DraleLio.Utils.Networking
         }
         public async Task<IMessage> SendMessageAsync<T>(string topic, short messageType, T[] bodyInstances, MetadataCollection metadata = null, int timeoutInMillis = -1) where T : MessageBody, new()
         {
-            var message = Message.CreateMessage(topic, messageType, bodyInstances, metadata) as Message;
+            var message = Message.CreateMessage(topic, messageType, bodyInstances, metadata);
             return await SendMessageAsync(message, timeoutInMillis).ConfigureAwait(false);
         }
         public async Task<IMessage> SendMessageAsync<T>(string topic, short messageType, T body, MetadataCollection metadata = null, int timeoutInMillis = -1) where T : MessageBody, new()
@@ -328,7 +328,7 @@ namespace DraleLio.Utils.Networking
         }
         public async Task<IMessage> SendMessageAsync(string topic, short messageType, MetadataCollection metadata = null, int timeoutInMillis = -1)
         {
-            var msg = Message.CreateMessage(topic, messageType, metadata) as Message;
+            var msg = Message.CreateMessage(topic, messageType, metadata);
             return await SendMessageAsync(msg).ConfigureAwait(false);
         }
 

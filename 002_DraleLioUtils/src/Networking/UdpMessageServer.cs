@@ -105,7 +105,7 @@ namespace DraleLio.Utils.Networking
                 var header = MessageHeader.GetHeaderFromByteArray(buff);
                 // The body is whatever follows the header in the same datagram.
                 var bodyLen= buff.Length - header.HeaderSize;
-                var msg    = Message.ReconstructSerializedMessage(header, new ReadOnlySpan<byte>(buff, (int)header.HeaderSize, bodyLen), _poolArrayThresh);
+                var msg    = Message.ReconstructSerializedMessage(header, new ReadOnlySpan<byte>(buff, header.HeaderSize, bodyLen), _poolArrayThresh);
                 _messageCallback(umc, msg);
             }
             catch(Exception ex)
