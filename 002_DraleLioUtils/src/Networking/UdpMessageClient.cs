@@ -373,7 +373,7 @@ namespace DraleLio.Utils.Networking
                 }
             }
             // The id is always deregistered, so late replies go to the normal message callback.
-            _syncRequestIds.TryRemove(syncRequestId, out bool dummy);
+            _syncRequestIds.TryRemove(syncRequestId, out _);
             if (asyncException != null)
             {
                 throw asyncException;
@@ -439,7 +439,7 @@ namespace DraleLio.Utils.Networking
                 }
                 totalMillis += _syncIncrementCheckInMillis;
             }
-            _syncRequestIds.TryRemove(syncRequestId, out bool dummy);
+            _syncRequestIds.TryRemove(syncRequestId, out var _);
             if (asyncException != null)
             {
                 throw asyncException;
