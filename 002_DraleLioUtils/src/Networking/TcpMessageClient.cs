@@ -205,13 +205,13 @@ namespace DraleLio.Utils.Networking
                     }
                 }
                 IMessage msg = null;
-                var mod10000 = 0;
+                var numProcessed = 0;
                 while (_newMessages?.TryDequeue(out msg) ?? false) {
                     try {
                         _messageCallback(this, msg);
-                        mod10000++;
+                        numProcessed++;
                         numConsecDeserErrors = 0;
-                        if (mod10000 > 1000) {
+                        if (numProcessed > 1000) {
                             if (_closed) {
                                 if (queueClosed) {
                                     while (_newMessages?.TryDequeue(out msg) ?? false) {
