@@ -186,7 +186,7 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
             bool inStr = false;
             int orgPos = -1;
             bool escaped = false;
-            bool isDte = false;
+            bool hasEscapes = false;
             bool isValue = true;
 
             var nullTerms = 0;
@@ -265,7 +265,7 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                         else if (chr == _backslashUtf8Byte)
                         {
                             escaped = true;
-                            isDte = true;
+                            hasEscapes = true;
                         }
                     }
                     //Prev char is a backslash, this means double quotes are inline. Process as string.
@@ -284,9 +284,9 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                         {
                             //Extract a string slice and check for a valid datetime. Allow to double-check if it's a double-escaped date (see else if clause).
                             var subSpan = bodySpan.Slice(orgPos, len);
-                            var dt = len >= unicode2Mult && !isDte ? subSpan.FromIso8601Utf8Bytes() : null;
+                            var dt = len >= unicode2Mult && !hasEscapes ? subSpan.FromIso8601Utf8Bytes() : null;
 
-                            if (isDte && len > 17 && subSpan[0] == _backslashUtf8Byte && subSpan[1] == _backslashUtf8Byte)
+                            if (hasEscapes && len > 17 && subSpan[0] == _backslashUtf8Byte && subSpan[1] == _backslashUtf8Byte)
                             {
                                 var subSpan2 = subSpan.Slice(2);
                                 var dt2 = subSpan2.FromIso8601Utf8Bytes();
@@ -294,18 +294,18 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                                 {
                                     subSpan = subSpan2;
                                     len -= 2;
-                                    isDte = false;
+                                    hasEscapes = false;
                                 }
                             }
                             if (dt != null)
                                 rwObjs.Add(dt);
-                            else if (isDte)
+                            else if (hasEscapes)
                                 rwObjs.Add(subSpan.JsonDecode());
                             else rwObjs.Add(subSpan.GetUtf8String(len));
                         }
 
                         isValue = false;
-                        isDte = false;
+                        hasEscapes = false;
                     }
                 }
                 else if (inRow) // Inside one row object array
