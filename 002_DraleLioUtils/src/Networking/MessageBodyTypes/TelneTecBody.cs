@@ -440,11 +440,11 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
                             var pgObjsLen = 10;
                             var rowDelSpan = new ReadOnlySpan<byte>(_rowDelimiter);
 
-                            var cleanedNp1Pos = bodySpan.IndexOf(rowDelSpan);
-                            if (cleanedNp1Pos > 0)
+                            var firstRowDelimiterPos = bodySpan.IndexOf(rowDelSpan);
+                            if (firstRowDelimiterPos > 0)
                             {
                                 pgObjsLen = 1;
-                                for (int n = 0; n < cleanedNp1Pos; n++)
+                                for (int n = 0; n < firstRowDelimiterPos; n++)
                                 {
                                     if (bodySpan[n] == _commaUtf8Byte)
                                         pgObjsLen++;
@@ -454,8 +454,8 @@ namespace DraleLio.Utils.Networking.MessageBodyTypes
 
                             rwObjs = new List<object>(pgObjsLen);
 
-                            var avgColSize = cleanedNp1Pos > 0
-                                ? Math.Min(25, Math.Max(5, (cleanedNp1Pos + 1) / pgObjsLen))
+                            var avgColSize = firstRowDelimiterPos > 0
+                                ? Math.Min(25, Math.Max(5, (firstRowDelimiterPos + 1) / pgObjsLen))
                                 : 8;
 
                             rows = new List<object[]>(Math.Min(1000000, Math.Max(3, serLength / (pgObjsLen * avgColSize))));
