@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography.X509Certificates;
 
 namespace DraleLio.Utils.Networking
 {
@@ -33,7 +32,7 @@ namespace DraleLio.Utils.Networking
                 _started = true;
                 // A null certificate resolver and a null callback are passed, together with 0, to
                 // the UDP server.
-                _udpListener.Start(_discoverableServiceMessageHandler, (Func<string, X509Certificate2>) null, 0, (Action<IMessageClient, string, IMessage>) null);
+                _udpListener.Start(_discoverableServiceMessageHandler, null, 0, null);
             }
         }
 

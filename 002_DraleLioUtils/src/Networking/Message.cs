@@ -131,7 +131,7 @@ namespace DraleLio.Utils.Networking
             var bodyInstancesSizesLength = bodyInstancesSizes?.Length ?? 0;
             // Nothing is split when the header lists no sizes or no body bytes came in; the
             // message then carries only its header.
-            if (bodyInstancesSizesLength == 0 || totalBodyBytes == (byte[]) null)
+            if (bodyInstancesSizesLength == 0 || totalBodyBytes == null)
                 return new Message {Header = header};
 
             long totalBodyInstancesSize = 0;

@@ -59,7 +59,7 @@ namespace DraleLio.Utils.Networking
         internal MessageHeader(
                 string topic, 
                 short messageType, 
-                short bodyType) : this(topic, messageType, bodyType, (MetadataCollection) null)
+                short bodyType) : this(topic, messageType, bodyType, null)
         {
         }
 
