@@ -98,7 +98,7 @@ namespace DraleLio.Utils.Networking
             _exceptionCallback = exceptionCallback;
             _useTLS = useTLS;
             _poolArrayThresh = Math.Max(0, poolArrayThresh);
-            _usePoolArrays = _poolArrayThresh > 1000;
+            _usePoolArrays = _poolArrayThresh > Message.MinPoolArrayThresh;
             if (queueMillis > 0) {
                 _notFlipped = false;
                 _queueMillis = Math.Min(queueMillis, 10000);
@@ -205,13 +205,13 @@ namespace DraleLio.Utils.Networking
                     }
                 }
                 IMessage msg = null;
-                var mod10000 = 0;
+                var numProcessed = 0;
                 while (_newMessages?.TryDequeue(out msg) ?? false) {
                     try {
                         _messageCallback(this, msg);
-                        mod10000++;
+                        numProcessed++;
                         numConsecDeserErrors = 0;
-                        if (mod10000 > 1000) {
+                        if (numProcessed > 1000) {
                             if (_closed) {
                                 if (queueClosed) {
                                     while (_newMessages?.TryDequeue(out msg) ?? false) {
@@ -755,7 +755,7 @@ namespace DraleLio.Utils.Networking
                     _logger?.Invoke(this, $"Message size is zero for {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}", null);
                     return null;
                 }
-                _logger?.Invoke(this, $"Writing async topic {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}; size = {size}", (IMessage)msg);
+                _logger?.Invoke(this, $"Writing async topic {message.Topic}; client = {_remoteEndpoint}; local port = {_localPort}; size = {size}", msg);
                 if (_stream == null) {
                     throw new Exception("Stream is null");
                 }

@@ -47,7 +47,7 @@ namespace DraleLio.Utils.Networking
             _exceptionCallback = exceptionCallback;
             _poolArrayThresh = Math.Max(0, poolArrayThresh);
             // Pooling begins only above 1000 bytes. Any threshold of 1000 or less disables it.
-            _usePoolArrays = _poolArrayThresh > 1000;
+            _usePoolArrays = _poolArrayThresh > Message.MinPoolArrayThresh;
         }
 
         //client constructors
@@ -218,7 +218,7 @@ namespace DraleLio.Utils.Networking
                 int bodyLength = resultBuffer.Length - header.HeaderSize;
                 // The body is everything after the header inside the same datagram. For example, a
                 // 120-byte datagram with a 20-byte header yields a 100-byte body.
-                IMessage msg = Message.ReconstructSerializedMessage(header, new ReadOnlySpan<byte>(resultBuffer, (int)header.HeaderSize, bodyLength), _poolArrayThresh);
+                IMessage msg = Message.ReconstructSerializedMessage(header, new ReadOnlySpan<byte>(resultBuffer, header.HeaderSize, bodyLength), _poolArrayThresh);
 
                 if (syncCount > 0)
                 {
@@ -306,7 +306,7 @@ namespace DraleLio.Utils.Networking
                 msg.RegisterRefRelease();
                 // Serialized buffers larger than 65535 bytes are treated as rented from the shared
                 // pool and returned to it.
-                if (buffer?.Length > 65535)
+                if (buffer?.Length > Message.SendMaxNonPoolSize)
                 {
                     try
                     {
@@ -319,7 +319,7 @@ namespace DraleLio.Utils.Networking
         }
         public async Task<IMessage> SendMessageAsync<T>(string topic, short messageType, T[] bodyInstances, MetadataCollection metadata = null, int timeoutInMillis = -1) where T : MessageBody, new()
         {
-            var message = Message.CreateMessage(topic, messageType, bodyInstances, metadata) as Message;
+            var message = Message.CreateMessage(topic, messageType, bodyInstances, metadata);
             return await SendMessageAsync(message, timeoutInMillis).ConfigureAwait(false);
         }
         public async Task<IMessage> SendMessageAsync<T>(string topic, short messageType, T body, MetadataCollection metadata = null, int timeoutInMillis = -1) where T : MessageBody, new()
@@ -328,7 +328,7 @@ namespace DraleLio.Utils.Networking
         }
         public async Task<IMessage> SendMessageAsync(string topic, short messageType, MetadataCollection metadata = null, int timeoutInMillis = -1)
         {
-            var msg = Message.CreateMessage(topic, messageType, metadata) as Message;
+            var msg = Message.CreateMessage(topic, messageType, metadata);
             return await SendMessageAsync(msg).ConfigureAwait(false);
         }
 
@@ -373,7 +373,7 @@ namespace DraleLio.Utils.Networking
                 }
             }
             // The id is always deregistered, so late replies go to the normal message callback.
-            _syncRequestIds.TryRemove(syncRequestId, out bool dummy);
+            _syncRequestIds.TryRemove(syncRequestId, out _);
             if (asyncException != null)
             {
                 throw asyncException;
@@ -439,7 +439,7 @@ namespace DraleLio.Utils.Networking
                 }
                 totalMillis += _syncIncrementCheckInMillis;
             }
-            _syncRequestIds.TryRemove(syncRequestId, out bool dummy);
+            _syncRequestIds.TryRemove(syncRequestId, out var _);
             if (asyncException != null)
             {
                 throw asyncException;
