@@ -128,8 +128,7 @@ namespace DraleLio.Utils.Files {
             // MDTM reports the server's time, and LastModified converts it to local time. toUtc
             // turns it back to UTC.
             using var response = (FtpWebResponse)ftpWebRequest.GetResponse();
-            var ret = toUtc ? response.LastModified.ToUniversalTime() : response.LastModified;
-            return ret;
+            return toUtc ? response.LastModified.ToUniversalTime() : response.LastModified;
         }
 
         /// <summary>
@@ -560,13 +559,12 @@ namespace DraleLio.Utils.Files {
                 urlsToDelete = new List<string>();
                 urlsToDelete.Add(ftpUrl);
             }
-            var toDelete = urlsToDelete;
             // The url itself is added last if the listing left it out, so the root is removed
             // after its contents.
-            if (!toDelete.Any((u) => u.Trim().ToLower() == ftpUrl.Trim().ToLower()))
-                toDelete.Add(ftpUrl);
+            if (!urlsToDelete.Any((u) => u.Trim().ToLower() == ftpUrl.Trim().ToLower()))
+                urlsToDelete.Add(ftpUrl);
             var ret = true;
-            foreach (var url in toDelete) {
+            foreach (var url in urlsToDelete) {
                 var ftpWebRequest = GetFtpWebRequest(url, out var isSecure, out var modUrl);
                 ftpWebRequest.Credentials = netCred;
                 ftpWebRequest.Method = "DELE";
@@ -618,7 +616,7 @@ namespace DraleLio.Utils.Files {
             // ftps and ftpes mark TLS. They are reported through isSecure so that callers can
             // re-enable SSL on follow-up requests.
             isSecure = urlL.StartsWith("ftps:") || urlL.StartsWith("ftpes:");
-            var ret = (FtpWebRequest)null;
+            FtpWebRequest ret = null;
             try {
                 ret = (FtpWebRequest)WebRequest.Create(url);
             } catch (Exception e) {
