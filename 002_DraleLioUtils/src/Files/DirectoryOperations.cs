@@ -122,11 +122,9 @@ namespace DraleLio.Utils.Files
 			// snapshot. Watchers with zero backup polling are never registered.
 			if (backupPollSeconds.Value != 0)
 			{
-				ConcurrentDictionary<string, DateTime> dic = null;
-
 				// The snapshot starts as null, so polling skips this watcher until the delayed
 				// scan below fills it in.
-				var tpl = new Tuple<ConcurrentDictionary<string, DateTime>, Action<string, string, bool>, int, bool>(dic, onFileChange, Math.Abs(backupPollSeconds.Value), ignoreDelete);
+				var tpl = new Tuple<ConcurrentDictionary<string, DateTime>, Action<string, string, bool>, int, bool>(null, onFileChange, Math.Abs(backupPollSeconds.Value), ignoreDelete);
 
 				_fileUpdateUtcTimesByWatcher.TryAdd(watcher, tpl);
 
@@ -479,9 +477,7 @@ namespace DraleLio.Utils.Files
 			// Compares calendar dates only. A file written at any time on the day before `before`
 			// qualifies, while one written earlier on the same day does not. Only the top
 			// directory is searched.
-			var ret = GetFileLastWriteUtcTimes(directory, "*", includeSubdirectories, true, false, int.MaxValue).Where(kvp => kvp.Value.Date < before.Date).Select(kvp => kvp.Key).ToListSafe();
-
-			return ret;
+			return GetFileLastWriteUtcTimes(directory, "*", includeSubdirectories, true, false, int.MaxValue).Where(kvp => kvp.Value.Date < before.Date).Select(kvp => kvp.Key).ToListSafe();
 		}
 
 		public static string GetCodeDirectory()
@@ -491,7 +487,7 @@ namespace DraleLio.Utils.Files
 
 		public static string GetCodeDirectory<T>()
 		{
-			Assembly asm = typeof(T).GetTypeInfo().Assembly; ;
+			Assembly asm = typeof(T).GetTypeInfo().Assembly;
 
 			UriBuilder uri = new UriBuilder(asm.GetType().GetRuntimeProperty("CodeBase")?.GetValue(asm)?.ToString());
 
@@ -761,8 +757,7 @@ namespace DraleLio.Utils.Files
 					}
 				}
 
-				var file = f;
-				var fullTargetPath = tDir + file.Substring(sDir.Length);
+				var fullTargetPath = tDir + f.Substring(sDir.Length);
 
 				// Existing targets are skipped rather than raising an error when overwrite is
 				// false.
@@ -773,7 +768,7 @@ namespace DraleLio.Utils.Files
 
 				try
 				{
-					File.Copy(file, fullTargetPath, overwrite);
+					File.Copy(f, fullTargetPath, overwrite);
 				}
 				catch
 				{
@@ -1158,16 +1153,12 @@ namespace DraleLio.Utils.Files
 
 			baseDirectory = baseDirectory.GetUNCPath();
 
-			var ret = DirectoryOperations.GetDirectories(baseDirectory ?? CurrDirectory, directoryName, includeTopDirInResult: false, maxResults: maxResults);
-
-			return ret;
+			return DirectoryOperations.GetDirectories(baseDirectory ?? CurrDirectory, directoryName, includeTopDirInResult: false, maxResults: maxResults);
 		}
 
 		public static string[] GetFiles(string directory, string searchPattern = "*", bool includeSubdirs = true, bool ignoreAccessErrors = true, bool throwAccessErrorIfNoResult = false, int maxResults = int.MaxValue)
 		{
-			var ret = GetFileLastWriteUtcTimes(directory, searchPattern, includeSubdirs, ignoreAccessErrors, throwAccessErrorIfNoResult, maxResults).Keys.ToArraySafe();
-
-			return ret;
+			return GetFileLastWriteUtcTimes(directory, searchPattern, includeSubdirs, ignoreAccessErrors, throwAccessErrorIfNoResult, maxResults).Keys.ToArraySafe();
 		}
 
 		/// <summary>
