@@ -1130,7 +1130,7 @@ namespace DraleLio.Utils.Files
 					var fileTimeChanged = lastWrite > fileTime;
 					// Requires three equal samples (current, last, last-but-one). MinValue is
 					// excluded so polls that never read a write time cannot count as stable.
-					var spinning = lastWrite > DateTime.MinValue && lastWrite == lastTime && lastWrite == lastLastTime;
+					var timeStable = lastWrite > DateTime.MinValue && lastWrite == lastTime && lastWrite == lastLastTime;
 					lastLastTime = lastTime;
 					lastTime = lastWrite;
 
@@ -1151,7 +1151,7 @@ namespace DraleLio.Utils.Files
 					}
 					catch { }
 
-					if (spinning && sizeStable && (fileTimeChanged || fileSizeChanged || fileHadBeenOpenSomewhere && !fileIsOpenSomewhere))
+					if (timeStable && sizeStable && (fileTimeChanged || fileSizeChanged || fileHadBeenOpenSomewhere && !fileIsOpenSomewhere))
 					{
 						try { logger?.Invoke("Signaling file update success for path " + origPath); }
 						catch { }
