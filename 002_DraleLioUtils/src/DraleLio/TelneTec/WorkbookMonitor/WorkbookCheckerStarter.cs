@@ -94,16 +94,15 @@ namespace DraleLio.TelneTec.WorkbookMonitor
                     bool useAltExcelPath = false;
                     DateTime nowUtc = DateTime.MinValue;
                     // This is true when the path is already recorded in _addinNotRegisteredPaths,
-                    // that is, the add-in was found missing for it. It does not mean the add-in is
-                    // registered.
-                    bool pathRegistered = _addinNotRegisteredPaths.ContainsKey(excelPathLower);
-                    if (viaShortcut && !(blankExcelPath || pathRegistered) && !ExcelAddInIsRegistered(excelPath))
+                    // that is, the add-in was found missing for it.
+                    bool pathNotRegistered = _addinNotRegisteredPaths.ContainsKey(excelPathLower);
+                    if (viaShortcut && !(blankExcelPath || pathNotRegistered) && !ExcelAddInIsRegistered(excelPath))
                     {
                         _addinNotRegisteredPaths[excelPathLower] = false;
-                        pathRegistered = true;
+                        pathNotRegistered = true;
                     }
 
-                    if (blankExcelPath || pathRegistered)
+                    if (blankExcelPath || pathNotRegistered)
                     {
                         // Don't keep checking for an alternative path too often
                         nowUtc = DateTime.UtcNow;
