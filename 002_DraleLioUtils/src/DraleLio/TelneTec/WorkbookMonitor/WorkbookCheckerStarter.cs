@@ -350,21 +350,21 @@ namespace DraleLio.TelneTec.WorkbookMonitor
             {
                 // Under Program Files only folders containing both "microsoft" and "office" are
                 // searched. Under the x86 folder any folder containing "microsoft" is searched.
-                var lvl1 = @"C:\Program Files";
-                var lvl2 = new string[0];
-                var lvl3 = Directory.GetDirectories(lvl1)?.Where(d =>
+                var programFilesDir = @"C:\Program Files";
+                var x86Dirs = new string[0];
+                var searchDirs = Directory.GetDirectories(programFilesDir)?.Where(d =>
                 {
                     var dLower = d.ToLower();
                     return dLower.Contains("microsoft") && dLower.Contains("office");
                 })?.ToArray() ?? new string[0];
 
-                var x86Path = lvl1 + " (x86)";
+                var x86Path = programFilesDir + " (x86)";
                 if (Directory.Exists(x86Path))
                 {
                     try
                     {
-                        lvl2 = Directory.GetDirectories(x86Path)?.Where(d => d.ToLower().Contains("microsoft"))?.ToArray() ?? new string[0];
-                        lvl3 = lvl3.Concat(lvl2).ToArray();
+                        x86Dirs = Directory.GetDirectories(x86Path)?.Where(d => d.ToLower().Contains("microsoft"))?.ToArray() ?? new string[0];
+                        searchDirs = searchDirs.Concat(x86Dirs).ToArray();
                     }
                     catch
                     {
@@ -372,7 +372,7 @@ namespace DraleLio.TelneTec.WorkbookMonitor
                     }
                 }
 
-                return lvl3.SelectMany(d =>
+                return searchDirs.SelectMany(d =>
                     {
                         try
                         {
