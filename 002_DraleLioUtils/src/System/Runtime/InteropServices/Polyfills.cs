@@ -5,21 +5,21 @@ namespace System.Runtime.InteropServices
     /// Framework 4.7.2. They only carry values and have no behavior.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
-    internal sealed class NativeLibraryImportAttribute : Attribute
+    internal sealed class LibraryImportAttribute : Attribute
     {
-        public NativeLibraryImportAttribute(string libraryName)
+        public LibraryImportAttribute(string libraryName)
         {
             LibraryName = libraryName;
         }
 
         public string LibraryName { get; }
         public string EntryPoint { get; set; }
-        public StringMarshallingMode StringMarshalling { get; set; }
+        public StringMarshalling StringMarshalling { get; set; }
         public Type StringMarshallingCustomType { get; set; }
         public bool SetLastError { get; set; }
     }
 
-    internal enum StringMarshallingMode
+    internal enum StringMarshalling
     {
     }
 }
@@ -41,9 +41,9 @@ namespace System.Runtime.CompilerServices
 namespace System.Diagnostics.CodeAnalysis
 {
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class ReturnValueConditionAttribute : Attribute
+    internal sealed class MaybeNullWhenAttribute : Attribute
     {
-        public ReturnValueConditionAttribute(bool returnValue)
+        public MaybeNullWhenAttribute(bool returnValue)
         {
             ReturnValue = returnValue;
         }
@@ -52,9 +52,9 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class ReturnValueFlagAttribute : Attribute
+    internal sealed class NotNullWhenAttribute : Attribute
     {
-        public ReturnValueFlagAttribute(bool returnValue)
+        public NotNullWhenAttribute(bool returnValue)
         {
             ReturnValue = returnValue;
         }
@@ -63,9 +63,9 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter | AttributeTargets.ReturnValue, AllowMultiple = true, Inherited = false)]
-    internal sealed class ParameterNameBindingAttribute : Attribute
+    internal sealed class NotNullIfNotNullAttribute : Attribute
     {
-        public ParameterNameBindingAttribute(string parameterName)
+        public NotNullIfNotNullAttribute(string parameterName)
         {
             ParameterName = parameterName;
         }
@@ -74,9 +74,9 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-    internal sealed class ParameterValueConditionAttribute : Attribute
+    internal sealed class DoesNotReturnIfAttribute : Attribute
     {
-        public ParameterValueConditionAttribute(bool parameterValue)
+        public DoesNotReturnIfAttribute(bool parameterValue)
         {
             ParameterValue = parameterValue;
         }
@@ -85,9 +85,9 @@ namespace System.Diagnostics.CodeAnalysis
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited = false, AllowMultiple = true)]
-    internal sealed class MemberNamesAttribute : Attribute
+    internal sealed class MemberNotNullAttribute : Attribute
     {
-        public MemberNamesAttribute(string member)
+        public MemberNotNullAttribute(string member)
         {
             Members = new[] { member };
         }
@@ -95,7 +95,7 @@ namespace System.Diagnostics.CodeAnalysis
         /// <summary>
         /// The array is kept as given, so passing null explicitly leaves Members null.
         /// </summary>
-        public MemberNamesAttribute(params string[] members)
+        public MemberNotNullAttribute(params string[] members)
         {
             Members = members;
         }
