@@ -371,15 +371,15 @@ namespace DraleLio.Utils.Files {
             ftpUrl = ftpUrl.Replace("\\", "/");
             var children = new Dictionary<string, bool>();
             var ftpDirName = ftpUrl.TrimStart();
-            bool hasColon = ftpUrl.IndexOf(':') > 3;
+            bool longScheme = ftpUrl.IndexOf(':') > 3;
             while (true) {
                 ftpDirName = Path.GetDirectoryName(ftpDirName)?.Replace("\\", "/");
                 // The walk goes up until only the host is left, or until a parent repeats. That
                 // host-only check is where the offsets 7/8 come in.
                 if (ftpDirName.IsNullOrWhitespace() || children.ContainsKey(ftpDirName)) break;
-                else if (ftpDirName.LastIndexOf('/') < (hasColon ? 8 : 7)) break;
+                else if (ftpDirName.LastIndexOf('/') < (longScheme ? 8 : 7)) break;
                 else if (ftpDirName.Length > 6 && ftpDirName[5] != '/')
-                    ftpDirName = ftpUrl.Substring(0, hasColon ? 7 : 6) + ftpDirName.Substring(hasColon ? 6 : 5);
+                    ftpDirName = ftpUrl.Substring(0, longScheme ? 7 : 6) + ftpDirName.Substring(longScheme ? 6 : 5);
                 children[ftpDirName] = false;
             }
             // Directories are sorted shortest first so that parents are created before their
