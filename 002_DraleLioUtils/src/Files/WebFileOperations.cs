@@ -128,8 +128,7 @@ namespace DraleLio.Utils.Files {
             // MDTM reports the server's time, and LastModified converts it to local time. toUtc
             // turns it back to UTC.
             using var response = (FtpWebResponse)ftpWebRequest.GetResponse();
-            var ret = toUtc ? response.LastModified.ToUniversalTime() : response.LastModified;
-            return ret;
+            return toUtc ? response.LastModified.ToUniversalTime() : response.LastModified;
         }
 
         /// <summary>
@@ -372,15 +371,15 @@ namespace DraleLio.Utils.Files {
             ftpUrl = ftpUrl.Replace("\\", "/");
             var children = new Dictionary<string, bool>();
             var ftpDirName = ftpUrl.TrimStart();
-            bool hasColon = ftpUrl.IndexOf(':') > 3;
+            bool longScheme = ftpUrl.IndexOf(':') > 3;
             while (true) {
                 ftpDirName = Path.GetDirectoryName(ftpDirName)?.Replace("\\", "/");
                 // The walk goes up until only the host is left, or until a parent repeats. That
                 // host-only check is where the offsets 7/8 come in.
                 if (ftpDirName.IsNullOrWhitespace() || children.ContainsKey(ftpDirName)) break;
-                else if (ftpDirName.LastIndexOf('/') < (hasColon ? 8 : 7)) break;
+                else if (ftpDirName.LastIndexOf('/') < (longScheme ? 8 : 7)) break;
                 else if (ftpDirName.Length > 6 && ftpDirName[5] != '/')
-                    ftpDirName = ftpUrl.Substring(0, hasColon ? 7 : 6) + ftpDirName.Substring(hasColon ? 6 : 5);
+                    ftpDirName = ftpUrl.Substring(0, longScheme ? 7 : 6) + ftpDirName.Substring(longScheme ? 6 : 5);
                 children[ftpDirName] = false;
             }
             // Directories are sorted shortest first so that parents are created before their
@@ -560,13 +559,12 @@ namespace DraleLio.Utils.Files {
                 urlsToDelete = new List<string>();
                 urlsToDelete.Add(ftpUrl);
             }
-            var toDelete = urlsToDelete;
             // The url itself is added last if the listing left it out, so the root is removed
             // after its contents.
-            if (!toDelete.Any((u) => u.Trim().ToLower() == ftpUrl.Trim().ToLower()))
-                toDelete.Add(ftpUrl);
+            if (!urlsToDelete.Any((u) => u.Trim().ToLower() == ftpUrl.Trim().ToLower()))
+                urlsToDelete.Add(ftpUrl);
             var ret = true;
-            foreach (var url in toDelete) {
+            foreach (var url in urlsToDelete) {
                 var ftpWebRequest = GetFtpWebRequest(url, out var isSecure, out var modUrl);
                 ftpWebRequest.Credentials = netCred;
                 ftpWebRequest.Method = "DELE";
@@ -618,7 +616,7 @@ namespace DraleLio.Utils.Files {
             // ftps and ftpes mark TLS. They are reported through isSecure so that callers can
             // re-enable SSL on follow-up requests.
             isSecure = urlL.StartsWith("ftps:") || urlL.StartsWith("ftpes:");
-            var ret = (FtpWebRequest)null;
+            FtpWebRequest ret = null;
             try {
                 ret = (FtpWebRequest)WebRequest.Create(url);
             } catch (Exception e) {
