@@ -1331,8 +1331,8 @@ namespace DraleLio.Utils.TypeExtensions {
             if (pg == null) {
                 return false;
             }
-            var numReports = pg.Length;
-            for (var i = 0; i < numReports; i++) {
+            var numRows = pg.Length;
+            for (var i = 0; i < numRows; i++) {
                 if (pg[i].HasNonExcelVal(stringChecker)) {
                     return true;
                 }
@@ -1346,8 +1346,8 @@ namespace DraleLio.Utils.TypeExtensions {
             if (rpt == null) {
                 return false;
             }
-            var numReports = rpt.Length;
-            for (var i = 0; i < numReports; i++) {
+            var numPages = rpt.Length;
+            for (var i = 0; i < numPages; i++) {
                 if (rpt[i].HasNonExcelVal(stringChecker)) {
                     return true;
                 }
