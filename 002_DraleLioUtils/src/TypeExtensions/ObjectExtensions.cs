@@ -130,12 +130,12 @@ namespace DraleLio.Utils.TypeExtensions {
             }
             // The matrix check has to come before ExpandObjArray so a 2-D array reaches the matrix
             // comparison in its own shape.
-            var objArr1_  = obj1 as object[,];
-            var objArr2_  = obj2 as object[,];
-            if (objArr1_ != null && objArr2_ != null) {
+            var objMtrx1  = obj1 as object[,];
+            var objMtrx2  = obj2 as object[,];
+            if (objMtrx1 != null && objMtrx2 != null) {
                 // Nested array comparisons always use 1e-15, whatever maxAbsDiffToIgnore the
                 // caller passed.
-                return ArrayExtensions.IsDiff(objArr1_, objArr2_, 1e-15);
+                return ArrayExtensions.IsDiff(objMtrx1, objMtrx2, 1e-15);
             }
             // Expands the arguments before the jagged casts, so they see the expanded form. Report
             // is tried before page and page before flat, most nested shape first.
