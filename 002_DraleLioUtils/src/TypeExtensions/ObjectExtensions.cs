@@ -262,24 +262,24 @@ namespace DraleLio.Utils.TypeExtensions {
             }
             // Cell count is only a size estimate for the builder. A scalar counts as one cell.
             var numCells = 1;
-            var enhArr = enhObj as object[,];
-            if (enhArr != null) {
-                numCells = enhArr.NumCells();
+            var enhMtrx = enhObj as object[,];
+            if (enhMtrx != null) {
+                numCells = enhMtrx.NumCells();
             }
             else {
-                var enhArr2 = enhObj as object[][][];
-                if (enhArr2 != null) {
-                    numCells = enhArr2.GuessReportNumCells();
+                var enhRpt = enhObj as object[][][];
+                if (enhRpt != null) {
+                    numCells = enhRpt.GuessReportNumCells();
                 }
                 else {
-                    var enhArr3 = enhObj as object[][];
-                    if (enhArr3 != null) {
-                        numCells = enhArr3.GuessPageNumCells();
+                    var enhPg = enhObj as object[][];
+                    if (enhPg != null) {
+                        numCells = enhPg.GuessPageNumCells();
                     }
                     else {
-                        var enhArr4 = enhObj as object[];
-                        if (enhArr4 != null) {
-                            numCells = enhArr4.Length;
+                        var enhArr = enhObj as object[];
+                        if (enhArr != null) {
+                            numCells = enhArr.Length;
                         }
                     }
                 }
