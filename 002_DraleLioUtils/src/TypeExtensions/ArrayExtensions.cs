@@ -1045,7 +1045,7 @@ namespace DraleLio.Utils.TypeExtensions
 
         public static bool IsDiff<T>(
             this T[,] matrix1, T[,] matrix2,
-            double maxAbsDiffToIgnore = 1e-15)
+            double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
         {
             return MatrixIsDiff(matrix1, matrix2, (o1, o2) => !o1.IsDiff(o2, maxAbsDiffToIgnore));
         }
@@ -1086,7 +1086,7 @@ namespace DraleLio.Utils.TypeExtensions
 
         public static bool IsDiff<T>(
             this T[][] arrays1, T[][] arrays2,
-            double maxAbsDiffToIgnore = 1e-15)
+            double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
         {
             return JaggedArrayIsDiff(arrays1, arrays2, (o1, o2) => !o1.IsDiff(o2, maxAbsDiffToIgnore));
         }
@@ -1119,7 +1119,7 @@ namespace DraleLio.Utils.TypeExtensions
 
         public static bool IsDiff<T>(
             this T[][][] arrays1, T[][][] arrays2,
-            double maxAbsDiffToIgnore = 1e-15)
+            double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
         {
             return MultiArrayIsDiff(arrays1, arrays2, (o1, o2) => !o1.IsDiff(o2, maxAbsDiffToIgnore));
         }
@@ -1152,7 +1152,7 @@ namespace DraleLio.Utils.TypeExtensions
 
         public static bool IsDiff<T>(
             this T[] array1, T[] array2,
-            double maxAbsDiffToIgnore = 1e-15)
+            double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
         {
             return array1.ArrayIsDiff(array2, (o1, o2) => !o1.IsDiff(o2, maxAbsDiffToIgnore));
         }

@@ -64,7 +64,7 @@ namespace DraleLio.Utils.TypeExtensions {
         /// difference. The type-specific branches only apply when both sides have the same type.
         /// Mixed types fall through to the text comparison at the end.
         /// </summary>
-        public static bool IsDiff(this object obj1, object obj2, double maxAbsDiffToIgnore = 1e-15) {
+        public static bool IsDiff(this object obj1, object obj2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon) {
             if (obj1 == null && obj2 == null) {
                 return false;
             }
@@ -135,7 +135,7 @@ namespace DraleLio.Utils.TypeExtensions {
             if (objMtrx1 != null && objMtrx2 != null) {
                 // Nested array comparisons always use 1e-15, whatever maxAbsDiffToIgnore the
                 // caller passed.
-                return ArrayExtensions.IsDiff(objMtrx1, objMtrx2, 1e-15);
+                return ArrayExtensions.IsDiff(objMtrx1, objMtrx2, DoubleExtensions.Epsilon);
             }
             // Expands the arguments before the jagged casts, so they see the expanded form. Report
             // is tried before page and page before flat, most nested shape first.
@@ -144,17 +144,17 @@ namespace DraleLio.Utils.TypeExtensions {
             var objRpt1  = obj1 as object[][][];
             var objRpt2  = obj2 as object[][][];
             if (objRpt1 != null && objRpt2 != null) {
-                return ArrayExtensions.IsDiff(objRpt1, objRpt2, 1e-15);
+                return ArrayExtensions.IsDiff(objRpt1, objRpt2, DoubleExtensions.Epsilon);
             }
             var objPg1  = obj1 as object[][];
             var objPg2  = obj2 as object[][];
             if (objPg1 != null && objPg2 != null) {
-                return ArrayExtensions.IsDiff(objPg1, objPg2, 1e-15);
+                return ArrayExtensions.IsDiff(objPg1, objPg2, DoubleExtensions.Epsilon);
             }
             var objArr1  = obj1 as object[];
             var objArr2  = obj2 as object[];
             if (objArr1 != null && objArr2 != null) {
-                return ArrayExtensions.IsDiff(objArr1, objArr2, 1e-15);
+                return ArrayExtensions.IsDiff(objArr1, objArr2, DoubleExtensions.Epsilon);
             }
             // Last resort is text comparison. For example, int 1 and double 1.0 both print as "1",
             // so they count as unchanged. A value compared with an array of a different shape
