@@ -516,24 +516,24 @@ namespace DraleLio.Utils.TypeExtensions.Matrices
             var topBorder = matrixBorder.GetTopRow();
             // Resize(-1) trims the corner cells from the ring side, so a blocker that touches only
             // a diagonal corner does not count.
-            var hasCornerPocket = blockers.Any(b => b.Intersects(topBorder.Resize(-1))) || GetMatrix(topBorder).Cells.All(c => c == null);
+            var topClosed = blockers.Any(b => b.Intersects(topBorder.Resize(-1))) || GetMatrix(topBorder).Cells.All(c => c == null);
 
             var bottomBorder = matrixBorder.GetBottomRow();
-            var hasCornerPocket2 = blockers.Any(b => b.Intersects(bottomBorder.Resize(-1))) || GetMatrix(bottomBorder).Cells.All(c => c == null);
+            var bottomClosed = blockers.Any(b => b.Intersects(bottomBorder.Resize(-1))) || GetMatrix(bottomBorder).Cells.All(c => c == null);
 
-            if (matrixAddress.NumColumns >= maxColumns && hasCornerPocket && hasCornerPocket2)
+            if (matrixAddress.NumColumns >= maxColumns && topClosed && bottomClosed)
                 return true;
 
             var leftBorder = matrixBorder.GetLeftmostColumn();
-            var hasCornerPocket3 = blockers.Any(b => b.Intersects(leftBorder.Resize(-1))) || GetMatrix(leftBorder).Cells.All(c => c == null);
+            var leftClosed = blockers.Any(b => b.Intersects(leftBorder.Resize(-1))) || GetMatrix(leftBorder).Cells.All(c => c == null);
 
             var rightBorder = matrixBorder.GetRightmostColumn();
-            var hasCornerPocket4 = blockers.Any(b => b.Intersects(rightBorder.Resize(-1))) || GetMatrix(rightBorder).Cells.All(c => c == null);
+            var rightClosed = blockers.Any(b => b.Intersects(rightBorder.Resize(-1))) || GetMatrix(rightBorder).Cells.All(c => c == null);
 
-            if (matrixAddress.NumRows >= maxRows && hasCornerPocket3 && hasCornerPocket4)
+            if (matrixAddress.NumRows >= maxRows && leftClosed && rightClosed)
                 return true;
 
-            return hasCornerPocket && hasCornerPocket2 && hasCornerPocket3 && hasCornerPocket4;   // We're basically saying that we have a bounding box all around perfecting framing/containing our area that's filled in at least one cell, so we can conclude that this region is complete.
+            return topClosed && bottomClosed && leftClosed && rightClosed;   // We're basically saying that we have a bounding box all around perfecting framing/containing our area that's filled in at least one cell, so we can conclude that this region is complete.
         }
 
         /// <summary>
