@@ -238,8 +238,7 @@ namespace DraleLio.Utils.TypeExtensions
                 {
                     var newRow = new T[maxWidth];
                     row?.CopyTo(newRow, 0);
-                    row = newRow;
-                    page[r] = row;
+                    page[r] = newRow;
                 }
 
 
