@@ -64,7 +64,7 @@ namespace DraleLio.Utils.TypeExtensions {
         /// difference. The type-specific branches only apply when both sides have the same type.
         /// Mixed types fall through to the text comparison at the end.
         /// </summary>
-        public static bool IsDiff(this object obj1, object obj2, double maxAbsDiffToIgnore = 1e-15) {
+        public static bool IsDiff(this object obj1, object obj2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon) {
             if (obj1 == null && obj2 == null) {
                 return false;
             }
@@ -130,12 +130,12 @@ namespace DraleLio.Utils.TypeExtensions {
             }
             // The matrix check has to come before ExpandObjArray so a 2-D array reaches the matrix
             // comparison in its own shape.
-            var objArr1_  = obj1 as object[,];
-            var objArr2_  = obj2 as object[,];
-            if (objArr1_ != null && objArr2_ != null) {
+            var objMtrx1  = obj1 as object[,];
+            var objMtrx2  = obj2 as object[,];
+            if (objMtrx1 != null && objMtrx2 != null) {
                 // Nested array comparisons always use 1e-15, whatever maxAbsDiffToIgnore the
                 // caller passed.
-                return ArrayExtensions.IsDiff(objArr1_, objArr2_, 1e-15);
+                return ArrayExtensions.IsDiff(objMtrx1, objMtrx2, DoubleExtensions.Epsilon);
             }
             // Expands the arguments before the jagged casts, so they see the expanded form. Report
             // is tried before page and page before flat, most nested shape first.
@@ -144,17 +144,17 @@ namespace DraleLio.Utils.TypeExtensions {
             var objRpt1  = obj1 as object[][][];
             var objRpt2  = obj2 as object[][][];
             if (objRpt1 != null && objRpt2 != null) {
-                return ArrayExtensions.IsDiff(objRpt1, objRpt2, 1e-15);
+                return ArrayExtensions.IsDiff(objRpt1, objRpt2, DoubleExtensions.Epsilon);
             }
             var objPg1  = obj1 as object[][];
             var objPg2  = obj2 as object[][];
             if (objPg1 != null && objPg2 != null) {
-                return ArrayExtensions.IsDiff(objPg1, objPg2, 1e-15);
+                return ArrayExtensions.IsDiff(objPg1, objPg2, DoubleExtensions.Epsilon);
             }
             var objArr1  = obj1 as object[];
             var objArr2  = obj2 as object[];
             if (objArr1 != null && objArr2 != null) {
-                return ArrayExtensions.IsDiff(objArr1, objArr2, 1e-15);
+                return ArrayExtensions.IsDiff(objArr1, objArr2, DoubleExtensions.Epsilon);
             }
             // Last resort is text comparison. For example, int 1 and double 1.0 both print as "1",
             // so they count as unchanged. A value compared with an array of a different shape
@@ -262,24 +262,24 @@ namespace DraleLio.Utils.TypeExtensions {
             }
             // Cell count is only a size estimate for the builder. A scalar counts as one cell.
             var numCells = 1;
-            var enhArr = enhObj as object[,];
-            if (enhArr != null) {
-                numCells = enhArr.NumCells();
+            var enhMtrx = enhObj as object[,];
+            if (enhMtrx != null) {
+                numCells = enhMtrx.NumCells();
             }
             else {
-                var enhArr2 = enhObj as object[][][];
-                if (enhArr2 != null) {
-                    numCells = enhArr2.GuessReportNumCells();
+                var enhRpt = enhObj as object[][][];
+                if (enhRpt != null) {
+                    numCells = enhRpt.GuessReportNumCells();
                 }
                 else {
-                    var enhArr3 = enhObj as object[][];
-                    if (enhArr3 != null) {
-                        numCells = enhArr3.GuessPageNumCells();
+                    var enhPg = enhObj as object[][];
+                    if (enhPg != null) {
+                        numCells = enhPg.GuessPageNumCells();
                     }
                     else {
-                        var enhArr4 = enhObj as object[];
-                        if (enhArr4 != null) {
-                            numCells = enhArr4.Length;
+                        var enhArr = enhObj as object[];
+                        if (enhArr != null) {
+                            numCells = enhArr.Length;
                         }
                     }
                 }
@@ -1331,8 +1331,8 @@ namespace DraleLio.Utils.TypeExtensions {
             if (pg == null) {
                 return false;
             }
-            var numReports = pg.Length;
-            for (var i = 0; i < numReports; i++) {
+            var numRows = pg.Length;
+            for (var i = 0; i < numRows; i++) {
                 if (pg[i].HasNonExcelVal(stringChecker)) {
                     return true;
                 }
@@ -1346,8 +1346,8 @@ namespace DraleLio.Utils.TypeExtensions {
             if (rpt == null) {
                 return false;
             }
-            var numReports = rpt.Length;
-            for (var i = 0; i < numReports; i++) {
+            var numPages = rpt.Length;
+            for (var i = 0; i < numPages; i++) {
                 if (rpt[i].HasNonExcelVal(stringChecker)) {
                     return true;
                 }
