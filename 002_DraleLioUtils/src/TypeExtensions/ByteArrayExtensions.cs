@@ -49,22 +49,22 @@ namespace DraleLio.Utils.TypeExtensions
             {
                 // Starting capacity is an estimate of the compressed size; the stream still grows
                 // if the data does not compress that well.
-                using var billyMand1 = new MemoryStream(GetZipAllocationSize(bytes.Length));
+                using var compressedStream = new MemoryStream(GetZipAllocationSize(bytes.Length));
                 // leaveOpen is true and the GZipStream is disposed before ToArray, so the gzip
                 // footer is flushed into the buffer first.
-                using (var gs = new GZipStream(billyMand1, CompressionLevel.Fastest, true))
+                using (var gs = new GZipStream(compressedStream, CompressionLevel.Fastest, true))
                     gs.Write(bytes, 0, bytes.Length);
 
-                return billyMand1.ToArray();
+                return compressedStream.ToArray();
             }
             catch(OutOfMemoryException)
             {
                 // no size specification
-                using var billyMand2 = new MemoryStream();
-                using (var gs = new GZipStream(billyMand2, CompressionLevel.Fastest, true))
+                using var compressedStream = new MemoryStream();
+                using (var gs = new GZipStream(compressedStream, CompressionLevel.Fastest, true))
                     gs.Write(bytes, 0, bytes.Length);
 
-                return billyMand2.ToArray();
+                return compressedStream.ToArray();
 
             }
         }
@@ -74,15 +74,15 @@ namespace DraleLio.Utils.TypeExtensions
             wasZipped = false;
             if (bytes == null) { return null; }
 
-            using (var billyMand = new MemoryStream(GetZipAllocationSize(bytes.Length)))
+            using (var compressedStream = new MemoryStream(GetZipAllocationSize(bytes.Length)))
             {
                 byte[] compressedBytes; 
-                using (var gs = new GZipStream(billyMand, CompressionLevel.Fastest, true))
+                using (var gs = new GZipStream(compressedStream, CompressionLevel.Fastest, true))
                 {
                     gs.Write(bytes, 0, bytes.Length);
                 }
 
-                compressedBytes = billyMand.ToArray();
+                compressedBytes = compressedStream.ToArray();
                 // minCompressionRatio is the fraction that must be saved: 0.2 on 1000 bytes needs
                 // fewer than 800 compressed bytes, or else the original array is returned
                 // unchanged.
