@@ -263,16 +263,16 @@ public static class JsonExtensions
                 // a quote at the beginning and a quote where it is a colon now.
                 else
                 {
-                    bool aneg = false;
+                    bool insideBareKey = false;
                     if (lastCharColon)
                     {
                         // When lastCharColon is set, a quote straight after text rather than after
                         // {, a comma or whitespace is taken to be inside a bare key. That key is
                         // quoted later at its colon.
                         var lastChar = json[i - 1];
-                        aneg = lastChar != '{' && lastChar != ',' && !lastChar.IsWhitespaceChar();
+                        insideBareKey = lastChar != '{' && lastChar != ',' && !lastChar.IsWhitespaceChar();
                     }
-                    if (!aneg)
+                    if (!insideBareKey)
                     {
                         insideQuotes = true; lastCharColon = false;
                     }
@@ -305,9 +305,9 @@ public static class JsonExtensions
                             // to the lastCharColon path.
                             for (int j = i + 2; j < len; j++) // i + 2 b/c checking parent's rec[i+1] isn't '"'
                             {
-                                char aej = json[j];
-                                if (aej == ':') { currIndex = j; break; }
-                                if (aej.IsWhitespaceChar() || aej == '"') { break; }
+                                char keyChar = json[j];
+                                if (keyChar == ':') { currIndex = j; break; }
+                                if (keyChar.IsWhitespaceChar() || keyChar == '"') { break; }
                             }
                             if (currIndex >= 0)
                             {
@@ -401,9 +401,9 @@ public static class JsonExtensions
                                 int currIndex = -1;
                                 for (int j = i + 2; j < len; j++) // i + 2 b/c checking parent's rec[i+1] isn't '"'
                                 {
-                                    char aej = json[j];
-                                    if (aej == ':') { currIndex = j; break; }
-                                    if (aej.IsWhitespaceChar() || aej == '"') { break; }
+                                    char keyChar = json[j];
+                                    if (keyChar == ':') { currIndex = j; break; }
+                                    if (keyChar.IsWhitespaceChar() || keyChar == '"') { break; }
                                 }
                                 if (currIndex >= 0)
                                 {
