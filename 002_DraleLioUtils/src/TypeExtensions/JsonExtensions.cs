@@ -97,8 +97,7 @@ public static class JsonExtensions
         // This method will handle object[,] to jagged array conversion.
         var json = instance.ToJson(convertDateTimesToUtc);
         var gzippedUtf8 = json.Gzip();
-        var base64 = Convert.ToBase64String(gzippedUtf8);
-        return base64;
+        return Convert.ToBase64String(gzippedUtf8);
     }
 
     /// <summary>
@@ -119,8 +118,7 @@ public static class JsonExtensions
         var bytes = Convert.FromBase64String(base64GZippedJson);
         // Not from the pool: a pooled array is longer than the JSON and zero-padded.
         var ungzipped = bytes.Gunzip(false);
-        var backToType = ungzipped.ToObjectFromJson<T>();
-        return backToType;
+        return ungzipped.ToObjectFromJson<T>();
     }
 
     public static string ToPrettyJson<T>(this T instance, bool convertDateTimesToUtc = false)
