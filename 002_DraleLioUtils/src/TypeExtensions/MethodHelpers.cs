@@ -59,12 +59,12 @@ public static class MethodHelpers
 		intervalMillis = Math.Max(1, intervalMillis);
 		maxWaitMillis = maxWaitMillis < 0 ? int.MaxValue : Math.Max(1, maxWaitMillis);
 		// The start is an Environment.TickCount value, so elapsed time is measured in TickCount
-		// units through the Stopwatch-based helper.
-		int startStopwatchTimestamp = Environment.TickCount;
+		// units through the TickCount-based helper.
+		int startTickCount = Environment.TickCount;
 		int elapsed = 0;
 		while (true)
 		{
-			if (startStopwatchTimestamp.GetElapsedMillis() >= maxWaitMillis || done || err != null)
+			if (startTickCount.GetElapsedMillis() >= maxWaitMillis || done || err != null)
 				break;
 			Thread.Sleep(intervalMillis);
 			elapsed += intervalMillis;
@@ -185,12 +185,12 @@ public static class MethodHelpers
 
 		checkIntervalMillis = Math.Max(1, checkIntervalMillis);
 		maxWaitMillis = maxWaitMillis < 0 ? int.MaxValue : Math.Max(1, maxWaitMillis);
-		int startStopwatchTimestamp = Environment.TickCount;
+		int startTickCount = Environment.TickCount;
 		int elapsed = 0;
 		bool success = false;
 		while (true)
 		{
-			if (startStopwatchTimestamp.GetElapsedMillis() >= maxWaitMillis || done || err != null)
+			if (startTickCount.GetElapsedMillis() >= maxWaitMillis || done || err != null)
 				break;
 			// The check is skipped on the first pass and is passed whether the worker has started;
 			// exceptions from it count as no success.
