@@ -61,13 +61,11 @@ public static class MethodHelpers
 		// The start is an Environment.TickCount value, so elapsed time is measured in TickCount
 		// units through the TickCount-based helper.
 		int startTickCount = Environment.TickCount;
-		int elapsed = 0;
 		while (true)
 		{
 			if (startTickCount.GetElapsedMillis() >= maxWaitMillis || done || err != null)
 				break;
 			Thread.Sleep(intervalMillis);
-			elapsed += intervalMillis;
 		}
 
 		if (err != null)
