@@ -37,9 +37,8 @@ public static class LongExtensions
     public static long GetLongIntegerPart(this ReadOnlySpan<byte> utf8Bytes, int start, int len)
     {
         var l = 0L;
-        bool neg;
-        var isMinus = neg = utf8Bytes[start] == '-';
-        if (isMinus || utf8Bytes[start] == '+')
+        bool neg = utf8Bytes[start] == '-';
+        if (neg || utf8Bytes[start] == '+')
         {
             start++;
             len--;
