@@ -138,8 +138,8 @@ namespace DraleLio.Utils.TypeExtensions
                         eIdx = idx;
 
                         var exponentStart = utf8Bytes[idx + 1];
-                        negExponent = exponentStart == (byte)0x2D;
-                        if (negExponent || exponentStart == (byte)0x2B)
+                        negExponent = exponentStart == BYTE_MINUS_NEG_VAL;
+                        if (negExponent || exponentStart == BYTE_PLUS_POS_VAL)
                         {
                             // A sign must be followed by at least one exponent digit.
                             if (idx == max - 2)
