@@ -187,12 +187,12 @@ namespace DraleLio.Utils.TypeExtensions
             if (exponentIdxStart >= 0)
             {
                 var exponentCnt = max - exponentIdxStart;
-                long val2 = utf8Bytes.GetLongIntegerPartNoNeg(exponentIdxStart, exponentCnt);
-                if (val2 != 0)
+                long exponentVal = utf8Bytes.GetLongIntegerPartNoNeg(exponentIdxStart, exponentCnt);
+                if (exponentVal != 0)
                 {
                     // The exponent scales the value after the fraction is added; "1.5e3" gives 1.5
                     // times 1000, or 1500.
-                    ret *= Math.Pow(10, (negExponent) ? -val2 : val2);
+                    ret *= Math.Pow(10, (negExponent) ? -exponentVal : exponentVal);
                 }
             }
             val = negVal ? -ret : ret;
