@@ -1075,17 +1075,17 @@ namespace DraleLio.Utils.TypeExtensions
             tickSpan = new ReadOnlySpan<char>(tickBytes);
             int tLen = tickSpan.Length;
             var offset = tLen > ISO8601_MAX_PRECISION ? tLen - ISO8601_MAX_PRECISION : 0;
-            var hasTicks = tickSpan.Length - 1;
+            var lastDigitIdx = tickSpan.Length - 1;
             // Trailing zeros are stripped and the requested precision is ignored. For example,
             // "1230000" trims to "123", and an all-zero fraction returns null.
             if (trimPrecision)
             {
-                for (int i = hasTicks; i >= offset; i--)
+                for (int i = lastDigitIdx; i >= offset; i--)
                 {
                     if (tickSpan[i] != ISO8601_ZERO_CHAR) break;
-                    hasTicks--;
+                    lastDigitIdx--;
                 }
-                return hasTicks < offset ? null : tickSpan.Slice(offset, (hasTicks - offset) + 1);
+                return lastDigitIdx < offset ? null : tickSpan.Slice(offset, (lastDigitIdx - offset) + 1);
             }
             // Without trimming, the first precision digits are taken, which truncates rather than
             // rounds. For example, "1239999" at precision 3 gives "123".
