@@ -114,8 +114,8 @@ namespace DraleLio.Utils.TypeExtensions
                     if (!IntExtensions.IsInteger(bytes, 20, numTickBytes, ref ticks) || ticks < 0) { return null; }
 
                     // Convert to 7 digit number for determining size (ticks are .0000001 second), then multiply by proper factor
-                    if (ticks != 0 && numTickBytes < 7) { ticks *= (int)Math.Pow(10d, 7d - (double)numTickBytes); }
-                    else if (numTickBytes > 7) { ticks /= (int)Math.Pow(10d, (double)numTickBytes - 7d); }
+                    if (ticks != 0 && numTickBytes < 7) { ticks *= (int)Math.Pow(10d, 7d - numTickBytes); }
+                    else if (numTickBytes > 7) { ticks /= (int)Math.Pow(10d, numTickBytes - 7d); }
                 }
             }
             // Without an offset, the fields are taken as written: Utc if the input ended in 'Z',
