@@ -88,7 +88,7 @@ namespace DraleLio.Utils.TypeExtensions
                 if (!IntExtensions.IsInteger(bytes, 17, 2, ref sec) || sec < 0 || sec > 59) { return null; }
 
                 // If it's 19 bytes, we can assume it's a properly formed result
-                if (byteCount == 19)
+                if (byteCount == ISO8601_BASE_LEN)
                 {
                     return new DateTime(year, month, day, hour, min, sec, DateTimeKind.Unspecified);
                 }
@@ -100,7 +100,7 @@ namespace DraleLio.Utils.TypeExtensions
                     // (6 bytes), or at the end of the input. For example,
                     // "2024-01-02T03:04:05.123+02:00" is 29 bytes, so iLoc becomes 23 and digits
                     // 20..22 give 3 tick bytes, which scale to 1230000 ticks (0.123 s).
-                    iLoc = byteCount - (isUtc ? 1 : hasUtcOffset ? 6 : 0);
+                    iLoc = byteCount - (isUtc ? ISO8601_UTC_ZONE_OFFSET_LEN : hasUtcOffset ? ISO8601_TZ_OFFSET_LEN : 0);
 
                     // Now that we have the ending location, we can determine how many 
                     // digits the fractionla seconds are for conversion to daate
@@ -165,7 +165,7 @@ namespace DraleLio.Utils.TypeExtensions
         /// <param name="dt">The DateTime instance to convert</param>
         /// <param name="precision">The digits of time fractions of a second, between 0 and 7</param>
         /// <returns>The specified DateTime value converted to its equivalent ISO8601 UTC timestamp</returns>
-        public static string ToUtcIso8601String(this DateTime dt, int precision = 3)
+        public static string ToUtcIso8601String(this DateTime dt, int precision = ISO8601_DEFAULT_PRECISION)
         {
             // UTC values need no conversion; MinValue and MaxValue strings are cached
             if (dt.Kind == DateTimeKind.Utc) { return dt.ToIso8601String(precision, false, null, false); }
@@ -178,9 +178,9 @@ namespace DraleLio.Utils.TypeExtensions
                 if (_minValUtcString == null)
                 {
                     _minValUtcString = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc)
-                        .ToIso8601String(3, false, null, false);
+                        .ToIso8601String(ISO8601_DEFAULT_PRECISION, false, null, false);
                     _maxValUtcString = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc)
-                        .ToIso8601String(3, false, null, false);
+                        .ToIso8601String(ISO8601_DEFAULT_PRECISION, false, null, false);
                 }
 
                 return dt == DateTime.MinValue ? _minValUtcString : _maxValUtcString;
@@ -1040,7 +1040,7 @@ namespace DraleLio.Utils.TypeExtensions
         {
             var tzOffsetStr = ts.ToString();
             int tzOffsetLen = tzOffsetStr.Length;
-            if (tzOffsetLen > 6)
+            if (tzOffsetLen > ISO8601_TZ_OFFSET_LEN)
             {
                 tzOffsetStr = tzOffsetStr.Substring(0, tzOffsetStr.LastIndexOf(ISO8601_COLON_CHAR));
                 tzOffsetLen = tzOffsetStr.Length;
