@@ -473,7 +473,7 @@ public static class EnumerableExtensions
     /// not equal.
     /// </param>
     public static bool IsDiff<T>(this IEnumerable<T[][]> arrays1,
-        IEnumerable<T[][]> arrays2, double maxAbsDiffToIgnore = 1E-15)
+        IEnumerable<T[][]> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
     {
         // Two nulls count as equal, and exactly one null counts as different. Otherwise the
         // comparison is passed on to ArrayExtensions on snapshot arrays.
@@ -495,7 +495,7 @@ public static class EnumerableExtensions
     /// not equal.
     /// </param>
     public static bool IsDiff<T>(this IEnumerable<T[]> arrays1,
-        IEnumerable<T[]> arrays2, double maxAbsDiffToIgnore = 1E-15)
+        IEnumerable<T[]> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
     {
         if (arrays1 is null && arrays2 is null) { return false; }
         if (arrays1 is null ^ arrays2 is null) { return true; }
@@ -515,7 +515,7 @@ public static class EnumerableExtensions
     /// not equal.
     /// </param>
     public static bool IsDiff<T>(this IEnumerable<T> arrays1,
-        IEnumerable<T> arrays2, double maxAbsDiffToIgnore = 1E-15)
+        IEnumerable<T> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
     {
         if (arrays1 is null && arrays2 is null) { return false; }
         if (arrays1 is null ^ arrays2 is null) { return true; }

@@ -15,12 +15,12 @@ namespace DraleLio.Utils.TypeExtensions
 		/// <param name="maxAbsDiffToIgnore">The maximum difference allowed between floats to still be considered equal. Pass double.MaxValue to 
 		/// require an exact match.</param>
 		/// <returns></returns>
-		public static bool AlmostEquals(this float flt1, float flt2, double maxAbsDiffToIgnore = 0.000000000000001)
+		public static bool AlmostEquals(this float flt1, float flt2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
 		{
 			// Zero or negative tolerances fall back to the default.
 			if (maxAbsDiffToIgnore < Double.Epsilon)
 			{
-				maxAbsDiffToIgnore = 0.000000000000001;
+				maxAbsDiffToIgnore = DoubleExtensions.Epsilon;
 			}
 
 			if (maxAbsDiffToIgnore == Double.MaxValue)

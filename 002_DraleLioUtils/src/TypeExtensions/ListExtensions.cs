@@ -84,21 +84,21 @@ public static class ListExtensions
 	/// Both null counts as equal, only one null as different; the rest is left to the array
 	/// overload.
 	/// </summary>
-	public static bool IsDiff<T>(this List<T[][]> arrays1, List<T[][]> arrays2, double maxAbsDiffToIgnore = 1e-15)
+	public static bool IsDiff<T>(this List<T[][]> arrays1, List<T[][]> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
 	{
 		if (arrays1 == null && arrays2 == null) return false;
 		if (arrays1 == null ^ arrays2 == null) return true;
 		return arrays1.ToArray().IsDiff(arrays2.ToArray(), maxAbsDiffToIgnore);
 	}
 
-	public static bool IsDiff<T>(this List<T[]> arrays1, List<T[]> arrays2, double maxAbsDiffToIgnore = 1e-15)
+	public static bool IsDiff<T>(this List<T[]> arrays1, List<T[]> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
 	{
 		if (arrays1 == null && arrays2 == null) return false;
 		if (arrays1 == null ^ arrays2 == null) return true;
 		return arrays1.ToArray().IsDiff(arrays2.ToArray(), maxAbsDiffToIgnore);
 	}
 
-	public static bool IsDiff<T>(this List<T> arrays1, List<T> arrays2, double maxAbsDiffToIgnore = 1e-15)
+	public static bool IsDiff<T>(this List<T> arrays1, List<T> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
 	{
 		if (arrays1 == null && arrays2 == null) return false;
 		if (arrays1 == null ^ arrays2 == null) return true;
