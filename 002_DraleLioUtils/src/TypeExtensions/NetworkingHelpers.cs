@@ -113,16 +113,16 @@ namespace DraleLio.Utils.TypeExtensions
 					return mappedPath;
 				}
 
-				var tmp = mappedPath.Trim().ToUpper().Split(':');
+				var pathParts = mappedPath.Trim().ToUpper().Split(':');
 
 				// Only a single-letter prefix before a colon counts as a drive, e.g. "S:\\x";
 				// other paths come back unchanged.
-				if (tmp[0].Length != 1)
+				if (pathParts[0].Length != 1)
 				{
 					return mappedPath;
 				}
 
-				char driveLetter = tmp[0][0];
+				char driveLetter = pathParts[0][0];
 
 				if ((driveLetter < 'A') || (driveLetter > 'Z'))
 				{
