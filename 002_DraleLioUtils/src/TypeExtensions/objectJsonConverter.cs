@@ -48,7 +48,7 @@ namespace DraleLio.Utils.TypeExtensions
         /// <summary>
         /// Serialising through this converter always throws.
         /// </summary>
-        public override void Write(System.Text.Json.Utf8JsonWriter writer, object dateTimeValue, System.Text.Json.JsonSerializerOptions options)
+        public override void Write(System.Text.Json.Utf8JsonWriter writer, object value, System.Text.Json.JsonSerializerOptions options)
         {
             throw new NotSupportedException();
         }
