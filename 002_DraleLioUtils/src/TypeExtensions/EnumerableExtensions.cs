@@ -353,13 +353,6 @@ public static class EnumerableExtensions
             yield return includeInputInOutput ? inputList : new List<T>();
             yield break;
         }
-        // numResults (len!) is never read. It overflows int from len 13 upward, which is harmless
-        // only because it goes unused.
-        var numResults = 1;
-        for (var i = len; i > 0; --i)
-        {
-            numResults *= i;
-        }
 
         if (includeInputInOutput)
         {
