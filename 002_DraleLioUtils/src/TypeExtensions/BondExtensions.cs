@@ -150,13 +150,13 @@ namespace DraleLio.Utils.TypeExtensions
 
             return null;
         }
-        static bool IsValidCusip(string intStr)
+        static bool IsValidCusip(string cusip)
         {
-            if (intStr.Length != 9) { return false; }
+            if (cusip.Length != 9) { return false; }
 
             // The check digit is calculated from the first 8 characters and compared with the
             // final character.
-            return intStr.EndsWith(ComputeCheckDigit(intStr).ToString());
+            return cusip.EndsWith(ComputeCheckDigit(cusip).ToString());
         }
         static int GetNumEndingZeros(string intStr)
         {
