@@ -330,8 +330,8 @@ namespace DraleLio.Utils.TypeExtensions
 
             // With RoundtripKind, a trailing 'Z' keeps Kind Utc, a numeric offset converts to
             // Local, and no suffix stays Unspecified. A failed parse returns MinValue.
-            bool parseBool = DateTime.TryParse(iso8601String, null, DateTimeStyles.RoundtripKind, out DateTime utcResult);
-            return parseBool ? utcResult : DateTime.MinValue;
+            bool parseBool = DateTime.TryParse(iso8601String, null, DateTimeStyles.RoundtripKind, out DateTime result);
+            return parseBool ? result : DateTime.MinValue;
         }
 
         /// <summary>
