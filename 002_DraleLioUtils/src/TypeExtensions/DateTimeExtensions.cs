@@ -88,7 +88,7 @@ namespace DraleLio.Utils.TypeExtensions
                 if (!IntExtensions.IsInteger(bytes, 17, 2, ref sec) || sec < 0 || sec > 59) { return null; }
 
                 // If it's 19 bytes, we can assume it's a properly formed result
-                if (byteCount == 19)
+                if (byteCount == ISO8601_BASE_LEN)
                 {
                     return new DateTime(year, month, day, hour, min, sec, DateTimeKind.Unspecified);
                 }
@@ -100,7 +100,7 @@ namespace DraleLio.Utils.TypeExtensions
                     // (6 bytes), or at the end of the input. For example,
                     // "2024-01-02T03:04:05.123+02:00" is 29 bytes, so iLoc becomes 23 and digits
                     // 20..22 give 3 tick bytes, which scale to 1230000 ticks (0.123 s).
-                    iLoc = byteCount - (isUtc ? 1 : hasUtcOffset ? 6 : 0);
+                    iLoc = byteCount - (isUtc ? ISO8601_UTC_ZONE_OFFSET_LEN : hasUtcOffset ? ISO8601_TZ_OFFSET_LEN : 0);
 
                     // Now that we have the ending location, we can determine how many 
                     // digits the fractionla seconds are for conversion to daate
@@ -114,8 +114,8 @@ namespace DraleLio.Utils.TypeExtensions
                     if (!IntExtensions.IsInteger(bytes, 20, numTickBytes, ref ticks) || ticks < 0) { return null; }
 
                     // Convert to 7 digit number for determining size (ticks are .0000001 second), then multiply by proper factor
-                    if (ticks != 0 && numTickBytes < 7) { ticks *= (int)Math.Pow(10d, 7d - (double)numTickBytes); }
-                    else if (numTickBytes > 7) { ticks /= (int)Math.Pow(10d, (double)numTickBytes - 7d); }
+                    if (ticks != 0 && numTickBytes < 7) { ticks *= (int)Math.Pow(10d, 7d - numTickBytes); }
+                    else if (numTickBytes > 7) { ticks /= (int)Math.Pow(10d, numTickBytes - 7d); }
                 }
             }
             // Without an offset, the fields are taken as written: Utc if the input ended in 'Z',
@@ -165,7 +165,7 @@ namespace DraleLio.Utils.TypeExtensions
         /// <param name="dt">The DateTime instance to convert</param>
         /// <param name="precision">The digits of time fractions of a second, between 0 and 7</param>
         /// <returns>The specified DateTime value converted to its equivalent ISO8601 UTC timestamp</returns>
-        public static string ToUtcIso8601String(this DateTime dt, int precision = 3)
+        public static string ToUtcIso8601String(this DateTime dt, int precision = ISO8601_DEFAULT_PRECISION)
         {
             // UTC values need no conversion; MinValue and MaxValue strings are cached
             if (dt.Kind == DateTimeKind.Utc) { return dt.ToIso8601String(precision, false, null, false); }
@@ -178,9 +178,9 @@ namespace DraleLio.Utils.TypeExtensions
                 if (_minValUtcString == null)
                 {
                     _minValUtcString = DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc)
-                        .ToIso8601String(3, false, null, false);
+                        .ToIso8601String(ISO8601_DEFAULT_PRECISION, false, null, false);
                     _maxValUtcString = DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc)
-                        .ToIso8601String(3, false, null, false);
+                        .ToIso8601String(ISO8601_DEFAULT_PRECISION, false, null, false);
                 }
 
                 return dt == DateTime.MinValue ? _minValUtcString : _maxValUtcString;
@@ -330,8 +330,8 @@ namespace DraleLio.Utils.TypeExtensions
 
             // With RoundtripKind, a trailing 'Z' keeps Kind Utc, a numeric offset converts to
             // Local, and no suffix stays Unspecified. A failed parse returns MinValue.
-            bool parseBool = DateTime.TryParse(iso8601String, null, DateTimeStyles.RoundtripKind, out DateTime utcResult);
-            return parseBool ? utcResult : DateTime.MinValue;
+            bool parseBool = DateTime.TryParse(iso8601String, null, DateTimeStyles.RoundtripKind, out DateTime result);
+            return parseBool ? result : DateTime.MinValue;
         }
 
         /// <summary>
@@ -1040,7 +1040,7 @@ namespace DraleLio.Utils.TypeExtensions
         {
             var tzOffsetStr = ts.ToString();
             int tzOffsetLen = tzOffsetStr.Length;
-            if (tzOffsetLen > 6)
+            if (tzOffsetLen > ISO8601_TZ_OFFSET_LEN)
             {
                 tzOffsetStr = tzOffsetStr.Substring(0, tzOffsetStr.LastIndexOf(ISO8601_COLON_CHAR));
                 tzOffsetLen = tzOffsetStr.Length;
@@ -1075,17 +1075,17 @@ namespace DraleLio.Utils.TypeExtensions
             tickSpan = new ReadOnlySpan<char>(tickBytes);
             int tLen = tickSpan.Length;
             var offset = tLen > ISO8601_MAX_PRECISION ? tLen - ISO8601_MAX_PRECISION : 0;
-            var hasTicks = tickSpan.Length - 1;
+            var lastDigitIdx = tickSpan.Length - 1;
             // Trailing zeros are stripped and the requested precision is ignored. For example,
             // "1230000" trims to "123", and an all-zero fraction returns null.
             if (trimPrecision)
             {
-                for (int i = hasTicks; i >= offset; i--)
+                for (int i = lastDigitIdx; i >= offset; i--)
                 {
                     if (tickSpan[i] != ISO8601_ZERO_CHAR) break;
-                    hasTicks--;
+                    lastDigitIdx--;
                 }
-                return hasTicks < offset ? null : tickSpan.Slice(offset, (hasTicks - offset) + 1);
+                return lastDigitIdx < offset ? null : tickSpan.Slice(offset, (lastDigitIdx - offset) + 1);
             }
             // Without trimming, the first precision digits are taken, which truncates rather than
             // rounds. For example, "1239999" at precision 3 gives "123".

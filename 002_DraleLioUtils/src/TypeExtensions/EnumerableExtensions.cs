@@ -353,13 +353,6 @@ public static class EnumerableExtensions
             yield return includeInputInOutput ? inputList : new List<T>();
             yield break;
         }
-        // numResults (len!) is never read. It overflows int from len 13 upward, which is harmless
-        // only because it goes unused.
-        var numResults = 1;
-        for (var i = len; i > 0; --i)
-        {
-            numResults *= i;
-        }
 
         if (includeInputInOutput)
         {
@@ -473,7 +466,7 @@ public static class EnumerableExtensions
     /// not equal.
     /// </param>
     public static bool IsDiff<T>(this IEnumerable<T[][]> arrays1,
-        IEnumerable<T[][]> arrays2, double maxAbsDiffToIgnore = 1E-15)
+        IEnumerable<T[][]> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
     {
         // Two nulls count as equal, and exactly one null counts as different. Otherwise the
         // comparison is passed on to ArrayExtensions on snapshot arrays.
@@ -495,7 +488,7 @@ public static class EnumerableExtensions
     /// not equal.
     /// </param>
     public static bool IsDiff<T>(this IEnumerable<T[]> arrays1,
-        IEnumerable<T[]> arrays2, double maxAbsDiffToIgnore = 1E-15)
+        IEnumerable<T[]> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
     {
         if (arrays1 is null && arrays2 is null) { return false; }
         if (arrays1 is null ^ arrays2 is null) { return true; }
@@ -515,7 +508,7 @@ public static class EnumerableExtensions
     /// not equal.
     /// </param>
     public static bool IsDiff<T>(this IEnumerable<T> arrays1,
-        IEnumerable<T> arrays2, double maxAbsDiffToIgnore = 1E-15)
+        IEnumerable<T> arrays2, double maxAbsDiffToIgnore = DoubleExtensions.Epsilon)
     {
         if (arrays1 is null && arrays2 is null) { return false; }
         if (arrays1 is null ^ arrays2 is null) { return true; }

@@ -97,8 +97,7 @@ public static class JsonExtensions
         // This method will handle object[,] to jagged array conversion.
         var json = instance.ToJson(convertDateTimesToUtc);
         var gzippedUtf8 = json.Gzip();
-        var base64 = Convert.ToBase64String(gzippedUtf8);
-        return base64;
+        return Convert.ToBase64String(gzippedUtf8);
     }
 
     /// <summary>
@@ -119,8 +118,7 @@ public static class JsonExtensions
         var bytes = Convert.FromBase64String(base64GZippedJson);
         // Not from the pool: a pooled array is longer than the JSON and zero-padded.
         var ungzipped = bytes.Gunzip(false);
-        var backToType = ungzipped.ToObjectFromJson<T>();
-        return backToType;
+        return ungzipped.ToObjectFromJson<T>();
     }
 
     public static string ToPrettyJson<T>(this T instance, bool convertDateTimesToUtc = false)
@@ -263,16 +261,16 @@ public static class JsonExtensions
                 // a quote at the beginning and a quote where it is a colon now.
                 else
                 {
-                    bool aneg = false;
+                    bool insideBareKey = false;
                     if (lastCharColon)
                     {
                         // When lastCharColon is set, a quote straight after text rather than after
                         // {, a comma or whitespace is taken to be inside a bare key. That key is
                         // quoted later at its colon.
                         var lastChar = json[i - 1];
-                        aneg = lastChar != '{' && lastChar != ',' && !lastChar.IsWhitespaceChar();
+                        insideBareKey = lastChar != '{' && lastChar != ',' && !lastChar.IsWhitespaceChar();
                     }
-                    if (!aneg)
+                    if (!insideBareKey)
                     {
                         insideQuotes = true; lastCharColon = false;
                     }
@@ -305,9 +303,9 @@ public static class JsonExtensions
                             // to the lastCharColon path.
                             for (int j = i + 2; j < len; j++) // i + 2 b/c checking parent's rec[i+1] isn't '"'
                             {
-                                char aej = json[j];
-                                if (aej == ':') { currIndex = j; break; }
-                                if (aej.IsWhitespaceChar() || aej == '"') { break; }
+                                char keyChar = json[j];
+                                if (keyChar == ':') { currIndex = j; break; }
+                                if (keyChar.IsWhitespaceChar() || keyChar == '"') { break; }
                             }
                             if (currIndex >= 0)
                             {
@@ -401,9 +399,9 @@ public static class JsonExtensions
                                 int currIndex = -1;
                                 for (int j = i + 2; j < len; j++) // i + 2 b/c checking parent's rec[i+1] isn't '"'
                                 {
-                                    char aej = json[j];
-                                    if (aej == ':') { currIndex = j; break; }
-                                    if (aej.IsWhitespaceChar() || aej == '"') { break; }
+                                    char keyChar = json[j];
+                                    if (keyChar == ':') { currIndex = j; break; }
+                                    if (keyChar.IsWhitespaceChar() || keyChar == '"') { break; }
                                 }
                                 if (currIndex >= 0)
                                 {
