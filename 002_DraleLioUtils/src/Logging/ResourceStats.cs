@@ -190,7 +190,7 @@ namespace DraleLio.Utils.Logging
         // reading is sampled once more. The _Total instance is already averaged over all
         // processors, 0..100.
         this.TotalCpuPctUsage = Math.Round(ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
-        if (DoubleExtensions.AlmostEquals(this.TotalCpuPctUsage, 0.0, 1E-15))
+        if (DoubleExtensions.AlmostEquals(this.TotalCpuPctUsage, 0.0, DoubleExtensions.Epsilon))
           this.TotalCpuPctUsage = Math.Round(ResourceStats._totalCpuPctUsageCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
@@ -203,7 +203,7 @@ namespace DraleLio.Utils.Logging
           // Per-process CPU time can reach 100% times the core count, so dividing by NumProcessors
           // scales it to 0..100. For example, 400 on 4 cores gives 100.
           this.ProcessCpuPctUsage = Math.Round((double) ((float) ResourceStats._processCpuPctUsageCtr.NextValue() / (float) this.NumProcessors), 3, MidpointRounding.AwayFromZero);
-          if (DoubleExtensions.AlmostEquals(this.ProcessCpuPctUsage, 0.0, 1E-15))
+          if (DoubleExtensions.AlmostEquals(this.ProcessCpuPctUsage, 0.0, DoubleExtensions.Epsilon))
             this.ProcessCpuPctUsage = Math.Round((double) ((float) ResourceStats._processCpuPctUsageCtr.NextValue() / (float) this.NumProcessors), 3, MidpointRounding.AwayFromZero);
         }
         catch
@@ -214,7 +214,7 @@ namespace DraleLio.Utils.Logging
       {
         // A zero reading is sampled again, as with the CPU counters.
         this.AvailableMemoryMBs = Math.Round(ResourceStats._availableMemoryCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
-        if (DoubleExtensions.AlmostEquals(this.AvailableMemoryMBs, 0.0, 1E-15))
+        if (DoubleExtensions.AlmostEquals(this.AvailableMemoryMBs, 0.0, DoubleExtensions.Epsilon))
           this.AvailableMemoryMBs = Math.Round(ResourceStats._availableMemoryCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
@@ -223,7 +223,7 @@ namespace DraleLio.Utils.Logging
       try
       {
         this.PagingFilePct = Math.Round(ResourceStats._pagingFileCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
-        if (DoubleExtensions.AlmostEquals(this.PagingFilePct, 0.0, 1E-15))
+        if (DoubleExtensions.AlmostEquals(this.PagingFilePct, 0.0, DoubleExtensions.Epsilon))
           this.PagingFilePct = Math.Round(ResourceStats._pagingFileCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
@@ -232,7 +232,7 @@ namespace DraleLio.Utils.Logging
       try
       {
         this.PageReadsPerSec = Math.Round(ResourceStats._pageReadsCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
-        if (DoubleExtensions.AlmostEquals(this.PageReadsPerSec, 0.0, 1E-15))
+        if (DoubleExtensions.AlmostEquals(this.PageReadsPerSec, 0.0, DoubleExtensions.Epsilon))
           this.PageReadsPerSec = Math.Round(ResourceStats._pageReadsCtr.NextValue(), 3, MidpointRounding.AwayFromZero);
       }
       catch
@@ -328,7 +328,7 @@ namespace DraleLio.Utils.Logging
       double pageReadsPerSec = Math.Round(this.PageReadsPerSec, 3, MidpointRounding.AwayFromZero);
       // The ElapsedSeconds part is added only when it is nonzero, which means only for results of
       // GetChanges.
-      return StringExtensions.Fmt("WorkingSet = {0} MB; Paged = {1} MB; NonPaged = {2} MB; Available = {3} MB; PagingFileUse = {4}%; PageReads/sec = {5}; ProcessCPU = {6}%; TotalCPU = {7}%; NumProcessors = {8}; NumThreads = {9}; MinPoolWorkers = {10}; MaxPoolWorkers = {11}; AvailablePoolWorkers = {12}; MinPoolCompletion = {13}; MaxPoolCompletion = {14}; AvailablePoolCompletion = {15}; ProcessName = {16}; StartTimeUtc = {17}{18}", workingSetMBs, pagedMBs, nonPagedMBs, availableMBs, pagingFilePct, pageReadsPerSec, processCpuPct, totalCpuPct, this.NumProcessors, this.NumThreads, this.MinWorkerThreads, this.MaxWorkerThreads, this.AvailableWorkerThreads, this.MinCompletionPortThreads, this.MaxCompletionPortThreads, this.AvailableCompletionPortThreads, ResourceStats._processName, ResourceStats._processStartTimeUtc.ToUtcIso8601String(3), DoubleExtensions.AlmostEquals(this.ElapsedSeconds, 0.0, 1E-15) ? "" : StringExtensions.Fmt("; ElapsedSeconds = {0}", Math.Round(this.ElapsedSeconds, 3, MidpointRounding.AwayFromZero)));
+      return StringExtensions.Fmt("WorkingSet = {0} MB; Paged = {1} MB; NonPaged = {2} MB; Available = {3} MB; PagingFileUse = {4}%; PageReads/sec = {5}; ProcessCPU = {6}%; TotalCPU = {7}%; NumProcessors = {8}; NumThreads = {9}; MinPoolWorkers = {10}; MaxPoolWorkers = {11}; AvailablePoolWorkers = {12}; MinPoolCompletion = {13}; MaxPoolCompletion = {14}; AvailablePoolCompletion = {15}; ProcessName = {16}; StartTimeUtc = {17}{18}", workingSetMBs, pagedMBs, nonPagedMBs, availableMBs, pagingFilePct, pageReadsPerSec, processCpuPct, totalCpuPct, this.NumProcessors, this.NumThreads, this.MinWorkerThreads, this.MaxWorkerThreads, this.AvailableWorkerThreads, this.MinCompletionPortThreads, this.MaxCompletionPortThreads, this.AvailableCompletionPortThreads, ResourceStats._processName, ResourceStats._processStartTimeUtc.ToUtcIso8601String(3), DoubleExtensions.AlmostEquals(this.ElapsedSeconds, 0.0, DoubleExtensions.Epsilon) ? "" : StringExtensions.Fmt("; ElapsedSeconds = {0}", Math.Round(this.ElapsedSeconds, 3, MidpointRounding.AwayFromZero)));
     }
   }
 }
